@@ -1,0 +1,13 @@
+using MathNet.Numerics;
+
+namespace MibeTec
+{
+    public enum MarkShapeType
+    {
+        Circle = 1,
+        Rectangle = 2,
+        Triangle = 3,
+        Rhombus = 5,
+        Cross = 6,
+    }
+}
