@@ -88,7 +88,7 @@ namespace GALVAVO
             try
             {
                 ptrImg = IntPtr.Zero;
-                ptrImg = mvpImage.MvpGetImagePointer1(ref datatype, ref height, ref width);
+                ptrImg = mvpImage.MvpGetImagePointer1(ref datatype, out height, out width);
                 Camera semiImage = new Camera(width, height, "byte", ptrImg);
                 return semiImage;
             }

@@ -1,4 +1,5 @@
 using GALVAVO.JM1Params;
+using MibeTec;
 using MvkDotNet;
 using MvkDotNet.Common.Params;
 using MvkDotNet.ImageROI;
@@ -340,7 +341,7 @@ namespace GALVAVO
             {
                 image1 = camera.ToMvpImage1();
                 //设置锡膏查找区域
-                searchRoiSolder = new MvpRegions(_jm1PadAOIParams.searchROI.Start_X, _jm1PadAOIParams.searchROI.Start_Y, _jm1PadAOIParams.searchROI.End_X, _jm1PadAOIParams.searchROI.End_Y);
+                searchRoiSolder = new MvpRegions(_jm1SolderAOIParams.searchBackground.Start_X, _jm1SolderAOIParams.searchBackground.Start_Y, _jm1SolderAOIParams.searchBackground.End_X, _jm1SolderAOIParams.searchBackground.End_Y);
                 //在指定区域内截取锡膏图像
                 image2 = image1.MvpReduceDomain(searchRoiSolder);
                 //阈值化得到分割值

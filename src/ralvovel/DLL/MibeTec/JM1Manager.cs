@@ -174,7 +174,7 @@ namespace MibeTec
 
                 Caliper.CaliperTool(imageUp, MvpCircle, _Caliper_param, out double[] Selected_Row_list, out double[] result_Col_list, out double[] result_angel_list);
                 ///模拟打件相对于第一次对位的视野偏移量；
-                _vision_calib.get_real_by_pixel(serial_number, serial_number, cur_ruler, new Point(Selected_Row_list[0], Selected_Row_list[1]), out in_circle_real);
+                _vision_calib.get_real_by_pixel(serial_number, serial_number, cur_ruler, new Point(Selected_Row_list[0], result_Col_list[0]), out in_circle_real);
                 ImageDown = imageDown.ToMvpImage1();
                 RoiDown = ImageDown.MvpReduceDomain(RoiDownRegion);
                 PreRegionsDown = RoiDown.MvpBinaryThreshold(MvkDotNet.Region.Params.ESeparatemethodType.EM_OTSU, MvkDotNet.Region.Params.ESeparateLighType.ESL_LIGHT, out MvpThresh);
@@ -186,7 +186,7 @@ namespace MibeTec
                 Caliper = new Caliper();
                 _Caliper_param = new CaliperParams(100, 50, 2, 50, 20, 20, 0.45, "all", "all", "bicubic");
                 Caliper.CaliperTool(imageDown, MvpCircle, _Caliper_param, out double[] selected_Row_list1, out double[] result_Col_list1, out double[] result_angel_list1);
-                _vision_calib.get_real_by_pixel(serial_number, serial_number, cur_ruler, new Point(selected_Row_list1[0], selected_Row_list1[1]), out out_circle_real);
+                _vision_calib.get_real_by_pixel(serial_number, serial_number, cur_ruler, new Point(selected_Row_list1[0], result_Col_list1[0]), out out_circle_real);
                 ImageUp.Dispose();
                 RoiUp.Dispose();
                 ImageDown.Dispose();
