@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GALVAVO.JM1Params;
+using GALVAVO.VisionModule;
+using MibeTec;
+using SemiconductorVisionAlgorithm.SemiParams;
+using Xunit;
+
+namespace JM1.Tests
+{
+    /// <summary>晶圆台融合表与标定的保存、载入（都改 JM1Manager 的同一份状态，放在一个类里顺序执行）</summary>
+    public class FusionTests
+    {
+        private readonly JM1Manager jm1 = JM1Manager.Instance;
+
+        /// <summary>2×2 的晶圆台标定网格（步距 10），两个 X11 位置（0、100）各有一张常量偏差表</summary>
+        private void CalFusion(double offset)
+        {
+            var initial = new Point[2, 2];
+            for (int j = 0; j < 2; j++)
+                for (int k = 0; k < 2; k++)
+                    initial[j, k] = new Point(j * 10, k * 10);
+            var table = new Dictionary<int, Point[,]>();
+            for (int i = 0; i < 2; i++)
+            {
+                table[i] = new Point[2, 2];
+                for (int j = 0; j < 2; j++)
+                    for (int k = 0; k < 2; k++)
+                        table[i][j, k] = new Point(initial[j, k].X + offset + 2 * i, initial[j, k].Y + 2 * offset + 2 * i);
+            }
+            Directory.CreateDirectory("D:/algorithm/"); // 机台上的算法目录
+            Assert.True(jm1.cal_wafer_fusion(table, new List<double> { 0, 100 }, initial, 100, 10, 2));
+        }
+
+        [Fact]
+        public void WaferStageFusionInterpolatesAndSurvivesSaveLoad()
+        {
+            CalFusion(1);
+            // 焊盘在夹具区内（X=50，两表之间）：偏差 (1,2) 与 (3,4) 的中点
+            Assert.True(jm1.get_ws_pos("Cam1", "Cam1", new Point(50, 0), new Point(5, 5), out Point ws));
+            Assert.Equal(7, ws.X, 9);
+            Assert.Equal(8, ws.Y, 9);
+            // 夹具区外（X=-10）：用第一张表并补上越界的 X
+            Assert.True(jm1.get_ws_pos("Cam1", "Cam1", new Point(-10, 0), new Point(5, 5), out ws));
+            Assert.Equal(-4, ws.X, 9);
+            Assert.Equal(7, ws.Y, 9);
+
+            string dir = TestCalibration.NewFolder();
+            var src = new List<Point> { new Point(0, 0), new Point(1, 0), new Point(0, 1) };
+            Assert.True(jm1.cal_needle_affine(src, src.Select(p => new Point(p.X + 0.25, p.Y)).ToList()));
+            Assert.True(jm1.Save(dir));
+            Assert.Contains("<b2>0.25</b2>", File.ReadAllText(dir + "\\visionCalib.xml"));
+
+            CalFusion(5);
+            Assert.True(jm1.Load(dir));
+            Assert.True(jm1.get_ws_pos("Cam1", "Cam1", new Point(50, 0), new Point(5, 5), out ws));
+            Assert.Equal(7, ws.X, 9);
+            Assert.Equal(8, ws.Y, 9);
+        }
+
+        [Fact]
+        public void FillCalibDataFromNearestNeighbours()
+        {
+            var pos = new RecheckDiePoint[3, 3];
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++)
+                    pos[i, j] = new RecheckDiePoint(i * 10, j * 10, true, 0);
+            pos[0, 0].State = false;
+            pos[1, 1].State = false;
+            Assert.True(jm1.FillCalibData(pos, 10, 3, out RecheckDiePoint[,] filled));
+            Assert.Equal(20, filled[2, 2].X);
+            Assert.Equal(20, filled[2, 2].Y);
+            // 角点：X 取同行、Y 取同列最近的好点
+            Assert.Equal(0, filled[0, 0].X);
+            Assert.Equal(0, filled[0, 0].Y);
+            // 内点：同列与同行最近好点按距离加权
+            Assert.Equal(5, filled[1, 1].X);
+            Assert.Equal(5, filled[1, 1].Y);
+        }
+    }
+
+    public class MotionFusionTests
+    {
+        [Fact]
+        public void AutoSelectPtMovesEachAreaByTheRigidFitOfItsCentrePoints()
+        {
+            // 四个子区域的刻度范围，各含两个主系点；主系真值 = 刻度绕原点转 1° 再平移 (0.5, -0.3)
+            double a = Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
+            Func<Point, Point> move = p => new Point(c * p.X - s * p.Y + 0.5, s * p.X + c * p.Y - 0.3);
+            var fusion = new MotionFusion();
+            var centreRuler = new List<Point>();
+            for (int k = 1; k <= 4; k++)
+            {
+                var ruler = new List<Point> { new Point(k * 100, 0), new Point(k * 100 + 50, 50) };
+                fusion.Set(k, ruler.Select(p => new Point(p.X + 1, p.Y + 1)).ToList(), ruler);
+                centreRuler.Add(new Point(k * 100 + 10, 10));
+                centreRuler.Add(new Point(k * 100 + 40, 45));
+            }
+            fusion.Set(5, centreRuler.Select(move).ToList(), centreRuler);
+
+            string dir = TestCalibration.NewFolder();
+            fusion.Save(dir);
+            var loaded = new MotionFusion();
+            loaded.Load(dir);
+            Assert.Equal(fusion.Area3Ruler.Select(p => p.Y), loaded.Area3Ruler.Select(p => p.Y));
+
+            Assert.True(loaded.AutoSelectPt("Cam1", "Cam1", "Cam1", "Cam1", out var resRuler, out var resReal));
+            Assert.Equal(16, resReal.Count);
+            Assert.Equal(loaded.CenterRuler.Last().X, resRuler.Last().X);
+            var expected = move(new Point(301, 1)); // 区域 3 的第一个点
+            Assert.Equal(expected.X, resReal[4].X, 6);
+            Assert.Equal(expected.Y, resReal[4].Y, 6);
+
+            Assert.True(loaded.CalMotionRigidAffine(centreRuler, centreRuler.Select(move).ToList(), out double[] rigid));
+            Assert.Equal(new[] { 0.5, -0.3, c, -s, s, c }.Select(v => Math.Round(v, 9)), rigid.Select(v => Math.Round(v, 9)));
+            Assert.True(loaded.ReFreshMotionRealPt(new List<Point> { new Point(2, 3) }, rigid, out var moved));
+            Assert.Equal(move(new Point(2, 3)).Y, moved[0].Y, 9);
+
+            Assert.Throws<ArgumentOutOfRangeException>(() => fusion.Set(6, new List<Point>(), new List<Point>()));
+            Assert.Throws<Exception>(() => fusion.CalMotionRigidAffine(new List<Point> { new Point(0, 0) }, new List<Point> { new Point(0, 0) }, out _));
+        }
+    }
+}
