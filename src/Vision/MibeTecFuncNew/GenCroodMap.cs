@@ -869,7 +869,7 @@ namespace GALVAVO
                     if (Math.Abs(obj.Angle * process - UpAngle) > anglethre)
                     {
                         ExceptPos.Add(new RecheckDiePoint(obj.X, obj.Y, true, obj.Angle));
-                        obj = new RecheckDiePoint(0, 0, false, 0);
+                        obj.State = false;
                     }
                 });
                 PatchPos = PatchPos.Where(p => p.State).ToList();
