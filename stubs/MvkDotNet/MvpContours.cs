@@ -59,9 +59,41 @@ namespace MvkDotNet.MvpContour.Params
             dist = mr * nr + mc * nc;
         }
 
-        public MvpContours MvpSelectContourXld(int index) => throw new NotImplementedException();
-        public void MvpGenCrossContourXld(double row, double col, double size, double angle) => throw new NotImplementedException();
-        public void MvpGenRectangle2ContourXld(double[] row, double[] col, double[] phi, double[] length1, double[] length2) => throw new NotImplementedException();
-        public MvpRegions MvpGenRegionContourXld(ERegionFillType fill) => throw new NotImplementedException();
+        /// <summary>第 index 条轮廓（从 1 起）</summary>
+        public MvpContours MvpSelectContourXld(int index)
+        {
+            var res = new MvpContours();
+            res.Add(Items[index - 1].Rows, Items[index - 1].Cols);
+            return res;
+        }
+
+        /// <summary>十字：两条长 size、绕中心转 angle（弧度）的线段，各为一条轮廓</summary>
+        public void MvpGenCrossContourXld(double row, double col, double size, double angle)
+        {
+            Items.Clear();
+            double h = size / 2, s = Math.Sin(angle), c = Math.Cos(angle);
+            Add(new[] { row + h * s, row - h * s }, new[] { col - h * c, col + h * c });
+            Add(new[] { row - h * c, row + h * c }, new[] { col - h * s, col + h * s });
+        }
+
+        /// <summary>每个旋转矩形一条闭合轮廓：5 个点，phi = 0 时依次为左上、右上、右下、左下、左上</summary>
+        public void MvpGenRectangle2ContourXld(double[] row, double[] col, double[] phi, double[] length1, double[] length2)
+        {
+            Items.Clear();
+            for (int i = 0; i < row.Length; i++)
+            {
+                var (r, c) = MvpRegions.Corners(row[i], col[i], phi[i], length1[i], length2[i]);
+                Add(r, c);
+            }
+            nContours = Items.Count;
+        }
+
+        /// <summary>每条轮廓一个区域：Fill 为多边形内部（含边），Margin 为折线经过的像素</summary>
+        public MvpRegions MvpGenRegionContourXld(ERegionFillType fill)
+        {
+            var res = new MvpRegions();
+            foreach (var (rows, cols) in Items) res.Add(MvpRegions.Polygon(rows, cols, fill == ERegionFillType.Fill));
+            return res;
+        }
     }
 }
