@@ -105,7 +105,11 @@ namespace MvkDotNet.Common.Params
             return img;
         }
 
+        /// <summary>边界复制用的下标表：t[i + pad] = clamp(i, 0, n - 1)</summary>
+        private static int[] Clamped(int n, int pad) => Enumerable.Range(-pad, n + 2 * pad).Select(i => Math.Max(0, Math.Min(n - 1, i))).ToArray();
+
         /// <summary>可分离高斯滤波，边界复制</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveOptimization)]
         public MvpImage MvpGaussImage(int kernelWidth, int kernelHeight, double sigmaX, double sigmaY)
         {
             double[] Kernel(int n, double s)
@@ -115,35 +119,65 @@ namespace MvkDotNet.Common.Params
                 return k.Select(x => x / sum).ToArray();
             }
             double[] kx = Kernel(kernelWidth, sigmaX), ky = Kernel(kernelHeight, sigmaY);
-            var tmp = new double[Channels.Length][];
+            int w = Width, h = Height;
+            int[] cx = Clamped(w, kx.Length), cy = Clamped(h, ky.Length);
+            var img = Clone();
+            var tmp = new double[w * h];
             for (int c = 0; c < Channels.Length; c++)
             {
-                tmp[c] = new double[Width * Height];
-                for (int i = 0; i < Width * Height; i++)
-                    for (int k = 0; k < kx.Length; k++) tmp[c][i] += kx[k] * At(c, i / Width, i % Width + k - kx.Length / 2);
+                byte[] src = Channels[c], dst = img.Channels[c];
+                for (int r = 0; r < h; r++)
+                    for (int x = 0; x < w; x++)
+                    {
+                        double v = 0;
+                        for (int k = 0; k < kx.Length; k++) v += kx[k] * src[r * w + cx[x + k - kx.Length / 2 + kx.Length]];
+                        tmp[r * w + x] = v;
+                    }
+                for (int r = 0; r < h; r++)
+                    for (int x = 0; x < w; x++)
+                    {
+                        double v = 0;
+                        for (int k = 0; k < ky.Length; k++) v += ky[k] * tmp[cy[r + k - ky.Length / 2 + ky.Length] * w + x];
+                        dst[r * w + x] = (byte)Math.Min(255, (int)(v + 0.5));
+                    }
             }
-            return Map((c, i) =>
-            {
-                double s = 0;
-                for (int k = 0; k < ky.Length; k++) s += ky[k] * tmp[c][Math.Max(0, Math.Min(Height - 1, i / Width + k - ky.Length / 2)) * Width + i % Width];
-                return s;
-            });
+            return img;
         }
 
-        /// <summary>圆形邻域中值滤波，边界复制</summary>
+        /// <summary>圆形邻域中值滤波（逐行滑动直方图），边界复制</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveOptimization)]
         public MvpImage MvpMedianImage(EMvpMaskShape shape, int radius, int margin)
         {
-            var offs = new List<(int, int)>();
-            for (int dr = -radius; dr <= radius; dr++)
-                for (int dc = -radius; dc <= radius; dc++)
-                    if (dr * dr + dc * dc <= radius * radius) offs.Add((dr, dc));
-            var buf = new byte[offs.Count];
-            return Map((c, i) =>
+            var hw = Enumerable.Range(-radius, 2 * radius + 1).Select(d => (int)Math.Sqrt(radius * radius - d * d)).ToArray();
+            int half = hw.Sum(x => 2 * x + 1) / 2, w = Width, h = Height, p = radius + 1;
+            int[] cx = Clamped(w, p), cy = Clamped(h, p);
+            var img = Clone();
+            var hist = new int[256];
+            for (int c = 0; c < Channels.Length; c++)
             {
-                for (int k = 0; k < offs.Count; k++) buf[k] = At(c, i / Width + offs[k].Item1, i % Width + offs[k].Item2);
-                Array.Sort(buf);
-                return buf[buf.Length / 2];
-            });
+                byte[] src = Channels[c], dst = img.Channels[c];
+                for (int r = 0; r < h; r++)
+                {
+                    Array.Clear(hist);
+                    for (int d = -radius; d <= radius; d++)
+                        for (int x = -hw[d + radius]; x <= hw[d + radius]; x++) hist[src[cy[r + d + p] * w + cx[x + p]]]++;
+                    int med = 0, below = 0;
+                    for (int x = 0; x < w; x++)
+                    {
+                        if (x > 0)
+                            for (int d = -radius; d <= radius; d++)
+                            {
+                                int row = cy[r + d + p] * w, vOut = src[row + cx[x - 1 - hw[d + radius] + p]], vIn = src[row + cx[x + hw[d + radius] + p]];
+                                hist[vOut]--; hist[vIn]++;
+                                below += (vIn < med ? 1 : 0) - (vOut < med ? 1 : 0);
+                            }
+                        while (below > half) below -= hist[--med];
+                        while (below + hist[med] <= half) below += hist[med++];
+                        dst[r * w + x] = (byte)med;
+                    }
+                }
+            }
+            return img;
         }
 
         /// <summary>Roberts 边缘：两条对角差分绝对值中的较小者（Min）</summary>

@@ -53,6 +53,7 @@ namespace JM1.Tests
             Assert.Equal(expected.X, real.X, 9);
             Assert.Equal(expected.Y, real.Y, 9);
             Assert.True(File.Exists(path));
+            Directory.Delete(Path.GetDirectoryName(path), true);
 
             // 锡膏相对焊盘平移 (0.3, -0.2)：锡膏 Map 随之平移
             Assert.True(jm1.SetPadMap(PadMap()));
@@ -105,6 +106,7 @@ namespace JM1.Tests
             Assert.Equal(expected.X, real.X, 9);
             Assert.Equal(expected.Y, real.Y, 9);
             Assert.True(File.Exists(path));
+            Directory.Delete(Path.GetDirectoryName(path), true);
 
             // 焊盘实际位置相对上料图的偏移（用找到的焊盘与视野中心之差）应用到整张 Map
             var centre = AoiImages.Real(Ruler, 60, 80);

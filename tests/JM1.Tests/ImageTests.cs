@@ -27,6 +27,7 @@ namespace JM1.Tests
             string path = AoiImages.TempPath(Path.Combine("sub", "img.bmp"));
             Assert.True(JM1Manager.Instance.WriteImage(img.ToCamera(), path));
             byte[] bmp = File.ReadAllBytes(path);
+            Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(path)), true);
             Assert.Equal("BM", System.Text.Encoding.ASCII.GetString(bmp, 0, 2));
             Assert.Equal(13, BitConverter.ToInt32(bmp, 18));
             Assert.Equal(7, BitConverter.ToInt32(bmp, 22));
