@@ -368,27 +368,49 @@ namespace MvkDotNet.Region.Params
         public MvpRegions MvpFillUpShape(ERegionType type, double min, double max) =>
             Of(Items.Select(i => Norm(i.Concat(Holes(i).Where(h => Feature(h, type) >= min && Feature(h, type) <= max).SelectMany(h => h)))));
 
-        /// <summary>每个区域每个连通分量的外边界（Moore 邻域跟踪，点为边界像素中心，首尾相同）</summary>
+        /// <summary>
+        /// 每个区域每个连通分量的外边界，首尾相同：BORDER 沿像素边界（点为像素角，即中心 ±0.5），
+        /// 其他（Filled）经过边界像素中心（Moore 邻域跟踪）
+        /// </summary>
         public MvpContours MvpGenContourRegionXld(EContoursModelType mode)
         {
             var res = new MvpContours();
-            int[] dr = { 0, -1, -1, -1, 0, 1, 1, 1 }, dc = { 1, 1, 0, -1, -1, -1, 0, 1 };
             foreach (var comp in Items.SelectMany(i => Components(i, true)))
             {
                 var (m, r0, c0, h, w) = ToMask(comp, 1);
-                int start = Array.IndexOf(m, true), cur = start, dir = 7;
-                var path = new List<int> { start };
-                for (int guard = 0; guard < 4 * m.Length; guard++)
+                int start = Array.IndexOf(m, true);
+                var path = new List<(double R, double C)>();
+                if (mode == EContoursModelType.BORDER)
                 {
-                    int k = (dir % 2 == 0 ? dir + 7 : dir + 6) % 8, step = 0;
-                    while (step < 8 && !m[cur + dr[k] * w + dc[k]]) { k = (k + 1) % 8; step++; }
-                    if (step == 8) break;
-                    dir = k; cur += dr[k] * w + dc[k];
-                    if (path.Count >= 2 && path[^1] == start && cur == path[1]) break;
-                    path.Add(cur);
+                    // 沿像素边走，区域始终在右手边；前方左侧像素属于区域则左转（8 邻接），前方右侧属于区域则直行，否则右转
+                    int[] dr = { 0, 1, 0, -1 }, dc = { 1, 0, -1, 0 }, pr = { -1, 0, 0, -1 }, pc = { 0, 0, -1, -1 };
+                    int vr = start / w, vc = start % w, k = 0;
+                    bool In(int q, int r, int c) => m[(r + pr[q]) * w + c + pc[q]];
+                    do
+                    {
+                        path.Add((vr + r0 - 0.5, vc + c0 - 0.5));
+                        vr += dr[k]; vc += dc[k];
+                        k = In(k, vr, vc) ? (k + 3) % 4 : In((k + 1) % 4, vr, vc) ? k : (k + 1) % 4;
+                    } while (vr != start / w || vc != start % w || k != 0);
                 }
-                if (path.Count > 1 && path[^1] != start) path.Add(start);
-                res.Add(path.Select(p => (double)(p / w + r0)).ToArray(), path.Select(p => (double)(p % w + c0)).ToArray());
+                else
+                {
+                    int[] dr = { 0, -1, -1, -1, 0, 1, 1, 1 }, dc = { 1, 1, 0, -1, -1, -1, 0, 1 };
+                    int cur = start, dir = 7;
+                    var idx = new List<int> { start };
+                    for (int guard = 0; guard < 4 * m.Length; guard++)
+                    {
+                        int k = (dir % 2 == 0 ? dir + 7 : dir + 6) % 8, step = 0;
+                        while (step < 8 && !m[cur + dr[k] * w + dc[k]]) { k = (k + 1) % 8; step++; }
+                        if (step == 8) break;
+                        dir = k; cur += dr[k] * w + dc[k];
+                        if (idx.Count >= 2 && idx[^1] == start && cur == idx[1]) break;
+                        idx.Add(cur);
+                    }
+                    path.AddRange(idx.Select(p => ((double)(p / w + r0), (double)(p % w + c0))));
+                }
+                if (path.Count > 1 && path[^1] != path[0]) path.Add(path[0]);
+                res.Add(path.Select(p => p.R).ToArray(), path.Select(p => p.C).ToArray());
             }
             return res;
         }
