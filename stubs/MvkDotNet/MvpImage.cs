@@ -234,9 +234,13 @@ namespace MvkDotNet.Common.Params
             var runs = new List<Run>();
             foreach (var run in DomainRuns())
                 for (int c = run.ColBegin; c <= run.ColEnd; c++)
-                    if (keep(Channels[0][run.Row * Width + c])) runs.Add(new Run(run.Row, c, c));
+                    if (keep(Channels[0][run.Row * Width + c]))
+                    {
+                        if (runs.Count > 0 && runs[^1].Row == run.Row && runs[^1].ColEnd == c - 1) runs[^1] = new Run(run.Row, runs[^1].ColBegin, c);
+                        else runs.Add(new Run(run.Row, c, c));
+                    }
             var res = new MvpRegions();
-            res.Add(MvpRegions.Norm(runs));
+            res.Add(runs);
             return res;
         }
 
