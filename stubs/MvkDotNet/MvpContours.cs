@@ -41,15 +41,7 @@ namespace MvkDotNet.MvpContour.Params
             ref double rowBegin, ref double colBegin, ref double rowEnd, ref double colEnd, ref double nr, ref double nc, ref double dist)
         {
             double[] r = Items[0].Rows, c = Items[0].Cols;
-            if (r.Length < 2) throw new InvalidOperationException("轮廓点数不足");
-            double mr = r.Average(), mc = c.Average(), srr = 0, scc = 0, src = 0;
-            for (int i = 0; i < r.Length; i++)
-            {
-                srr += (r[i] - mr) * (r[i] - mr);
-                scc += (c[i] - mc) * (c[i] - mc);
-                src += (r[i] - mr) * (c[i] - mc);
-            }
-            double angle = 0.5 * Math.Atan2(2 * src, srr - scc);
+            var (mr, mc, angle) = Linear3.FitLine(r, c);
             double dr = Math.Cos(angle), dc = Math.Sin(angle);
             double[] t = r.Select((_, i) => (r[i] - mr) * dr + (c[i] - mc) * dc).ToArray();
             double tMin = t.Min(), tMax = t.Max();

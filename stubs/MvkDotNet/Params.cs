@@ -3,7 +3,7 @@ using System;
 
 namespace MvkDotNet
 {
-    /// <summary>3×3 线性方程组（克莱姆法则）</summary>
+    /// <summary>3×3 线性方程组（克莱姆法则）与直线拟合</summary>
     internal static class Linear3
     {
         public static double[] Solve(double[,] a, double[] b)
@@ -18,6 +18,23 @@ namespace MvkDotNet
                 x[k] = Det(m) / det;
             }
             return x;
+        }
+
+        /// <summary>总体最小二乘直线：点集 (a, b) 的重心与主方向角（a 轴起算，弧度）</summary>
+        public static (double MeanA, double MeanB, double Angle) FitLine(double[] a, double[] b)
+        {
+            if (a.Length < 2 || a.Length != b.Length) throw new ArgumentException("拟合直线至少需要两个点");
+            double ma = 0, mb = 0, saa = 0, sbb = 0, sab = 0;
+            for (int i = 0; i < a.Length; i++) { ma += a[i]; mb += b[i]; }
+            ma /= a.Length;
+            mb /= a.Length;
+            for (int i = 0; i < a.Length; i++)
+            {
+                saa += (a[i] - ma) * (a[i] - ma);
+                sbb += (b[i] - mb) * (b[i] - mb);
+                sab += (a[i] - ma) * (b[i] - mb);
+            }
+            return (ma, mb, 0.5 * Math.Atan2(2 * sab, saa - sbb));
         }
 
         private static double Det(double[,] m) =>

@@ -30,15 +30,7 @@ namespace MvkDotNet.MeasureTool.mvpFitLine
         {
             int n = points.Length;
             if (n < 2) return -1;
-            double mx = points.Average(p => p.x), my = points.Average(p => p.y);
-            double sxx = 0, syy = 0, sxy = 0;
-            foreach (var p in points)
-            {
-                sxx += (p.x - mx) * (p.x - mx);
-                syy += (p.y - my) * (p.y - my);
-                sxy += (p.x - mx) * (p.y - my);
-            }
-            double angle = 0.5 * Math.Atan2(2 * sxy, sxx - syy);
+            var (mx, my, angle) = Linear3.FitLine(points.Select(p => (double)p.x).ToArray(), points.Select(p => (double)p.y).ToArray());
             double nx = -Math.Sin(angle), ny = Math.Cos(angle);
             line = new MvpLinePA { point = new MvpPoint2D32f { x = (float)mx, y = (float)my }, angle = angle };
             rms = (float)Math.Sqrt(points.Sum(p => Math.Pow((p.x - mx) * nx + (p.y - my) * ny, 2)) / n);

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MvkDotNet.MvpContour.Params;
 using SemiconductorVisionAlgorithm.SemiParams;
 
 namespace SemiconductorVisionAlgorithm.SemiComAlgorithm
@@ -14,18 +15,11 @@ namespace SemiconductorVisionAlgorithm.SemiComAlgorithm
         /// <summary>总体最小二乘拟合直线，返回点投影到直线上的两端构成的线段</summary>
         public void FitLine(double[] x, double[] y, out LineSeg line)
         {
-            if (x.Length < 2 || x.Length != y.Length) throw new ArgumentException("拟合直线至少需要两个点");
-            double mx = x.Average(), my = y.Average(), sxx = 0, syy = 0, sxy = 0;
-            for (int i = 0; i < x.Length; i++)
-            {
-                sxx += (x[i] - mx) * (x[i] - mx);
-                syy += (y[i] - my) * (y[i] - my);
-                sxy += (x[i] - mx) * (y[i] - my);
-            }
-            double angle = 0.5 * Math.Atan2(2 * sxy, sxx - syy);
-            double dx = Math.Cos(angle), dy = Math.Sin(angle);
-            double[] t = x.Select((_, i) => (x[i] - mx) * dx + (y[i] - my) * dy).ToArray();
-            line = new LineSeg(mx + t.Min() * dx, my + t.Min() * dy, mx + t.Max() * dx, my + t.Max() * dy);
+            var contour = new MvpContours();
+            contour.MvpGenContourPolygonXld(x, y);
+            double r1 = 0, c1 = 0, r2 = 0, c2 = 0, nr = 0, nc = 0, dist = 0;
+            contour.MvpFitLineContourXld(EFitLineType.NURBS_INTERPOLATION, -1, 0, 0, 0, ref r1, ref c1, ref r2, ref c2, ref nr, ref nc, ref dist);
+            line = new LineSeg(r1, c1, r2, c2);
         }
 
         /// <summary>(行1, 列1)->(行2, 列2) 直线相对水平方向的角度（弧度，逆时针为正），归一到 (-π/2, π/2]</summary>
