@@ -74,5 +74,8 @@ namespace SemiconductorVisionAlgorithm.SemiParams
         }
 
         internal byte this[int row, int col] => _pixels[row * Width + col];
+
+        /// <summary>像素数组（行优先，本库内部读取用）</summary>
+        internal byte[] Data => _pixels;
     }
 }

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using SemiconductorVisionAlgorithm.SemiParams;
+
+namespace JM1.Tests
+{
+    /// <summary>Grey pictures drawn by the tests: dies (rotated rectangles) and marks (discs) on a plain background.</summary>
+    internal sealed class DieImages
+    {
+        public readonly int W, H;
+        public readonly byte[] Pixels;
+
+        public DieImages(int width, int height, byte background)
+        {
+            W = width; H = height;
+            Pixels = new byte[width * height];
+            Array.Fill(Pixels, background);
+        }
+
+        /// <summary>Paints the pixels inside a shape (tested on a 4×4 sub-pixel grid, so edges are anti-aliased).</summary>
+        private DieImages Paint(double row, double col, double reach, Func<double, double, bool> inside, byte grey)
+        {
+            for (int r = Math.Max(0, (int)(row - reach) - 1); r <= Math.Min(H - 1, (int)(row + reach) + 1); r++)
+                for (int c = Math.Max(0, (int)(col - reach) - 1); c <= Math.Min(W - 1, (int)(col + reach) + 1); c++)
+                {
+                    int n = 0;
+                    for (int i = 0; i < 4; i++)
+                        for (int j = 0; j < 4; j++)
+                            if (inside(r - 0.375 + i * 0.25 - row, c - 0.375 + j * 0.25 - col)) n++;
+                    if (n > 0) Pixels[r * W + c] = (byte)Math.Round((Pixels[r * W + c] * (16 - n) + grey * n) / 16.0);
+                }
+            return this;
+        }
+
+        /// <summary>A rectangle of height × width pixels centred at (row, col), turned counter-clockwise (as seen) by deg degrees.</summary>
+        public DieImages Die(double row, double col, double height, double width, double deg, byte grey)
+        {
+            double a = deg * Math.PI / 180, cos = Math.Cos(a), sin = Math.Sin(a);
+            return Paint(row, col, Math.Sqrt(height * height + width * width) / 2, (dr, dc) =>
+                Math.Abs(dr * cos + dc * sin) <= height / 2 && Math.Abs(-dr * sin + dc * cos) <= width / 2, grey);
+        }
+
+        /// <summary>A disc of the given radius centred at (row, col).</summary>
+        public DieImages Disc(double row, double col, double radius, byte grey)
+            => Paint(row, col, radius, (dr, dc) => dr * dr + dc * dc <= radius * radius, grey);
+
+        /// <summary>The picture wrapped as the machine does: a Camera over a pinned buffer.</summary>
+        public Camera Camera()
+        {
+            var h = GCHandle.Alloc(Pixels, GCHandleType.Pinned);
+            try { return new Camera(W, H, "byte", h.AddrOfPinnedObject()); }
+            finally { h.Free(); }
+        }
+
+        /// <summary>A new empty template folder under the temp path.</summary>
+        public static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "jm1_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
