@@ -108,7 +108,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
     {
         public static WaferRecips Instance { get; } = new WaferRecips();
 
-        /// <summary>从图像中按模板区域裁下模板图像（model.pgm），并记下裁剪位置与参考点（区域外接矩形中心）</summary>
+        /// <summary>从图像中按模板区域裁下模板图像（model.pgm），并记下裁剪位置与参考点（模板区域外接矩形的中心）</summary>
         public void CreateModel(string filePath, Camera image, ModelShape model)
         {
             if (!Directory.Exists(filePath)) throw new DirectoryNotFoundException("模板文件夹不存在：" + filePath);
@@ -124,8 +124,8 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
             {
                 ["CutRow"] = r1.ToString(),
                 ["CutCol"] = c1.ToString(),
-                ["RefRow"] = F((r1 + r2) / 2.0),
-                ["RefCol"] = F((c1 + c2) / 2.0),
+                ["RefRow"] = F((rois.Min(r => Math.Min(r.Start_X, r.End_X)) + rois.Max(r => Math.Max(r.Start_X, r.End_X))) / 2),
+                ["RefCol"] = F((rois.Min(r => Math.Min(r.Start_Y, r.End_Y)) + rois.Max(r => Math.Max(r.Start_Y, r.End_Y))) / 2),
                 ["ModelRoi"] = string.Join(";", rois.Select(q => Rect(new Rectangle1(Math.Max(r1, q.Start_X), Math.Max(c1, q.Start_Y), Math.Min(r2, q.End_X), Math.Min(c2, q.End_Y))))),
             });
         }

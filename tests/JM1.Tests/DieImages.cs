@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using SemiconductorVisionAlgorithm.SemiParams;
 
@@ -44,6 +45,25 @@ namespace JM1.Tests
         /// <summary>A disc of the given radius centred at (row, col).</summary>
         public DieImages Disc(double row, double col, double radius, byte grey)
             => Paint(row, col, radius, (dr, dc) => dr * dr + dc * dc <= radius * radius, grey);
+
+        /// <summary>A convex polygon given by its corners (rows, cols), in order.</summary>
+        public DieImages Polygon(double[] rows, double[] cols, byte grey)
+        {
+            double r0 = rows.Average(), c0 = cols.Average(), reach = rows.Select((r, i) => Math.Sqrt((r - r0) * (r - r0) + (cols[i] - c0) * (cols[i] - c0))).Max();
+            return Paint(r0, c0, reach, (dr, dc) =>
+            {
+                int sign = 0;
+                for (int i = 0; i < rows.Length; i++)
+                {
+                    int j = (i + 1) % rows.Length;
+                    double cross = (rows[j] - rows[i]) * (dc + c0 - cols[i]) - (cols[j] - cols[i]) * (dr + r0 - rows[i]);
+                    int s = Math.Sign(cross);
+                    if (s != 0 && sign != 0 && s != sign) return false;
+                    if (s != 0) sign = s;
+                }
+                return true;
+            }, grey);
+        }
 
         /// <summary>The picture wrapped as the machine does: a Camera over a pinned buffer.</summary>
         public Camera Camera()
