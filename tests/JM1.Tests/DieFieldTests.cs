@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GALVAVO.JM1Params;
+using MibeTec;
+using SemiconductorVisionAlgorithm.SemiParams;
+using Xunit;
+
+namespace JM1.Tests
+{
+    /// <summary>Jobs 6, 7, 8 and 11: dies (0.4 × 0.3 mm = 80 × 60 px, turned 1.5°) found in a 1280 × 1024 field of view of camera Cam1.</summary>
+    public class DieFieldTests
+    {
+        private static readonly JM1Manager Jm1 = JM1Manager.Instance;
+        private static readonly Lazy<string> Template = new Lazy<string>(() =>
+        {
+            string dir = DieImages.NewFolder();
+            Jm1.createShapeTemplate("Cam1", 0, MarkShapeType.Rectangle, new List<double> { 0.4, 0.3 }, true, 0.5, false, dir);
+            return dir;
+        });
+        private static readonly Point Ruler = new Point(10, 20);
+
+        /// <summary>A 3 × 3 block of dies at a pitch of 180 columns × 150 rows, top-left at (362.3, 460.6).</summary>
+        private static readonly (double r, double c)[] Block = Enumerable.Range(0, 9).Select(k => (362.3 + 150 * (k / 3), 460.6 + 180 * (k % 3))).ToArray();
+
+        private static DieImages Field(IEnumerable<(double r, double c)> dies, Func<DieImages, double, double, DieImages> extra = null)
+        {
+            var img = new DieImages(1280, 1024, 20);
+            foreach (var (r, c) in dies)
+            {
+                img.Die(r, c, 60, 80, 1.5, 200);
+                extra?.Invoke(img, r, c);
+            }
+            return img;
+        }
+
+        /// <summary>Real coordinates the calibration gives for a pixel: X from the column, Y from the row, 0.005 mm per pixel about the centre.</summary>
+        private static (double x, double y) Real(double r, double c) => (Ruler.X + (c - 640) * 0.005, Ruler.Y + (r - 512) * 0.005);
+
+        private static void AssertSame(IEnumerable<(double r, double c)> drawn, double[] xs, double[] ys)
+        {
+            var want = drawn.Select(d => Real(d.r, d.c)).OrderBy(p => p.y).ThenBy(p => p.x).ToList();
+            var got = xs.Select((x, i) => (x, y: ys[i])).OrderBy(p => p.y).ThenBy(p => p.x).ToList();
+            Assert.Equal(want.Count, got.Count);
+            for (int i = 0; i < want.Count; i++)
+            {
+                Assert.Equal(want[i].x, got[i].x, 0.002);
+                Assert.Equal(want[i].y, got[i].y, 0.002);
+            }
+        }
+
+        [Fact]
+        public void TargetPositionsComeBackAtTheirRealCoordinates()
+        {
+            var overlap = (r: 150.2, c: 640.4);   // in the overlap band, far enough from the border
+            var border = (r: 60.0, c: 300.0);     // too near the border: dropped
+            var camera = Field(Block.Append(overlap).Append(border)).Camera();
+            Assert.True(Jm1.get_target_pos_nodisp(camera, Template.Value, "Cam1", Ruler, 0.1, 0.1, 0.4, 0.3, 0.7,
+                out double[] uRows, out double[] uCols, out double[] uAngles, out double[] oRows, out double[] oCols, out double[] oAngles));
+            AssertSame(Block, uCols, uRows);
+            AssertSame(new[] { overlap }, oCols, oRows);
+            Assert.All(uAngles.Concat(oAngles), a => Assert.Equal(1.5 * Math.PI / 180, a, 0.01));
+        }
+
+        [Fact]
+        public void TargetPositionsAreDroppedWhenTheBestScoreIsUnderPointEight()
+        {
+            // dies with a dark hole still pass the template's 0.5 but score under 0.8
+            var camera = Field(Block, (img, r, c) => img.Die(r, c, 30, 50, 1.5, 20)).Camera();
+            Assert.True(Jm1.get_target_pos(camera, Template.Value, "Cam1", Ruler, 0.1, 0.1, 0.4, 0.3, 0.3,
+                out double[] uRows, out double[] uCols, out _, out double[] oRows, out _, out _, out List<Rectangle1> boxes));
+            Assert.Empty(uRows);
+            Assert.Empty(oRows);
+            Assert.Equal(9, boxes.Count);
+        }
+
+        [Fact]
+        public void DiesAndTheirPadsComeBackAtTheirRealCoordinates()
+        {
+            // one bright 16 × 16 pad 70 px right of each die centre
+            var camera = Field(Block, (img, r, c) => img.Die(r, c + 70, 16, 16, 0, 230)).Camera();
+            Assert.True(Jm1.get_diepad_pos(camera, Template.Value, "Cam1", Ruler, 0.1, 0.1, 0.4, 0.3, 0.7, 60, 30,
+                out double[] dRows, out double[] dCols, out _, out _, out _, out _,
+                out double[] pRows, out double[] pCols, out double[] opRows, out _));
+            AssertSame(Block, dCols, dRows);
+            AssertSame(Block.Select(d => (d.r, d.c + 70)), pCols, pRows);
+            Assert.Empty(opRows);
+        }
+
+        [Fact]
+        public void DiePitchNeedsExactlyFourDiesInTheRegion()
+        {
+            var camera = Field(Block).Camera();
+            Assert.True(Jm1.CalDiePitch(camera, Template.Value, "Cam1", new Rectangle1(300, 400, 560, 720), out double xPitch, out double yPitch, out List<Rectangle1> boxes));
+            Assert.Equal(0.9, xPitch, 0.002);
+            Assert.Equal(0.75, yPitch, 0.002);
+            Assert.Equal(9, boxes.Count);
+            Assert.Throws<Exception>(() => Jm1.CalDiePitch(camera, Template.Value, "Cam1", new Rectangle1(300, 400, 560, 900), out _, out _, out _));
+        }
+
+        [Fact]
+        public void FirstDieIsTheOneAtTheChosenCorner()
+        {
+            var camera = Field(Block).Camera();
+            Assert.True(Jm1.get_first_die_start(camera, "Cam1", Template.Value, 0.4, 0.3, 0, 1, 0.1, out Point first, out List<Rectangle1> boxes));
+            Assert.Equal(Block[0].r, first.X, 0.3);
+            Assert.Equal(Block[0].c, first.Y, 0.3);
+            Assert.Equal(9, boxes.Count);
+            Assert.True(Jm1.get_first_die_start_confirm(camera, "Cam1", Template.Value, 0.4, 0.3, 0, 4, 0.1, out first, out double[] rows, out double[] cols, out _));
+            Assert.Equal(Block[8].r, first.X, 0.3);
+            Assert.Equal(Block[8].c, first.Y, 0.3);
+            Assert.Equal(9, rows.Length);
+            Assert.Equal(Block.Select(d => d.c).OrderBy(c => c), cols.OrderBy(c => c), new Tol(0.3));
+        }
+
+        private sealed class Tol : IEqualityComparer<double>
+        {
+            private readonly double _t;
+            public Tol(double t) { _t = t; }
+            public bool Equals(double a, double b) => Math.Abs(a - b) <= _t;
+            public int GetHashCode(double a) => 0;
+        }
+    }
+}
