@@ -49,7 +49,7 @@ namespace SemiconductorVisionAlgorithm.SemiCaliper
     public class Caliper
     {
         /// <summary>
-        /// 在给定圆周上均匀布置 NumMeasures 条径向测量（由内向外，半长 MeasureLength1，沿圆弧半宽 MeasureLength2），
+        /// 在给定圆周上均匀布置 NumMeasures 条径向测量（由内向外，半长 MeasureLength1、不越过圆心，沿圆弧半宽 MeasureLength2），
         /// 高斯平滑（MeasureSigma）后取幅值不低于 MeasureThreshold、极性符合 MeasureTransition（positive 暗到亮，negative 亮到暗，其他为两者）的边缘，
         /// 每条测量取一个边缘（MeasureSelect 为 first/last 时取第一个/最后一个，否则取最强），拟合圆。
         /// 输出拟合圆的圆心行 rows[0]、圆心列 cols[0]、半径 radius[0]；找到边缘的测量少于 MinScore 比例或少于 3 条时输出空数组。
@@ -59,16 +59,18 @@ namespace SemiconductorVisionAlgorithm.SemiCaliper
             rows = new double[0]; cols = new double[0]; radius = new double[0];
             int n = Math.Max(3, param.NumMeasures);
             double l1 = Math.Max(2, param.MeasureLength1), l2 = Math.Max(0, param.MeasureLength2), sigma = param.MeasureSigma;
-            int len = (int)Math.Round(2 * l1) + 1;
+            // 剖面从半径 circle.Radius - l1（不小于 0）到 circle.Radius + l1
+            double start = Math.Max(0, circle.Radius - l1);
+            int len = (int)Math.Round(circle.Radius + l1 - start) + 1;
             var px = new List<double>(); var py = new List<double>();
             var profile = new double[len];
             for (int i = 0; i < n; i++)
             {
                 double phi = 2 * Math.PI * i / n;
-                // 径向灰度剖面：半径 circle.Radius - l1 + j，沿圆弧方向在 ±l2 像素内取平均
+                // 径向灰度剖面：半径 start + j，沿圆弧方向在 ±l2 像素内取平均
                 for (int j = 0; j < len; j++)
                 {
-                    double rad = circle.Radius - l1 + j, sum = 0; int cnt = 0;
+                    double rad = start + j, sum = 0; int cnt = 0;
                     int m = rad > 1 ? (int)Math.Round(l2) : 0;
                     for (int t = -m; t <= m; t++)
                     {
@@ -80,7 +82,7 @@ namespace SemiconductorVisionAlgorithm.SemiCaliper
                 }
                 double? e = Edge(profile, sigma, param.MeasureThreshold, param.MeasureTransition, param.MeasureSelect);
                 if (e == null) continue;
-                double rr = circle.Radius - l1 + e.Value;
+                double rr = start + e.Value;
                 px.Add(circle.Row - rr * Math.Sin(phi)); py.Add(circle.Col + rr * Math.Cos(phi));
             }
             if (px.Count < 3 || px.Count < param.MinScore * n) return;

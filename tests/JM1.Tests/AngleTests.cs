@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GALVAVO.JM1Params;
+using MibeTec;
+using SemiconductorVisionAlgorithm.SemiParams;
+using Xunit;
+
+namespace JM1.Tests
+{
+    /// <summary>Job 9: straightening angles from dies or marks drawn at a known angle (counter-clockwise as seen).</summary>
+    public class AngleTests
+    {
+        private static readonly JM1Manager Jm1 = JM1Manager.Instance;
+        private static readonly Lazy<string> Template = new Lazy<string>(() =>
+        {
+            string dir = DieImages.NewFolder();
+            Jm1.createShapeTemplate("Cam1", 0, MarkShapeType.Rectangle, new List<double> { 0.4, 0.3 }, true, 0.5, false, dir);
+            return dir;
+        });
+
+        /// <summary>Dies of 80 × 60 px turned by deg, on a grid of 180 × 150 px turned with them about the picture centre.</summary>
+        private static Camera Dies(int count, double deg)
+        {
+            var img = new DieImages(1280, 1024, 20);
+            double a = deg * Math.PI / 180;
+            for (int k = 0; k < count; k++)
+            {
+                double dr = 150 * (k / 4 - 1), dc = 180 * (k % 4 - 1.5);
+                img.Die(512 + dr * Math.Cos(a) - dc * Math.Sin(a), 640 + dr * Math.Sin(a) + dc * Math.Cos(a), 60, 80, deg, 200);
+            }
+            return img.Camera();
+        }
+
+        [Fact]
+        public void AllDieAngleIsTheDrawnAngleAndNeedsFiveDies()
+        {
+            Assert.True(Jm1.straight_angle_byalldie(Dies(12, 2.5), Template.Value, out double deg));
+            Assert.Equal(2.5, deg, 0.2);
+            Assert.False(Jm1.straight_angle_byalldie(Dies(3, 2.5), Template.Value, out _));
+        }
+
+        [Fact]
+        public void DirectionAngleFollowsAColumnOfDies()
+        {
+            // eight dies down a column leaning 3° to the right (the grid turned 3°), each die turned with it
+            var img = new DieImages(1280, 1024, 20);
+            double a = 3 * Math.PI / 180;
+            for (int k = 0; k < 8; k++) img.Die(140 + 110 * k, 620 + 110 * k * Math.Tan(a), 60, 80, 3, 200);
+            Assert.True(Jm1.straight_angle_dir(img.Camera(), Template.Value, "Cam1", 1, 1, 0.4, 0.3, out Template line, out double score, out List<Rectangle1> boxes));
+            Assert.Equal(8, boxes.Count);
+            Assert.True(score > 0.9);
+            Assert.Equal(-(Math.PI / 2 - a), line.Phi, 0.005);
+            Assert.Equal(620 + (line.X - 140) * Math.Tan(a), line.Y, 1.0);
+        }
+
+        [Fact]
+        public void AlignAngleFollowsARowOfMarks()
+        {
+            var img = new DieImages(1280, 1024, 30);
+            double a = 2 * Math.PI / 180;
+            for (int k = -2; k <= 2; k++) img.Disc(512.4 - 220 * k * Math.Sin(a), 640.7 + 220 * k * Math.Cos(a), 25, 210);
+            Assert.True(Jm1.CalAlignDeg(img.Camera(), new Rectangle1(0, 0, 1023, 1279), out double deg));
+            Assert.Equal(2, deg, 0.05);
+        }
+    }
+}
