@@ -184,7 +184,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
         private readonly List<GrayF> _img = new List<GrayF>();
         private readonly List<GrayF> _tpl = new List<GrayF>();
         private readonly List<float[]> _valid = new List<float[]>();
-        private readonly Dictionary<(int, int), Rotated> _cache = new Dictionary<(int, int), Rotated>();
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<(int, int), Lazy<Rotated>> _cache = new System.Collections.Concurrent.ConcurrentDictionary<(int, int), Lazy<Rotated>>();
         private readonly int _levels;
         private readonly double _step0;
         private readonly int _n0;
@@ -202,7 +202,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
             int small = Math.Min(t.W, t.H);
             int levels = model.NumLevels > 0 ? model.NumLevels : 1;
             if (model.NumLevels <= 0)
-                while (levels < 6 && small >> levels >= 8 && Math.Min(image.Width, image.Height) >> levels >= 32) levels++;
+                while (levels < 6 && small >> levels >= 6 && Math.Min(image.Width, image.Height) >> levels >= 32) levels++;
             _levels = levels;
             _img.Add(g); _tpl.Add(t); _valid.Add(v.P);
             for (int l = 1; l < levels; l++)
@@ -230,10 +230,10 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
         private static double ToLevel(double x0, int l) => (x0 - ((1 << l) - 1) / 2.0) / (1 << l);
         private static double FromLevel(double xl, int l) => xl * (1 << l) + ((1 << l) - 1) / 2.0;
 
-        private Rotated Get(int level, int k)
+        private Rotated Get(int level, int k) => _cache.GetOrAdd((level, k), key => new Lazy<Rotated>(() => Build(key.Item1, key.Item2))).Value;
+
+        private Rotated Build(int level, int k)
         {
-            lock (_cache)
-                if (_cache.TryGetValue((level, k), out var done)) return done;
             var t = _tpl[level];
             var valid = _valid[level];
             double rr = ToLevel(_m.RefRow - _m.Row0, level), rc = ToLevel(_m.RefCol - _m.Col0, level);
@@ -260,7 +260,6 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
                 int w = _img[level].W;
                 rot.Off = rot.Dr.Select((d, i) => d * w + rot.Dc[i]).ToArray();
             }
-            lock (_cache) _cache[(level, k)] = rot;
             return rot;
         }
 
@@ -311,7 +310,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
                 }
             });
             // 顶层候选：局部极大值，阈值比最小分数放宽（粗层分数偏低）
-            double thr = Math.Max(0.2, _m.MinScore - 0.25);
+            double thr = Math.Max(0.3, _m.MinScore - 0.2);
             var cands = new List<(int r, int c, int k, float s)>();
             for (int r = r1; r <= r2; r++)
                 for (int c = c1; c <= c2; c++)
@@ -329,7 +328,12 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
                         }
                     if (peak) cands.Add((r, c, bestK[r * img.W + c], s));
                 }
-            cands = cands.OrderByDescending(q => q.s).Take(Math.Max(200, maxCount * 4)).ToList();
+            // 顶层非极大值抑制：与更高分候选相距不到模板半尺寸的舍去
+            double near = Math.Max(1, Math.Min(_tpl[top].W, _tpl[top].H) / 2.0);
+            var picked = new List<(int r, int c, int k, float s)>();
+            foreach (var q in cands.OrderByDescending(q => q.s))
+                if (!picked.Any(p => (p.r - q.r) * (p.r - q.r) + (p.c - q.c) * (p.c - q.c) < near * near)) picked.Add(q);
+            cands = picked.Take(Math.Max(200, maxCount * 4)).ToList();
             var hits = new MatchHit[cands.Count];
             Parallel.For(0, cands.Count, i => hits[i] = Refine(cands[i].r, cands[i].c, cands[i].k, top));
             var ordered = hits.Where(h => h.Score >= _m.MinScore && h.Row >= _r1 && h.Row <= _r2 && h.Col >= _c1 && h.Col <= _c2)
@@ -367,6 +371,8 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
                     r = br; c = bc; k = bk;
                     if (same) break;
                 }
+                // 分数明显低于最小分数的候选不再细化
+                if (s < _m.MinScore - 0.1 * l) return new MatchHit { Score = -1 };
             }
             double Peak(double m, double z, double p) { double d = m - 2 * z + p; return d < 0 ? Math.Clamp(0.5 * (m - p) / d, -0.5, 0.5) : 0; }
             double dr = Peak(Score(0, k, r - 1, c), s, Score(0, k, r + 1, c));
