@@ -228,7 +228,6 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
         private double Angle(int level, int k) => _m.AngleStart + k * _step0 * (1 << level);
 
         private static double ToLevel(double x0, int l) => (x0 - ((1 << l) - 1) / 2.0) / (1 << l);
-        private static double FromLevel(double xl, int l) => xl * (1 << l) + ((1 << l) - 1) / 2.0;
 
         private Rotated Get(int level, int k) => _cache.GetOrAdd((level, k), key => new Lazy<Rotated>(() => Build(key.Item1, key.Item2))).Value;
 

@@ -73,11 +73,26 @@ namespace JM1.Tests
             finally { h.Free(); }
         }
 
-        /// <summary>A new empty template folder under the temp path.</summary>
+        private static readonly System.Collections.Concurrent.ConcurrentBag<string> Folders = new System.Collections.Concurrent.ConcurrentBag<string>();
+
+        static DieImages() => AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            // the library also writes "<folder>\template.bmp", a file beside the folder on Linux
+            foreach (var dir in Folders)
+                try
+                {
+                    Directory.Delete(dir, true);
+                    foreach (var f in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(dir) + "*")) File.Delete(f);
+                }
+                catch (IOException) { }
+        };
+
+        /// <summary>A new empty template folder under the temp path, removed when the test run ends.</summary>
         public static string NewFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "jm1_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            Folders.Add(dir);
             return dir;
         }
     }
