@@ -332,7 +332,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
             var picked = new List<(int r, int c, int k, float s)>();
             foreach (var q in cands.OrderByDescending(q => q.s))
                 if (!picked.Any(p => (p.r - q.r) * (p.r - q.r) + (p.c - q.c) * (p.c - q.c) < near * near)) picked.Add(q);
-            cands = picked.Take(Math.Max(200, maxCount * 4)).ToList();
+            cands = maxCount > 0 ? picked.Take(Math.Max(50, maxCount * 4)).ToList() : picked;
             var hits = new MatchHit[cands.Count];
             Parallel.For(0, cands.Count, i => hits[i] = Refine(cands[i].r, cands[i].c, cands[i].k, top));
             var ordered = hits.Where(h => h.Score >= _m.MinScore && h.Row >= _r1 && h.Row <= _r2 && h.Col >= _c1 && h.Col <= _c2)
