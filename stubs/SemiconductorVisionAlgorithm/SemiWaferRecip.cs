@@ -155,7 +155,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
             return true;
         }
 
-        /// <summary>最佳匹配：位姿（X 行、Y 列、Phi 弧度）、分数与外接矩形；0 成功，1 没有实例达到最小分数</summary>
+        /// <summary>最佳匹配：位姿（X 行、Y 列、Phi 弧度，图像中逆时针为正）、分数（归一化相关系数）与外接矩形；0 成功，1 没有实例达到最小分数</summary>
         public int match_image(Camera image, string modelPath, out Template template, out double score, out Rectangle1 rect, out List<Circle> circles, out List<LineSeg> lines, out List<Rectangle2> rects2)
         {
             circles = new List<Circle>(); lines = new List<LineSeg>(); rects2 = new List<Rectangle2>();
