@@ -24,8 +24,8 @@ namespace JM1.Tests
         /// 两块大小略有不同：src 按面积取前两名时用 Array.IndexOf，面积相同会两次取到同一块</summary>
         static Camera SolderImage(int shift, bool secondSolder)
         {
-            var img = new AoiImages(160, 120, 200).Rect(45, 30 + shift, 75, 60 + shift, 40).Rect(45, 100 + shift, 76, 130 + shift, 40).Disc(60, 45 + shift, 9, 230);
-            return (secondSolder ? img.Disc(60, 115 + shift, 10, 230) : img).ToCamera();
+            var img = new DieImages(160, 120, 200).Rect(45, 30 + shift, 75, 60 + shift, 40).Rect(45, 100 + shift, 76, 130 + shift, 40).Spot(60, 45 + shift, 9, 230);
+            return (secondSolder ? img.Spot(60, 115 + shift, 10, 230) : img).Camera();
         }
 
         static void SetSolderParams(double maxArea, string dir) => Assert.True(JM1Manager.Instance.SetAOIParams(
@@ -37,7 +37,7 @@ namespace JM1.Tests
         public void SolderFoundBetweenPadsAndMapFollowsIt()
         {
             var jm1 = JM1Manager.Instance;
-            string path = AoiImages.TempPath("solder.bmp");
+            string path = Path.Combine(DieImages.NewFolder(), "solder.bmp");
             SetSolderParams(1000, Path.GetDirectoryName(path));
             Assert.True(jm1.GetSolderCenter(SolderImage(0, true), "Cam1", Ruler, true, path, out Point real, out Point pix, out List<Circle> circles, out Rectangle1 rect, out AOIErrorType error));
             Assert.Equal(AOIErrorType.Normal, error);
@@ -49,9 +49,9 @@ namespace JM1.Tests
             Assert.All(circles, c => Assert.Equal(60, c.Row, 0));
             Assert.InRange(rect.Start_Y, 33, 38);
             Assert.InRange(rect.End_Y, 122, 127);
-            var expected = AoiImages.Real(Ruler, pix.X, pix.Y);
-            Assert.Equal(expected.X, real.X, 9);
-            Assert.Equal(expected.Y, real.Y, 9);
+            var expected = DieImages.Real(Ruler, pix.X, pix.Y);
+            Assert.Equal(expected.x, real.X, 9);
+            Assert.Equal(expected.y, real.Y, 9);
             Assert.True(File.Exists(path));
             Directory.Delete(Path.GetDirectoryName(path), true);
 
@@ -81,8 +81,8 @@ namespace JM1.Tests
         /// <summary>焊盘：两条亮横条（行 top..top+5 与 bottom-6..bottom，列 left..left+59；面积不同，理由同上）</summary>
         static Camera PadImage(int top, int bottom, int left, bool bothBars = true)
         {
-            var img = new AoiImages(160, 120, 60).Rect(top, left, top + 5, left + 59, 250);
-            return (bothBars ? img.Rect(bottom - 6, left, bottom, left + 59, 250) : img).ToCamera();
+            var img = new DieImages(160, 120, 60).Rect(top, left, top + 5, left + 59, 250);
+            return (bothBars ? img.Rect(bottom - 6, left, bottom, left + 59, 250) : img).Camera();
         }
 
         static void SetPadParams() => Assert.True(JM1Manager.Instance.SetPadParams(new List<double> { 59, 39, 59 * 39, 0.1, 5 }, new Rectangle1(10, 10, 110, 150)));
@@ -92,7 +92,7 @@ namespace JM1.Tests
         {
             var jm1 = JM1Manager.Instance;
             SetPadParams();
-            string path = AoiImages.TempPath("pad.bmp");
+            string path = Path.Combine(DieImages.NewFolder(), "pad.bmp");
             Assert.True(jm1.GetPadCenter(PadImage(40, 79, 50), "Cam1", true, path, Ruler, out Point real, out Point pix, out List<LineSeg> lines, out AOIErrorType error));
             Assert.Equal(AOIErrorType.Normal, error);
             Assert.Equal(59.5, pix.X, 1);
@@ -102,15 +102,15 @@ namespace JM1.Tests
             Assert.Equal(40, top.Start_X, 1);
             Assert.Equal(40, top.End_X, 1);
             Assert.Equal(59, System.Math.Abs(top.End_Y - top.Start_Y), 1);
-            var expected = AoiImages.Real(Ruler, pix.X, pix.Y);
-            Assert.Equal(expected.X, real.X, 9);
-            Assert.Equal(expected.Y, real.Y, 9);
+            var expected = DieImages.Real(Ruler, pix.X, pix.Y);
+            Assert.Equal(expected.x, real.X, 9);
+            Assert.Equal(expected.y, real.Y, 9);
             Assert.True(File.Exists(path));
             Directory.Delete(Path.GetDirectoryName(path), true);
 
             // 焊盘实际位置相对上料图的偏移（用找到的焊盘与视野中心之差）应用到整张 Map
-            var centre = AoiImages.Real(Ruler, 60, 80);
-            double dx = real.X - centre.X, dy = real.Y - centre.Y;
+            var centre = DieImages.Real(Ruler, 60, 80);
+            double dx = real.X - centre.x, dy = real.Y - centre.y;
             Assert.True(jm1.SetPadMap(PadMap()));
             Assert.True(jm1.CalPadAffine(MapPoints, MapPoints.Select(p => new Point(p.X + dx, p.Y + dy)).ToList()));
             Assert.True(jm1.GetPadMap(out var map));

@@ -12,7 +12,7 @@ namespace JM1.Tests
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;
         private static readonly Point Ruler = new Point(-3, 7);
 
-        private static (double x, double y) Real(double r, double c) => (Ruler.X + (c - 640) * 0.005, Ruler.Y + (r - 512) * 0.005);
+        private static (double x, double y) Real(double r, double c) => DieImages.Real(Ruler, r, c);
 
         [Fact]
         public void UpCalibrationMarksComeBackAtTheirRealCoordinates()

@@ -21,12 +21,6 @@ namespace JM1.Tests
                 File.AppendAllText(path, Environment.NewLine + "CamRot 0 0.004 0.006 30 1280 1024" + Environment.NewLine);
         }
 
-        public static string NewFolder()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "jm1_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
     }
 
     public class CalibTests

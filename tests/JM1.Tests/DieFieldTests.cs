@@ -35,7 +35,7 @@ namespace JM1.Tests
         }
 
         /// <summary>Real coordinates the calibration gives for a pixel: X from the column, Y from the row, 0.005 mm per pixel about the centre.</summary>
-        private static (double x, double y) Real(double r, double c) => (Ruler.X + (c - 640) * 0.005, Ruler.Y + (r - 512) * 0.005);
+        private static (double x, double y) Real(double r, double c) => DieImages.Real(Ruler, r, c);
 
         private static void AssertSame(IEnumerable<(double r, double c)> drawn, double[] xs, double[] ys)
         {

@@ -42,9 +42,21 @@ namespace JM1.Tests
                 Math.Abs(dr * cos + dc * sin) <= height / 2 && Math.Abs(-dr * sin + dc * cos) <= width / 2, grey);
         }
 
+        /// <summary>An upright rectangle over rows r1..r2 and columns c1..c2 (ends included).</summary>
+        public DieImages Rect(int r1, int c1, int r2, int c2, byte grey) => Die((r1 + r2) / 2.0, (c1 + c2) / 2.0, r2 - r1 + 1, c2 - c1 + 1, 0, grey);
+
         /// <summary>A disc of the given radius centred at (row, col).</summary>
         public DieImages Disc(double row, double col, double radius, byte grey)
             => Paint(row, col, radius, (dr, dc) => dr * dr + dc * dc <= radius * radius, grey);
+
+        /// <summary>A disc without anti-aliasing: every pixel whose centre lies within radius of (row, col).</summary>
+        public DieImages Spot(double row, double col, double radius, byte grey)
+        {
+            for (int r = 0; r < H; r++)
+                for (int c = 0; c < W; c++)
+                    if ((r - row) * (r - row) + (c - col) * (c - col) <= radius * radius) Pixels[r * W + c] = grey;
+            return this;
+        }
 
         /// <summary>A convex polygon given by its corners (rows, cols), in order.</summary>
         public DieImages Polygon(double[] rows, double[] cols, byte grey)
@@ -72,6 +84,9 @@ namespace JM1.Tests
             try { return new Camera(W, H, "byte", h.AddrOfPinnedObject()); }
             finally { h.Free(); }
         }
+
+        /// <summary>Real coordinates the sample calibration Cam1 gives for a pixel seen at ruler: X from the column, Y from the row, 0.005 mm per pixel about the centre of 1280×1024.</summary>
+        public static (double x, double y) Real(Point ruler, double row, double col) => (ruler.X + (col - 640) * 0.005, ruler.Y + (row - 512) * 0.005);
 
         private static readonly System.Collections.Concurrent.ConcurrentBag<string> Folders = new System.Collections.Concurrent.ConcurrentBag<string>();
 

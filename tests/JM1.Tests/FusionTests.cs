@@ -47,7 +47,7 @@ namespace JM1.Tests
             Assert.Equal(-4, ws.X, 9);
             Assert.Equal(7, ws.Y, 9);
 
-            string dir = TestCalibration.NewFolder();
+            string dir = DieImages.NewFolder();
             var src = new List<Point> { new Point(0, 0), new Point(1, 0), new Point(0, 1) };
             Assert.True(jm1.cal_needle_affine(src, src.Select(p => new Point(p.X + 0.25, p.Y)).ToList()));
             Assert.True(jm1.Save(dir));
@@ -100,7 +100,7 @@ namespace JM1.Tests
             }
             fusion.Set(5, centreRuler.Select(move).ToList(), centreRuler);
 
-            string dir = TestCalibration.NewFolder();
+            string dir = DieImages.NewFolder();
             fusion.Save(dir);
             var loaded = new MotionFusion();
             loaded.Load(dir);

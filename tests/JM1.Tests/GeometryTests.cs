@@ -72,7 +72,7 @@ namespace JM1.Tests
         [Fact]
         public void OffsetAndVerifyFiles()
         {
-            string dir = TestCalibration.NewFolder();
+            string dir = DieImages.NewFolder();
             Assert.True(jm1.save_pos_offsets(dir, new List<Point> { new Point(1, 2) }, new List<Point> { new Point(0.5, 2.25) }));
             Assert.Equal("1\t2\t0.5\t2.25\t0.5\t-0.25", File.ReadAllText(Path.Combine(dir, "CalibPosOffsets.txt")).Trim());
             Assert.False(jm1.save_pos_offsets(dir, new List<Point>(), new List<Point>()));

@@ -13,7 +13,7 @@ namespace JM1.Tests
         public void CaliperCircleSnapsToTheDrawnEdge()
         {
             // 亮背景上的暗圆盘；给出的期望圆偏了几个像素
-            var cam = new AoiImages(160, 120, 200).Disc(62, 78, 25, 50).ToCamera();
+            var cam = new DieImages(160, 120, 200).Spot(62, 78, 25, 50).Camera();
             Assert.True(JM1Manager.Instance.CliperCircle(cam, new MvpCircle { cx = 75, cy = 60, radius = 22 }, out MvpCircle found));
             Assert.Equal(78, found.cx, 0.3);
             Assert.Equal(62, found.cy, 0.3);
@@ -23,9 +23,9 @@ namespace JM1.Tests
         [Fact]
         public void WriteImageWritesAGreyBmpIntoAMissingFolder()
         {
-            var img = new AoiImages(13, 7, 10).Rect(2, 3, 2, 3, 200);
-            string path = AoiImages.TempPath(Path.Combine("sub", "img.bmp"));
-            Assert.True(JM1Manager.Instance.WriteImage(img.ToCamera(), path));
+            var img = new DieImages(13, 7, 10).Rect(2, 3, 2, 3, 200);
+            string path = Path.Combine(DieImages.NewFolder(), Path.Combine("sub", "img.bmp"));
+            Assert.True(JM1Manager.Instance.WriteImage(img.Camera(), path));
             byte[] bmp = File.ReadAllBytes(path);
             Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(path)), true);
             Assert.Equal("BM", System.Text.Encoding.ASCII.GetString(bmp, 0, 2));
