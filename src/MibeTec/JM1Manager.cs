@@ -499,7 +499,7 @@ namespace MibeTec
 
                 double[] rows, cols, angles, score;
                 List<Rectangle1> contours;
-                if (!WaferRecips.Instance.match_multi_0bject(image, file_dirctory, out rows, out cols, out angles, out score, out contours))
+                if (!WaferRecips.Instance.match_multi_0bject(image, file_dirctory, out rows, out cols, out angles, out score, out cur_rect1_contours))
                 {
                     return false;
                 }

@@ -60,6 +60,19 @@ namespace JM1.Tests
             AssertSame(Block, uCols, uRows);
             AssertSame(new[] { overlap }, oCols, oRows);
             Assert.All(uAngles.Concat(oAngles), a => Assert.Equal(1.5 * Math.PI / 180, a, 0.01));
+
+            // 另两个入口：带像素坐标输出的 get_target_pos_nodisp 与 get_target_pos_old
+            Assert.True(Jm1.get_target_pos_nodisp(camera, Template.Value, "Cam1", Ruler, 0.1, 0.1, 0.4, 0.3, 0.7,
+                out _, out _, out _, out _, out _, out _, out double[] pixRows, out double[] pixCols, out _));
+            var pix = pixRows.Zip(pixCols).OrderBy(p => Math.Round(p.First)).ThenBy(p => p.Second).ToList();
+            var drawn = Block.Append(overlap).OrderBy(d => d.r).ThenBy(d => d.c).ToList();
+            Assert.Equal(drawn.Count, pix.Count);
+            Assert.All(drawn.Zip(pix), p => { Assert.Equal(p.First.r, p.Second.First, 0.3); Assert.Equal(p.First.c, p.Second.Second, 0.3); });
+            Assert.True(Jm1.get_target_pos_old(camera, Template.Value, "Cam1", Ruler, 0.1, 0.1, 0.4, 0.3,
+                out uRows, out uCols, out _, out oRows, out oCols, out _, out List<Rectangle1> boxes));
+            AssertSame(Block, uCols, uRows);
+            AssertSame(new[] { overlap }, oCols, oRows);
+            Assert.Equal(11, boxes.Count);
         }
 
         [Fact]
