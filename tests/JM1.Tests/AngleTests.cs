@@ -8,7 +8,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>Job 9: straightening angles from dies or marks drawn at a known angle (counter-clockwise as seen).</summary>
+    /// <summary>作业 9：由按已知角度（图中逆时针为正）画出的芯片或 Mark 求拉直角度。</summary>
     public class AngleTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;
@@ -19,7 +19,7 @@ namespace JM1.Tests
             return dir;
         });
 
-        /// <summary>Dies of 80 × 60 px turned by deg, on a grid of 180 × 150 px turned with them about the picture centre.</summary>
+        /// <summary>80 × 60 像素的芯片转 deg 度，排在 180 × 150 像素的网格上，网格随之绕图像中心转动。</summary>
         private static Camera Dies(int count, double deg)
         {
             var img = new DieImages(1280, 1024, 20);
@@ -43,7 +43,7 @@ namespace JM1.Tests
         [Fact]
         public void DirectionAngleFollowsAColumnOfDies()
         {
-            // eight dies down a column leaning 3° to the right (the grid turned 3°), each die turned with it
+            // 一列八颗芯片向右倾 3°（网格转 3°），每颗芯片随之转动
             var img = new DieImages(1280, 1024, 20);
             double a = 3 * Math.PI / 180;
             for (int k = 0; k < 8; k++) img.Die(140 + 110 * k, 620 + 110 * k * Math.Tan(a), 60, 80, 3, 200);

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>Job 19: up-camera calibration marks, read with the shipped CalibData and the calibration of Cam1.</summary>
+    /// <summary>作业 19：上相机标定 Mark，用随库的 CalibData 与 Cam1 的标定读取。</summary>
     public class CalibMarkTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;
@@ -17,7 +17,7 @@ namespace JM1.Tests
         [Fact]
         public void UpCalibrationMarksComeBackAtTheirRealCoordinates()
         {
-            // dark marks of 0.3 mm (60 px): three in the middle, one in the overlap band
+            // 0.3 毫米（60 像素）的暗 Mark：中间三个，重叠带一个
             var inner = new[] { (400.3, 500.6), (420.8, 800.2), (650.5, 640.4) };
             var band = (150.6, 700.3);
             var img = new DieImages(1280, 1024, 200);
@@ -39,7 +39,7 @@ namespace JM1.Tests
         [Fact]
         public void AlignCalibrationFindsTheUpAndDownCircles()
         {
-            // the library looks for the up mark (dark) and the down mark (bright) in fixed windows of a 2200 × 1600 picture
+            // 库在 2200 × 1600 图像的固定窗口里找上 Mark（暗）和下 Mark（亮）
             var up = new DieImages(2200, 1600, 190).Disc(1498.2, 2049.3, 30, 35);
             var down = new DieImages(2200, 1600, 25).Disc(1500.4, 2047.7, 60, 220);
             Assert.True(Jm1.get_aligncalib_pos(up.Camera(), down.Camera(), "Cam1", Ruler, out Point inReal, out Point outReal));

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>Jobs 6, 7, 8 and 11: dies (0.4 × 0.3 mm = 80 × 60 px, turned 1.5°) found in a 1280 × 1024 field of view of camera Cam1.</summary>
+    /// <summary>作业 6、7、8、11：在相机 Cam1 的 1280 × 1024 视野中找芯片（0.4 × 0.3 毫米 = 80 × 60 像素，转 1.5°）。</summary>
     public class DieFieldTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;
@@ -20,7 +20,7 @@ namespace JM1.Tests
         });
         private static readonly Point Ruler = new Point(10, 20);
 
-        /// <summary>A 3 × 3 block of dies at a pitch of 180 columns × 150 rows, top-left at (362.3, 460.6).</summary>
+        /// <summary>3 × 3 的芯片块，间距 180 列 × 150 行，左上角在 (362.3, 460.6)。</summary>
         private static readonly (double r, double c)[] Block = Enumerable.Range(0, 9).Select(k => (362.3 + 150 * (k / 3), 460.6 + 180 * (k % 3))).ToArray();
 
         private static DieImages Field(IEnumerable<(double r, double c)> dies, Func<DieImages, double, double, DieImages> extra = null)
@@ -34,7 +34,7 @@ namespace JM1.Tests
             return img;
         }
 
-        /// <summary>Real coordinates the calibration gives for a pixel: X from the column, Y from the row, 0.005 mm per pixel about the centre.</summary>
+        /// <summary>标定给出的像素真实坐标：X 来自列，Y 来自行，围绕中心每像素 0.005 毫米。</summary>
         private static (double x, double y) Real(double r, double c) => DieImages.Real(Ruler, r, c);
 
         private static void AssertSame(IEnumerable<(double r, double c)> drawn, double[] xs, double[] ys)
@@ -52,8 +52,8 @@ namespace JM1.Tests
         [Fact]
         public void TargetPositionsComeBackAtTheirRealCoordinates()
         {
-            var overlap = (r: 150.2, c: 640.4);   // in the overlap band, far enough from the border
-            var border = (r: 60.0, c: 300.0);     // too near the border: dropped
+            var overlap = (r: 150.2, c: 640.4);   // 在重叠带内，离边界足够远
+            var border = (r: 60.0, c: 300.0);     // 离边界太近：被剔除
             var camera = Field(Block.Append(overlap).Append(border)).Camera();
             Assert.True(Jm1.get_target_pos_nodisp(camera, Template.Value, "Cam1", Ruler, 0.1, 0.1, 0.4, 0.3, 0.7,
                 out double[] uRows, out double[] uCols, out double[] uAngles, out double[] oRows, out double[] oCols, out double[] oAngles));
@@ -78,7 +78,7 @@ namespace JM1.Tests
         [Fact]
         public void TargetPositionsAreDroppedWhenTheBestScoreIsUnderPointEight()
         {
-            // dies with a dark hole still pass the template's 0.5 but score under 0.8
+            // 中间有暗洞的芯片仍过模板的 0.5 分，但低于 0.8
             var camera = Field(Block, (img, r, c) => img.Die(r, c, 30, 50, 1.5, 20)).Camera();
             Assert.True(Jm1.get_target_pos(camera, Template.Value, "Cam1", Ruler, 0.1, 0.1, 0.4, 0.3, 0.3,
                 out double[] uRows, out double[] uCols, out _, out double[] oRows, out _, out _, out List<Rectangle1> boxes));
@@ -90,7 +90,7 @@ namespace JM1.Tests
         [Fact]
         public void DiesAndTheirPadsComeBackAtTheirRealCoordinates()
         {
-            // one bright 16 × 16 pad 70 px right of each die centre
+            // 每颗芯片中心右侧 70 像素处一个 16 × 16 的亮焊盘
             var camera = Field(Block, (img, r, c) => img.Die(r, c + 70, 16, 16, 0, 230)).Camera();
             Assert.True(Jm1.get_diepad_pos(camera, Template.Value, "Cam1", Ruler, 0.1, 0.1, 0.4, 0.3, 0.7, 60, 30,
                 out double[] dRows, out double[] dCols, out _, out _, out _, out _,

@@ -6,7 +6,7 @@ using SemiconductorVisionAlgorithm.SemiParams;
 
 namespace JM1.Tests
 {
-    /// <summary>Grey pictures drawn by the tests: dies (rotated rectangles) and marks (discs) on a plain background.</summary>
+    /// <summary>测试画的灰度图：纯色背景上的芯片（旋转矩形）和 Mark（圆盘），再像机台那样包成 Camera。</summary>
     internal sealed class DieImages
     {
         public readonly int W, H;
@@ -19,7 +19,7 @@ namespace JM1.Tests
             Array.Fill(Pixels, background);
         }
 
-        /// <summary>Paints the pixels inside a shape (tested on a 4×4 sub-pixel grid, so edges are anti-aliased).</summary>
+        /// <summary>填充形状内的像素（按 4×4 子像素判断，边缘抗锯齿）。</summary>
         private DieImages Paint(double row, double col, double reach, Func<double, double, bool> inside, byte grey)
         {
             for (int r = Math.Max(0, (int)(row - reach) - 1); r <= Math.Min(H - 1, (int)(row + reach) + 1); r++)
@@ -34,7 +34,7 @@ namespace JM1.Tests
             return this;
         }
 
-        /// <summary>A rectangle of height × width pixels centred at (row, col), turned counter-clockwise (as seen) by deg degrees.</summary>
+        /// <summary>以 (row, col) 为中心、高 × 宽像素的矩形，图中逆时针转 deg 度。</summary>
         public DieImages Die(double row, double col, double height, double width, double deg, byte grey)
         {
             double a = deg * Math.PI / 180, cos = Math.Cos(a), sin = Math.Sin(a);
@@ -42,14 +42,14 @@ namespace JM1.Tests
                 Math.Abs(dr * cos + dc * sin) <= height / 2 && Math.Abs(-dr * sin + dc * cos) <= width / 2, grey);
         }
 
-        /// <summary>An upright rectangle over rows r1..r2 and columns c1..c2 (ends included).</summary>
+        /// <summary>行 r1..r2、列 c1..c2（含端点）的正矩形。</summary>
         public DieImages Rect(int r1, int c1, int r2, int c2, byte grey) => Die((r1 + r2) / 2.0, (c1 + c2) / 2.0, r2 - r1 + 1, c2 - c1 + 1, 0, grey);
 
-        /// <summary>A disc of the given radius centred at (row, col).</summary>
+        /// <summary>以 (row, col) 为圆心的圆盘。</summary>
         public DieImages Disc(double row, double col, double radius, byte grey)
             => Paint(row, col, radius, (dr, dc) => dr * dr + dc * dc <= radius * radius, grey);
 
-        /// <summary>A disc without anti-aliasing: every pixel whose centre lies within radius of (row, col).</summary>
+        /// <summary>不抗锯齿的圆盘：像素中心到 (row, col) 不超过半径的像素。</summary>
         public DieImages Spot(double row, double col, double radius, byte grey)
         {
             for (int r = 0; r < H; r++)
@@ -58,7 +58,7 @@ namespace JM1.Tests
             return this;
         }
 
-        /// <summary>A convex polygon given by its corners (rows, cols), in order.</summary>
+        /// <summary>按顺序给出顶点（行、列）的凸多边形。</summary>
         public DieImages Polygon(double[] rows, double[] cols, byte grey)
         {
             double r0 = rows.Average(), c0 = cols.Average(), reach = rows.Select((r, i) => Math.Sqrt((r - r0) * (r - r0) + (cols[i] - c0) * (cols[i] - c0))).Max();
@@ -77,7 +77,7 @@ namespace JM1.Tests
             }, grey);
         }
 
-        /// <summary>The picture wrapped as the machine does: a Camera over a pinned buffer.</summary>
+        /// <summary>像机台那样把图包成 Camera（固定的缓冲区）。</summary>
         public Camera Camera()
         {
             var h = GCHandle.Alloc(Pixels, GCHandleType.Pinned);
@@ -85,14 +85,14 @@ namespace JM1.Tests
             finally { h.Free(); }
         }
 
-        /// <summary>Real coordinates the sample calibration Cam1 gives for a pixel seen at ruler: X from the column, Y from the row, 0.005 mm per pixel about the centre of 1280×1024.</summary>
+        /// <summary>样例标定 Cam1 下在标尺位置 ruler 看到的像素的真实坐标：X 来自列，Y 来自行，围绕 1280×1024 的中心每像素 0.005 毫米。</summary>
         public static (double x, double y) Real(Point ruler, double row, double col) => (ruler.X + (col - 640) * 0.005, ruler.Y + (row - 512) * 0.005);
 
         private static readonly System.Collections.Concurrent.ConcurrentBag<string> Folders = new System.Collections.Concurrent.ConcurrentBag<string>();
 
         static DieImages() => AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
-            // the library also writes "<folder>\template.bmp", a file beside the folder on Linux
+            // 库还会写 "<文件夹>\template.bmp"，在 Linux 上是文件夹旁的一个文件
             foreach (var dir in Folders)
                 try
                 {
@@ -102,7 +102,7 @@ namespace JM1.Tests
                 catch (IOException) { }
         };
 
-        /// <summary>A new empty template folder under the temp path, removed when the test run ends.</summary>
+        /// <summary>临时目录下新的空模板文件夹，测试结束时删除。</summary>
         public static string NewFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "jm1_" + Guid.NewGuid().ToString("N"));

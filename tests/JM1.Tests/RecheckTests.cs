@@ -21,9 +21,9 @@ namespace JM1.Tests
         public void CalDieOffset_MatchesDiesToMapPoints()
         {
             var map = Pads(2, 3, 2, 10, 5);
-            map[1][1].State = false;                                  // no die expected here
+            map[1][1].State = false;                                  // 此处不应有芯片
             double r = Math.PI / 180;
-            // (col, row, angle): dies shifted (+0.1, -0.05); a second die near (0,0); a die at 30 deg on (0,2); one on the empty (1,1)
+            // (列, 行, 角度)：芯片偏移 (+0.1, -0.05)；(0,0) 附近第二颗芯片；(0,2) 上一颗 30° 的芯片；空位 (1,1) 上一颗
             var dies = new[] { (10.1, 4.95, 0.0), (10.3, 5.0, 0.0), (12.1, 4.95, 0.2 * r), (14.1, 4.95, 30 * r),
                                (10.1, 6.95, 0.0), (12.1, 6.95, 0.0), (14.1, 6.95, 0.0) };
             Assert.True(Jm.CalDieOffset(map, dies.Select(d => d.Item2).ToArray(), dies.Select(d => d.Item1).ToArray(),
@@ -42,8 +42,8 @@ namespace JM1.Tests
             Assert.True(Jm.ClearRecheckdiepos());
             var pads = Pads(2, 2, 3, 0, 0);
             var inner = new List<RecheckDiePoint> { new(0.1, 0.1, true, 0), new(3.2, 0, true, 0), new(3.01, 3, true, 0), new(10, 10, true, 0) };
-            var edge = new List<RecheckDiePoint> { new(0, 3.1, true, 0), new(0.02, 3.1, true, 0) };   // one die seen in two shots
-            var exist = new List<RecheckDiePoint> { new(3, 3, true, 0) };                              // already placed
+            var edge = new List<RecheckDiePoint> { new(0, 3.1, true, 0), new(0.02, 3.1, true, 0) };   // 同一颗芯片在两次拍照中都出现
+            var exist = new List<RecheckDiePoint> { new(3, 3, true, 0) };                              // 已贴过
             Assert.True(Jm.recheck_posRGB(edge, inner, 0.05, exist, pads, 3, 2, 2));
             Assert.True(Jm.GetRecheckdiepos(out var map, out var expos));
             Assert.Equal((0.1, 0.1, true), (map[0][0].X, map[0][0].Y, map[0][0].State));

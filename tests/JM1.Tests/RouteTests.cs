@@ -10,8 +10,8 @@ namespace JM1.Tests
     {
         static List<Point> Pts(double[] xy) => Enumerable.Range(0, xy.Length / 2).Select(i => new Point(xy[2 * i], xy[2 * i + 1])).ToList();
 
-        // A run of >3 close dies on one row is driven as one stroke, entered at the end nearer the previous die;
-        // regions are visited nearest first from the start (-1,-1)
+        // 同一行上多于 3 颗的相邻芯片一笔走完，从离上一颗更近的一端进入；
+        // 各区域从起点 (-1,-1) 由近到远访问
         [Theory]
         [InlineData(new double[] { 30, 40, 26, 10, 20, 10, 0, 0, 24, 10, 40, 10, 22, 10, 28, 10 },
                     new double[] { 0, 0, 20, 10, 22, 10, 24, 10, 26, 10, 28, 10, 40, 10, 30, 40 })]

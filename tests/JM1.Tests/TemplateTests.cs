@@ -8,12 +8,12 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>Jobs 4 and 5: mark templates made from a shape, and matching one template.</summary>
+    /// <summary>作业 4、5：由形状生成 Mark 模板，并匹配单个模板。</summary>
     public class TemplateTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;
 
-        /// <summary>Draws each shape (sizes in pixels, 200 px per mm) bright on dark, centred at (r, c).</summary>
+        /// <summary>在暗底上以 (r, c) 为中心画亮的形状（尺寸为像素，每毫米 200 像素）。</summary>
         private static DieImages Draw(MarkShapeType type, double r, double c)
         {
             var img = new DieImages(480, 400, 10);

@@ -15,7 +15,7 @@ namespace JM1.Tests
         static readonly JM1Manager Jm = JM1Manager.Instance;
         const double P = 5, Deg = 2, Cx = 30, Cy = 30, Tilt = 10 * Math.PI / 180;
 
-        // Template folder with RotateCentre.ini (read as dir + "\\RotateCentre.ini"), direction and work area
+        // 模板文件夹：RotateCentre.ini（按 dir + "\\RotateCentre.ini" 读取）、排序方向与工作区域
         static string TemplateDir(int xdir = 1, int ydir = 1, bool ini = true)
         {
             string dir = Path.Combine(Path.GetTempPath(), "jm1map_" + Guid.NewGuid().ToString("N"));
@@ -26,7 +26,7 @@ namespace JM1.Tests
             return dir;
         }
 
-        // Ideal die (row i, col j) of a grid straightened by +Deg, as the camera sees it (turned by -Deg about the centre)
+        // 拉直 +Deg 后网格的理想芯片 (行 i, 列 j) 在相机中的位置（绕中心转 -Deg）
         static Point Die(int i, int j, double deg = Deg)
         {
             double x = 10 + P * j - Cx, y = 20 + P * i - Cy, a = -deg * Math.PI / 180;
@@ -42,7 +42,7 @@ namespace JM1.Tests
             Assert.Equal(p.Y, d.Y, 6);
         }
 
-        // 4 x 6 dies: (1,2) missing, (2,4) tilted, column 5 seen twice in overlapping edge shots, one extra die beyond the map
+        // 4 × 6 芯片：(1,2) 缺失，(2,4) 歪斜，第 5 列在重叠的边缘拍照中出现两次，Map 外多一颗
         static string BuildMap(out Dictionary<int, Dictionary<int, RecheckDiePoint>> map, out List<RecheckDiePoint> patch, out List<RecheckDiePoint> except)
         {
             Clear();
@@ -73,13 +73,13 @@ namespace JM1.Tests
             Assert.All(map.Values, r => Assert.Equal(6, r.Count));
             Near(Die(0, 0), map[0][0], true);
             Near(Die(3, 3), map[3][3], true);
-            Near(Die(1, 2), map[1][2], false);   // missing die: predicted place
-            Near(Die(2, 4), map[2][4], false);   // tilted die is not placed
-            Near(new Point(Die(2, 5).X + 0.01, Die(2, 5).Y), map[2][5], true); // duplicate pair merged
+            Near(Die(1, 2), map[1][2], false);   // 缺失的芯片：预测位置
+            Near(Die(2, 4), map[2][4], false);   // 歪斜的芯片不放入
+            Near(new Point(Die(2, 5).X + 0.01, Die(2, 5).Y), map[2][5], true); // 重复的一对合并
             Assert.Equal(22, map.Values.Sum(r => r.Values.Count(d => d.State)));
             Assert.Single(except);
             Assert.Equal(Die(2, 4).X, except[0].X, 6);
-            Assert.Single(patch);                // die outside the 4 x 6 map is left for patching
+            Assert.Single(patch);                // 4 × 6 Map 外的芯片留作补片
             Near(Die(0, 6), patch[0], true);
 
             Jm.savetxt(4, 6, dir + "/out");
@@ -147,7 +147,7 @@ namespace JM1.Tests
             for (int y = -10; y <= 10; y += 5)
                 for (int x = -10; x <= 10; x += 5)
                 {
-                    if (Math.Abs(x) == 10 && Math.Abs(y) == 10) continue;   // round wafer: no corners
+                    if (Math.Abs(x) == 10 && Math.Abs(y) == 10) continue;   // 圆晶圆：没有四角
                     if (y == 10) { edge.Add((x, y)); edge.Add((x + 0.02, y)); }
                     else inn.Add((x, y, x == 5 && y == -5 ? Tilt : 0));
                 }
@@ -165,7 +165,7 @@ namespace JM1.Tests
             Near(new Point(0, 0), map[0][0], true);
             Near(new Point(10, 5), map[1][2], true);
             Near(new Point(-5, -10), map[-2][-1], true);
-            Near(new Point(-9.99, 10), map[2][-2], false);  // predicted from the merged neighbour
+            Near(new Point(-9.99, 10), map[2][-2], false);  // 由合并后的邻点预测
             Near(new Point(5, -5), map[-1][1], false);
             Assert.Equal(20, map.Values.Sum(r => r.Values.Count(d => d.State)));
             Assert.Empty(patch);

@@ -8,12 +8,12 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>Job 17: the wafer mark (a block of missing dies in a 20 × 20 die map) checked against a dark-square template.</summary>
+    /// <summary>作业 17：晶圆 Mark（20 × 20 芯片 Map 中一块缺失的芯片）与暗方块模板比对。</summary>
     public class WaferMarkTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;
 
-        /// <summary>Die positions (real, 0.5 mm pitch from the start point) with the rows × cols block at (6, 6) missing.</summary>
+        /// <summary>芯片位置（真实坐标，自起点 0.5 毫米间距），(6, 6) 处 rows × cols 的一块缺失。</summary>
         private static (double[] rows, double[] cols) Dies(Point start, int missingRows, int missingCols)
         {
             var dies = from i in Enumerable.Range(0, 20)
@@ -27,10 +27,10 @@ namespace JM1.Tests
         public void WaferMarkIsFoundAndItsScoreAndGreyPatternAreChecked()
         {
             string dir = DieImages.NewFolder();
-            // the mark: a dark square of 0.8 mm (160 px), as large as 8 × 8 missing dies in the 400 × 400 feature picture
+            // Mark：0.8 毫米（160 像素）的暗方块，与 400 × 400 特征图中 8 × 8 颗缺失芯片一样大
             Jm1.createShapeTemplate("Cam1", 0, MarkShapeType.Rectangle, new List<double> { 0.8, 0.8 }, false, 0.5, false, dir);
             var start = new Point(3, 4);
-            // the 5 × 5 grey samples over the found box: bright on its border, dark inside
+            // 找到的框上 5 × 5 个灰度采样：边上亮，里面暗
             int[] pattern = Enumerable.Range(0, 25).Select(k => k / 5 % 4 == 0 || k % 5 % 4 == 0 ? 255 : 0).ToArray();
             Assert.True(Jm1.SetWaferMarkParams(new List<int> { 20, 20, 0 }, new List<double> { 0.5, 0.5, 0.9 }, pattern));
 
