@@ -10,15 +10,15 @@ namespace SemiconductorVisionAlgorithm.SemiCaliper
     public class CaliperParams
     {
         public int NumMeasures { get; set; }
-        public int NumInstances { get; set; }
-        public double MeasureSigma { get; set; }
+        internal int NumInstances { get; }
+        internal double MeasureSigma { get; }
         public double MeasureLength1 { get; set; }
         public double MeasureLength2 { get; set; }
         public double MeasureThreshold { get; set; }
-        public double MinScore { get; set; }
+        internal double MinScore { get; }
         public string MeasureTransition { get; set; }
-        public string MeasureSelect { get; set; }
-        public string MeasureInterpolation { get; set; }
+        internal string MeasureSelect { get; }
+        internal string MeasureInterpolation { get; }
 
         public CaliperParams(int numMeasures, int numInstances, double sigma, double length1, double length2, double threshold, double minScore, string transition, string select, string interpolation)
         {
