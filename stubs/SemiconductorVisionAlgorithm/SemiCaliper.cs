@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MvkDotNet.Common.Params;
+using MvkDotNet.MeasureTool.mvpFitLine;
 using SemiconductorVisionAlgorithm.SemiParams;
 
 namespace SemiconductorVisionAlgorithm.SemiCaliper
@@ -146,25 +148,15 @@ namespace SemiconductorVisionAlgorithm.SemiCaliper
             return found.OrderByDescending(f => f.amp).First().pos;
         }
 
-        /// <summary>代数法（Kasa）最小二乘拟合圆</summary>
+        /// <summary>最小二乘拟合圆（MvpFitLineTool.mvpFitCircle）</summary>
         private static bool FitCircle(double[] x, double[] y, out double cx, out double cy, out double r)
         {
-            cx = cy = r = 0;
-            int n = x.Length;
-            double mx = x.Average(), my = y.Average();
-            double suu = 0, svv = 0, suv = 0, suuu = 0, svvv = 0, suvv = 0, svuu = 0;
-            for (int i = 0; i < n; i++)
-            {
-                double u = x[i] - mx, v = y[i] - my;
-                suu += u * u; svv += v * v; suv += u * v; suuu += u * u * u; svvv += v * v * v; suvv += u * v * v; svuu += v * u * u;
-            }
-            double det = suu * svv - suv * suv;
-            if (Math.Abs(det) < 1e-12) return false;
-            double b1 = (suuu + suvv) / 2, b2 = (svvv + svuu) / 2;
-            double uc = (b1 * svv - b2 * suv) / det, vc = (b2 * suu - b1 * suv) / det;
-            cx = uc + mx; cy = vc + my;
-            r = Math.Sqrt(uc * uc + vc * vc + (suu + svv) / n);
-            return true;
+            var pts = x.Select((v, i) => new MvpPoint2D32f { x = (float)v, y = (float)y[i] }).ToArray();
+            var circle = new MvpCircle();
+            float rms = 0;
+            bool ok = new MvpFitLineTool().mvpFitCircle(ref pts, 0, ref circle, ref rms) == 0;
+            cx = circle.cx; cy = circle.cy; r = circle.radius;
+            return ok;
         }
     }
 }
