@@ -329,6 +329,12 @@ namespace GALVAVO.VisionModule
                 _needle_ccd_affine[3] = ctrl.b3;
                 _needle_ccd_affine[4] = ctrl.b4;
                 _needle_ccd_affine[5] = ctrl.b5;
+                b0 = ctrl.b0;
+                b1 = ctrl.b1;
+                b2 = ctrl.b2;
+                b3 = ctrl.b3;
+                b4 = ctrl.b4;
+                b5 = ctrl.b5;
                 isdistort = ctrl.isdistort;
                 GALVAVO.ErrorLog.Instance.WriteErrorLog("加载visionCalib成功");
                 return true;

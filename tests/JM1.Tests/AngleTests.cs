@@ -52,6 +52,15 @@ namespace JM1.Tests
             Assert.True(score > 0.9);
             Assert.Equal(-(Math.PI / 2 - a), line.Phi, 0.005);
             Assert.Equal(620 + (line.X - 140) * Math.Tan(a), line.Y, 1.0);
+
+            // 一行八颗芯片转 1.5°，中间一颗有缺陷、分数最低（最后一个匹配结果），也要参与拉直
+            img = new DieImages(1280, 1024, 20);
+            a = 1.5 * Math.PI / 180;
+            for (int k = 0; k < 8; k++) img.Die(512 - 130 * (k - 3.5) * Math.Sin(a), 640 + 130 * (k - 3.5) * Math.Cos(a), 60, 80, 1.5, 200);
+            img.Disc(512 + 0.5 * 130 * Math.Sin(a), 640 - 0.5 * 130 * Math.Cos(a), 12, 20);
+            Assert.True(Jm1.straight_angle_dir(img.Camera(), Template.Value, "Cam1", 1, 2, 0.4, 0.3, out line, out _, out boxes));
+            Assert.Equal(8, boxes.Count);
+            Assert.Equal(a, line.Phi, 0.005);
         }
 
         [Fact]

@@ -20,12 +20,12 @@ namespace JM1.Tests
             [0] = MapPoints.Select((p, i) => (p, i)).ToDictionary(t => t.i, t => new RecheckDiePoint(t.p.X, t.p.Y, true, 0)),
         };
 
-        /// <summary>两块暗焊盘（行 45..75），左块圆心列 45、右块列 115，各带一个亮锡膏圆盘；shift 整体右移。
-        /// 两块大小略有不同：src 按面积取前两名时用 Array.IndexOf，面积相同会两次取到同一块</summary>
+        /// <summary>两块相同的暗焊盘（行 45..75），左块圆心列 45、右块列 115，各带一个相同的亮锡膏圆盘；shift 整体右移。
+        /// 面积相同的两块要各取一次，不能两次取到同一块</summary>
         static Camera SolderImage(int shift, bool secondSolder)
         {
-            var img = new DieImages(160, 120, 200).Rect(45, 30 + shift, 75, 60 + shift, 40).Rect(45, 100 + shift, 76, 130 + shift, 40).Spot(60, 45 + shift, 9, 230);
-            return (secondSolder ? img.Spot(60, 115 + shift, 10, 230) : img).Camera();
+            var img = new DieImages(160, 120, 200).Rect(45, 30 + shift, 75, 60 + shift, 40).Rect(45, 100 + shift, 75, 130 + shift, 40).Spot(60, 45 + shift, 9, 230);
+            return (secondSolder ? img.Spot(60, 115 + shift, 9, 230) : img).Camera();
         }
 
         static void SetSolderParams(double maxArea, string dir) => Assert.True(JM1Manager.Instance.SetAOIParams(
@@ -78,11 +78,11 @@ namespace JM1.Tests
             Assert.Equal(expected, error);
         }
 
-        /// <summary>焊盘：两条亮横条（行 top..top+5 与 bottom-6..bottom，列 left..left+59；面积不同，理由同上）</summary>
+        /// <summary>焊盘：两条相同的亮横条（行 top..top+5 与 bottom-5..bottom，列 left..left+59；面积相同，理由同上）</summary>
         static Camera PadImage(int top, int bottom, int left, bool bothBars = true)
         {
             var img = new DieImages(160, 120, 60).Rect(top, left, top + 5, left + 59, 250);
-            return (bothBars ? img.Rect(bottom - 6, left, bottom, left + 59, 250) : img).Camera();
+            return (bothBars ? img.Rect(bottom - 5, left, bottom, left + 59, 250) : img).Camera();
         }
 
         static void SetPadParams() => Assert.True(JM1Manager.Instance.SetPadParams(new List<double> { 59, 39, 59 * 39, 0.1, 5 }, new Rectangle1(10, 10, 110, 150)));

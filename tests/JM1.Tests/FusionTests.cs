@@ -46,18 +46,27 @@ namespace JM1.Tests
             Assert.True(jm1.get_ws_pos("Cam1", "Cam1", new Point(-10, 0), new Point(5, 5), out ws));
             Assert.Equal(-4, ws.X, 9);
             Assert.Equal(7, ws.Y, 9);
+        }
 
-            string dir = DieImages.NewFolder();
+        /// <summary>作业 3：保存、载入到新状态、再保存，标定与融合表都不丢</summary>
+        [Fact]
+        public void CalibrationSurvivesSaveLoadSave()
+        {
+            CalFusion(1);
+            string dir = DieImages.NewFolder(), dir2 = DieImages.NewFolder();
             var src = new List<Point> { new Point(0, 0), new Point(1, 0), new Point(0, 1) };
             Assert.True(jm1.cal_needle_affine(src, src.Select(p => new Point(p.X + 0.25, p.Y)).ToList()));
             Assert.True(jm1.Save(dir));
-            Assert.Contains("<b2>0.25</b2>", File.ReadAllText(dir + "\\visionCalib.xml"));
+            string xml = File.ReadAllText(dir + "\\visionCalib.xml");
+            Assert.Contains("<b2>0.25</b2>", xml);
 
             CalFusion(5);
             Assert.True(jm1.Load(dir));
-            Assert.True(jm1.get_ws_pos("Cam1", "Cam1", new Point(50, 0), new Point(5, 5), out ws));
+            Assert.True(jm1.get_ws_pos("Cam1", "Cam1", new Point(50, 0), new Point(5, 5), out Point ws));
             Assert.Equal(7, ws.X, 9);
             Assert.Equal(8, ws.Y, 9);
+            Assert.True(jm1.Save(dir2));
+            Assert.Equal(xml, File.ReadAllText(dir2 + "\\visionCalib.xml"));
         }
 
         [Fact]

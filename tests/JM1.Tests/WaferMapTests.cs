@@ -169,6 +169,18 @@ namespace JM1.Tests
             Near(new Point(5, -5), map[-1][1], false);
             Assert.Equal(20, map.Values.Sum(r => r.Values.Count(d => d.State)));
             Assert.Empty(patch);
+
+            // 大晶圆上 31 行、每行 240 颗的芯片带：向上、向下两个任务共用一个网格，每次都要放入全部芯片
+            var band = new List<RecheckDiePoint>();
+            for (int i = -15; i <= 15; i++)
+                for (int j = -100; j < 100; j++) band.Add(new RecheckDiePoint(j * 0.25, i * 0.25, true, 0));
+            for (int k = 0; k < 5; k++)
+            {
+                Jm.ClearMap(1);
+                Assert.True(Jm.GenWaferMap(band, 0.25, 0.25, 200, 200, new Point(0, 0)));
+                Jm.GetMap(out map, out patch, out _);
+                Assert.Equal(band.Count, map.Values.Sum(r => r.Values.Count(d => d.State)));
+            }
         }
 
         [Fact]

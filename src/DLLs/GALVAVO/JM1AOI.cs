@@ -188,7 +188,7 @@ namespace GALVAVO
                     double maxValue = area_tmp.OrderByDescending(o => o).First();
                     double maxValue1 = area_tmp.OrderByDescending(o => o).Skip(1).First();
                     int maxIndex = Array.IndexOf(area_tmp, maxValue);
-                    int maxIndex1 = Array.IndexOf(area_tmp, maxValue1);
+                    int maxIndex1 = Array.IndexOf(area_tmp, maxValue1, maxValue1 == maxValue ? maxIndex + 1 : 0);
 
                     //获取顶部和底部矩形
                     selectRegion1 = regionConnection.MvpSelectRegion(maxIndex + 1);
@@ -353,7 +353,7 @@ namespace GALVAVO
                 double maxValue = area_tmp.OrderByDescending(o => o).First();
                 double maxValue1 = area_tmp.OrderByDescending(o => o).Skip(1).First();
                 int maxIndex = Array.IndexOf(area_tmp, maxValue);
-                int maxIndex1 = Array.IndexOf(area_tmp, maxValue1);
+                int maxIndex1 = Array.IndexOf(area_tmp, maxValue1, maxValue1 == maxValue ? maxIndex + 1 : 0);
                 selectRegion01 = connectRegion.MvpSelectRegion(maxIndex + 1);
                 selectRegion02 = connectRegion.MvpSelectRegion(maxIndex1 + 1);
                 //转换为封闭矩阵
@@ -408,7 +408,7 @@ namespace GALVAVO
                 maxValue = area_tmp.OrderByDescending(o => o).First();
                 maxValue1 = area_tmp.OrderByDescending(o => o).Skip(1).First();
                 maxIndex = Array.IndexOf(area_tmp, maxValue);
-                maxIndex1 = Array.IndexOf(area_tmp, maxValue1);
+                maxIndex1 = Array.IndexOf(area_tmp, maxValue1, maxValue1 == maxValue ? maxIndex + 1 : 0);
                 selectRegion001 = subImageConnectRegion.MvpSelectRegion(maxIndex + 1);
                 selectRegion002 = subImageConnectRegion.MvpSelectRegion(maxIndex1 + 1);
                 //转换为封闭矩阵

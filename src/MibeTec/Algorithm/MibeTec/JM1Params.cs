@@ -195,6 +195,8 @@ namespace GALVAVO.JM1Params
                 return pt;
             }
 
+            // GenWaferTotal 的两个任务共用同一个网格：查找并删除须逐个进行
+            lock (cells)
             for (int i = minRowIndex; i <= maxRowIndex && i < numRows; i++)
             {
                 for (int j = minColIndex; j <= maxColIndex && j < numCols; j++)

@@ -388,7 +388,7 @@ namespace MibeTec
                 List<double> org_row = new List<double>();
                 List<double> org_col = new List<double>();
                 List<double> org_angle = new List<double>();
-                for (int i = 0; i < org_rows.Length - 1; i++)
+                for (int i = 0; i < org_rows.Length; i++)
                 {
                     int flag = Roi.MvpTestRegionPoint((int)org_rows[i], (int)org_cols[i]);
                     if (flag != 0)
