@@ -8,6 +8,9 @@ using MibeTec;
 using SemiconductorVisionAlgorithm.SemiParams;
 using Xunit;
 
+// 多个测试类都改同一个 JM1Manager.Instance 的标定与 Map：本程序集的测试逐个运行
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace JM1.Tests
 {
     public static class TestCalibration

@@ -88,27 +88,16 @@ namespace JM1.Tests
         /// <summary>样例标定 Cam1 下在标尺位置 ruler 看到的像素的真实坐标：X 来自列，Y 来自行，围绕 1280×1024 的中心每像素 0.005 毫米。</summary>
         public static (double x, double y) Real(Point ruler, double row, double col) => (ruler.X + (col - 640) * 0.005, ruler.Y + (row - 512) * 0.005);
 
-        private static readonly System.Collections.Concurrent.ConcurrentBag<string> Folders = new System.Collections.Concurrent.ConcurrentBag<string>();
+        // 本次运行的根目录：测试文件夹都建在里面，库写在文件夹旁的 "<文件夹>\template.bmp" 等文件也就在里面，测试结束时一并删除
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "jm1_" + Guid.NewGuid().ToString("N"));
 
         static DieImages() => AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
-            // 库还会写 "<文件夹>\template.bmp"，在 Linux 上是文件夹旁的一个文件
-            foreach (var dir in Folders)
-                try
-                {
-                    Directory.Delete(dir, true);
-                    foreach (var f in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(dir) + "*")) File.Delete(f);
-                }
-                catch (IOException) { }
+            try { Directory.Delete(Root, true); }
+            catch (IOException) { }
         };
 
         /// <summary>临时目录下新的空模板文件夹，测试结束时删除。</summary>
-        public static string NewFolder()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "jm1_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            Folders.Add(dir);
-            return dir;
-        }
+        public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
     }
 }

@@ -54,8 +54,7 @@ namespace JM1.Tests
             Assert.Equal((10.0, 10.0), expos.Select(d => (d.X, d.Y)).Single());
             Assert.IsType<ApplicationException>(Record.Exception(() => Jm.recheck_posRGB(edge, inner, 0.05, exist, pads, 3, 2, 2)));
 
-            string dir = Path.Combine(Path.GetTempPath(), "jm1rc_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string dir = DieImages.NewFolder();
             Assert.True(Jm.SaveRechecktxt(map, 2, 2, dir + "/rc"));
             string[] lines = File.ReadAllLines(dir + "/rc#WaferMap.txt");
             Assert.Equal(5, lines.Length);
@@ -70,8 +69,8 @@ namespace JM1.Tests
         }
 
         [Theory]
-        [InlineData(3, true)]    // die 1 away < 3 / 2.5
-        [InlineData(2, false)]   // die 1 away >= 2 / 2.5
+        [InlineData(3, true)]    // 芯片相距 1 < 3 / 2.5
+        [InlineData(2, false)]   // 芯片相距 1 >= 2 / 2.5
         public void RecheckSingleDie_OkWhenADieIsNearThePad(double padPitch, bool ok)
         {
             Assert.True(Jm.recheck_singledie(new Point(0, 0), new List<Point> { new(5, 5), new(1, 0) }, padPitch, out bool isOk));

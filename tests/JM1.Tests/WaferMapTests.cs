@@ -18,8 +18,7 @@ namespace JM1.Tests
         // 模板文件夹：RotateCentre.ini（按 dir + "\\RotateCentre.ini" 读取）、排序方向与工作区域
         static string TemplateDir(int xdir = 1, int ydir = 1, bool ini = true)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "jm1map_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string dir = DieImages.NewFolder();
             if (ini) File.WriteAllText(dir + "\\RotateCentre.ini", $"[RotateCentre]\nCamera=Up\nAngle=0\nX={Cx}\nY={Cy}\n");
             Assert.True(Jm.set_direction(dir, xdir, ydir));
             Assert.True(Jm.set_workarea(dir, 30, 40));
@@ -86,7 +85,7 @@ namespace JM1.Tests
             string[] lines = File.ReadAllLines(dir + "/out#WaferMap.txt");
             Assert.Equal(25, lines.Length);
             Assert.Equal($"{map[0][0].Y}\t{map[0][0].X}\tTrue\t", lines[1]);
-            Assert.Equal($"{map[1][2].Y}\t{map[1][2].X}\tfalse\t", lines[1 + 2 * 4 + 1]); // column-major
+            Assert.Equal($"{map[1][2].Y}\t{map[1][2].X}\tfalse\t", lines[1 + 2 * 4 + 1]); // 按列存储
             Assert.Equal(2, File.ReadAllLines(dir + "/outPATCH#WaferMap.txt").Length);
         }
 
@@ -211,8 +210,7 @@ namespace JM1.Tests
                 Jm.gen_wafer_map_x(noIni, zero, zero, zero, one, one, zero, 0, P, P, 2, 2, 20, 20, 0.05, 1, 0)).Message);
             string dir = TemplateDir();
             Assert.Throws<Exception>(() => Jm.gen_wafer_map_x_byIndex(dir, zero, zero, zero, one, one, zero, 0, P, P, 2, 2, 20, 20, 0.05, 1, 0, 3));
-            string empty = Path.Combine(Path.GetTempPath(), "jm1map_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(empty);
+            string empty = DieImages.NewFolder();
             Assert.Equal("去重失败", Assert.Throws<Exception>(() =>
                 Jm.RemoveDuplicates(empty, zero, zero, zero, one, one, zero, 0, 0.05, 1, 20, 20, out _)).Message);
             var pts = new List<RecheckDiePoint> { new RecheckDiePoint(0, 0, true, 0) };
