@@ -196,19 +196,20 @@ namespace MvkDotNet.Region.Params
             return hull;
         }
 
-        /// <summary>多边形区域：扫描线（奇偶规则）取像素中心在内的像素，再并上多边形各边经过的像素；closed 时首尾相连</summary>
+        /// <summary>多边形区域：扫描线（奇偶规则）取像素中心在内的像素，再并上多边形各边经过的像素；fill 时首尾相连（闭合）</summary>
         internal static List<Run> Polygon(double[] rows, double[] cols, bool fill)
         {
             var runs = new List<Run>();
             int n = rows.Length;
-            for (int i = 0; i + 1 < n; i++)
+            for (int i = 0; i + 1 < n || (fill && i < n); i++)
             {
-                int steps = (int)Math.Ceiling(Math.Max(Math.Abs(rows[i + 1] - rows[i]), Math.Abs(cols[i + 1] - cols[i])));
+                int j = (i + 1) % n;
+                int steps = (int)Math.Ceiling(Math.Max(Math.Abs(rows[j] - rows[i]), Math.Abs(cols[j] - cols[i])));
                 for (int s = 0; s <= steps; s++)
                 {
                     double t = steps == 0 ? 0 : (double)s / steps;
-                    int c = (int)Math.Round(cols[i] + t * (cols[i + 1] - cols[i]));
-                    runs.Add(new Run((int)Math.Round(rows[i] + t * (rows[i + 1] - rows[i])), c, c));
+                    int c = (int)Math.Round(cols[i] + t * (cols[j] - cols[i]));
+                    runs.Add(new Run((int)Math.Round(rows[i] + t * (rows[j] - rows[i])), c, c));
                 }
             }
             if (n == 1) runs.Add(new Run((int)Math.Round(rows[0]), (int)Math.Round(cols[0]), (int)Math.Round(cols[0])));
