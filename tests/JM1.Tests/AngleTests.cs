@@ -36,7 +36,10 @@ namespace JM1.Tests
         public void AllDieAngleIsTheDrawnAngleAndNeedsFiveDies()
         {
             Assert.True(Jm1.straight_angle_byalldie(Dies(12, 2.5), Template.Value, out double deg));
-            Assert.Equal(2.5, deg, 0.2);
+            Assert.Equal(2.5, deg, 0.1);
+            // 不转的网格：0° 的芯片不应被推离 0°
+            Assert.True(Jm1.straight_angle_byalldie(Dies(12, 0), Template.Value, out deg));
+            Assert.Equal(0, deg, 0.1);
             Assert.False(Jm1.straight_angle_byalldie(Dies(3, 2.5), Template.Value, out _));
         }
 

@@ -77,20 +77,28 @@ namespace JM1.Tests
         [Fact]
         public void MatchAndSingleDieStraighteningFindATurnedDie()
         {
-            string dir = DieImages.NewFolder();
-            Jm1.createShapeTemplate("Cam1", 0, MarkShapeType.Rectangle, new List<double> { 0.4, 0.3 }, true, 0.7, false, dir);
-            var camera = new DieImages(640, 480, 30).Die(240.4, 310.7, 60, 80, 4, 180).Camera();
+            // 72 × 44（模板角点不在整像素上）与 60 × 40 像素的芯片，含 0°：位置差 0.1 像素、角度差 0.1° 以内
+            // 中心取在 1/4 像素处：0° 芯片的边按 4×4 子像素恰好画准
+            foreach (var (w, h) in new[] { (72, 44), (60, 40) })
+            {
+                string dir = DieImages.NewFolder();
+                Jm1.createShapeTemplate("Cam1", 0, MarkShapeType.Rectangle, new List<double> { w * 0.005, h * 0.005 }, true, 0.7, false, dir);
+                foreach (double a in new[] { 0, -1.5, 2, 6.5 })
+                {
+                    var camera = new DieImages(640, 480, 30).Die(240.25, 310.75, h, w, a, 180).Camera();
 
-            Assert.True(Jm1.match(camera, dir, out Template die, out double score, out Rectangle1 box));
-            Assert.True(score > 0.95);
-            Assert.Equal(240.4, die.X, 0.3);
-            Assert.Equal(310.7, die.Y, 0.3);
-            Assert.Equal(4 * Math.PI / 180, die.Phi, 0.01);
-            Assert.Equal(240.4, (box.Start_X + box.End_X) / 2, 1.0);
-            Assert.Equal(310.7, (box.Start_Y + box.End_Y) / 2, 1.0);
+                    Assert.True(Jm1.match(camera, dir, out Template die, out double score, out Rectangle1 box));
+                    Assert.True(score > 0.95);
+                    Assert.Equal(240.25, die.X, 0.1);
+                    Assert.Equal(310.75, die.Y, 0.1);
+                    Assert.Equal(a * Math.PI / 180, die.Phi, 0.1 * Math.PI / 180);
+                    Assert.Equal(240.25, (box.Start_X + box.End_X) / 2, 1.0);
+                    Assert.Equal(310.75, (box.Start_Y + box.End_Y) / 2, 1.0);
 
-            Assert.True(Jm1.straight_single_die(camera, dir, out die, out score, out box, out double deg));
-            Assert.Equal(4, deg, 0.5);
+                    Assert.True(Jm1.straight_single_die(camera, dir, out die, out score, out box, out double deg));
+                    Assert.Equal(a, deg, 0.1);
+                }
+            }
         }
     }
 }
