@@ -245,10 +245,11 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
                 {
                     // 图像偏移 (y, x) 对应模板中的点：逆时针转 a 的逆变换
                     double sr = rr + y * cos + x * sin, sc = rc - y * sin + x * cos;
-                    float vv = vg.At(sr, sc), tt = level > 0 ? t.At(sr, sc) : 0;
+                    float vv = vg.At(sr, sc);
                     if (float.IsNaN(vv) || vv < 0.99f) continue;
                     // 原图层取该像素内 2×2 个点（±1/4 像素）的双线性均值，使各角度（含 0°）的模板同样经过插值平滑，
                     // 细化出的角度不再偏离 0°；金字塔上层的模板很小，再平滑会压低粗搜索的分数，仍只取一点
+                    float tt = level > 0 ? t.At(sr, sc) : 0;
                     for (int i = 0; level == 0 && i < 4; i++) tt += t.At(sr + ((i / 2 - 0.5) * cos + (i % 2 - 0.5) * sin) / 2, sc + ((i % 2 - 0.5) * cos - (i / 2 - 0.5) * sin) / 2) / 4;
                     if (float.IsNaN(tt)) continue;
                     dr.Add(y); dc.Add(x); tv.Add(tt);

@@ -169,7 +169,7 @@ namespace JM1.Tests
             Assert.Equal(20, map.Values.Sum(r => r.Values.Count(d => d.State)));
             Assert.Empty(patch);
 
-            // 大晶圆上 31 行、每行 240 颗的芯片带：向上、向下两个任务共用一个网格，每次都要放入全部芯片
+            // 200 毫米晶圆上 31 行、每行 200 颗的芯片带：向上、向下两个任务共用一个网格，每次都要放入全部芯片
             var band = new List<RecheckDiePoint>();
             for (int i = -15; i <= 15; i++)
                 for (int j = -100; j < 100; j++) band.Add(new RecheckDiePoint(j * 0.25, i * 0.25, true, 0));
