@@ -163,6 +163,9 @@ namespace MibeTec
 
                 for (int i = 0; i < curRows.Length; ++i)
                 {
+                    // 释放上一轮的区域与图像，最后一轮的在循环后释放
+                    activeregion.Dispose(); unionRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
+                    padShapeRegion.Dispose(); dilationRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose();
                     ParameterTrans.Instance.MwRectangle1ToMvpRegion(regions[i], ref activeregion);
                     double[] s_row = null, s_col = null, s_phi = null, s_len1 = null, s_len2 = null;
                     //中心行  中心列  角度  半长轴  半短轴
@@ -195,7 +198,7 @@ namespace MibeTec
                 }
 
                 activeregion.Dispose(); unionRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
-                padShapeRegion.Dispose(); dilationRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose(); img.Dispose();
+                padShapeRegion.Dispose(); dilationRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose(); img.Dispose(); medianImage.Dispose();
 
                 return true;
 
@@ -675,7 +678,7 @@ namespace MibeTec
                 //获得灰度图
                 var Lightchannel = edge.LtDk == "light" ? ESeparateLighType.LIGHT : ESeparateLighType.DARK;
                 int region1Threshold;
-                var regionThreshold = gray_imgRedice.MvpBinaryThreshold(ESeparatemethodType.ISODATA, Lightchannel, out region1Threshold);
+                var regionThreshold = filterImg.MvpBinaryThreshold(ESeparatemethodType.ISODATA, Lightchannel, out region1Threshold);
                 //填平
                 var fillUp = regionThreshold.MvpFillUp();
                 //连通
@@ -700,7 +703,7 @@ namespace MibeTec
                 if (resultCode != 0) return false;
                 Camera image1 = MVPExtensions.ToCameraImage(filterImg);
                 MvpCircle c;
-                CaliperFindCircle(image1, caliper, circle, out c);//检测out圆坐标
+                if (!CaliperFindCircle(image1, caliper, circle, out c)) return false;//检测out圆坐标
 
                 out_circle = new Point(c.cy, c.cx);
                 //使用region方式内圆检
@@ -712,7 +715,7 @@ namespace MibeTec
                 var region3 = moveImg.MvpBinaryThreshold(ESeparatemethodType.ISODATA, ESeparateLighType.DARK, out region12Threshold);
                 var fillUp2 = region3.MvpFillUp();
                 var connection2 = fillUp2.MvpConnection();
-                var opening2 = fillUp2.MvpOpeningCircle(3.5);
+                var opening2 = connection2.MvpOpeningCircle(3.5);
                 var seletShape = opening2.MvpSelectShapeStd(ERegionSelectShapeType.OUTER_CIRCLE, 70);
                 var diffBlobMask = seletShape.MvpDifference(region3);
 
@@ -740,12 +743,13 @@ namespace MibeTec
                 }
                 resultCode = mvpFitLineTool.mvpFitCircle(ref arrayPointsF, 0, ref circle, ref circleerr);
                 if (resultCode != 0) return false;
-                CaliperFindCircle(image1, caliper, circle, out c);
+                if (!CaliperFindCircle(image1, caliper, circle, out c)) return false;
 
                 in_circle = new Point(c.cy, c.cx);
 
                 rectangle.Dispose();
                 gray_imgRedice.Dispose();
+                filterImg.Dispose();
                 regionThreshold.Dispose();
                 fillUp.Dispose();
                 connection.Dispose();
@@ -809,7 +813,12 @@ namespace MibeTec
 
                 var region2 = opening.MvpSelectShape(new[] { ERegionType.RADIUS, ERegionType.CIRCULARITY }, 0, new double[] { mark_radius * 0.6, edge.Circularity }, new double[] { 99999, 1 });
 
-                if (region2.nRegions < 2) return false;
+                if (region2.nRegions < 2)
+                {
+                    gray_imgRedice.Dispose(); region1.Dispose(); filterImg.Dispose(); regionThreshold.Dispose();
+                    fillUp.Dispose(); connection.Dispose(); opening.Dispose(); region2.Dispose();
+                    return false;
+                }
                 var contour = region2.MvpGenContourRegionXld(EContoursModelType.BORDER);
                 List<MvpCircle> circles = new List<MvpCircle>();
                 for (int j = 0; j < contour.nContours; j++)
@@ -824,8 +833,8 @@ namespace MibeTec
                     {
                         arrayPointsF[i] = new MvpPoint2D32f { x = (float)acol[i], y = (float)arow[i] };
                     }
-                    mvpFitLineTool.mvpFitCircle(ref arrayPointsF, 0, ref circle, ref circleerr);
-                    circles.Add(circle);
+                    var resultCode = mvpFitLineTool.mvpFitCircle(ref arrayPointsF, 0, ref circle, ref circleerr);
+                    if (resultCode == 0) circles.Add(circle);
                     contour1.Dispose();
                 }
                 var grayImage = gray_imgRedice.MvpGaussImage(3, 3, 0.6, 0.6);
@@ -834,7 +843,7 @@ namespace MibeTec
 
                 for (int j = 0; j < circles.Count; j++)
                 {
-                    CaliperFindCircle(image1, caliper, circles[j], out c);
+                    if (!CaliperFindCircle(image1, caliper, circles[j], out c)) continue;
                     Point centPt = new Point(c.cy, c.cx);
                     circlePts.Add(centPt);
 

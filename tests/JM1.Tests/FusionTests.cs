@@ -87,6 +87,17 @@ namespace JM1.Tests
             // 内点：同列与同行最近好点按距离加权
             Assert.Equal(5, filled[1, 1].X);
             Assert.Equal(5, filled[1, 1].Y);
+
+            // 同列好点 (1,2) 距 1、同行好点 (2,0) 距 2：近的权重 2/3
+            foreach (var p in pos) p.State = true;
+            pos[2, 1].State = false;
+            pos[2, 2].State = false;
+            Assert.True(jm1.FillCalibData(pos, 10, 3, out filled));
+            Assert.Equal(40 / 3.0, filled[2, 2].X, 9);
+            Assert.Equal(40 / 3.0, filled[2, 2].Y, 9);
+            // 整列都是坏点：同列找不到好点，填充失败
+            foreach (var p in pos) p.State = p.Y != 20;
+            Assert.False(jm1.FillCalibData(pos, 10, 3, out filled));
         }
     }
 

@@ -18,6 +18,8 @@ namespace JM1.Tests
             Assert.Equal(78, found.cx, 0.3);
             Assert.Equal(62, found.cy, 0.3);
             Assert.InRange(found.radius, 24.5, 26);
+            // 没有圆的均匀图像：找圆失败，不报成功
+            Assert.False(JM1Manager.Instance.CliperCircle(new DieImages(160, 120, 200).Camera(), new MvpCircle { cx = 75, cy = 60, radius = 22 }, out _));
         }
 
         [Fact]

@@ -369,10 +369,12 @@ namespace MibeTec
         public bool CliperCircle(Camera image, MvpCircle mvpCircle, out MvpCircle cliperCircle)
         {
             cliperCircle = new MvpCircle();
+            MvpImage mvpImage = null;
+            FindCircleToolEx mvpFcTool = null;
             try
             {
-                var mvpImage = image.ToMvpImage1();
-                var mvpFcTool = new FindCircleToolEx(0, 0);
+                mvpImage = image.ToMvpImage1();
+                mvpFcTool = new FindCircleToolEx(0, 0);
                 var mvpFcCofigParm = new MvpFcConfigParam();
                 var getTres1 = mvpFcTool.mvpFcGetConfig(ref mvpFcCofigParm);
                 mvpFcCofigParm.ignoreNum = 5; mvpFcCofigParm.nCaliper = 30; mvpFcCofigParm.searchDir = 0;
@@ -397,10 +399,12 @@ namespace MibeTec
                 cliperCircle = processResult.circle;
                 mvpFcTool.Dispose();
                 mvpImage.Dispose();
-                return true;
+                return getTres1 == 0 && setRes == 0 && processRes == 0;
             }
             catch (Exception e)
             {
+                mvpFcTool?.Dispose();
+                mvpImage?.Dispose();
                 ErrorLog.Instance.WriteErrorLog("卡尺找圆失败" + e.ToString());
                 throw new Exception("卡尺找圆失败");
             }
@@ -484,18 +488,19 @@ namespace MibeTec
                             var neighbors = FindNearestTruePoints(Pos, i, j);
                             double calcPos_x = 0;
                             double calcPos_y = 0;
+                            if (neighbors.RowOffset == -1 || neighbors.ColOffset == -1)
+                            {
+                                ErrorLog.Instance.WriteErrorLog("矩形区域标定数据填充失败未找到邻近点");
+                                return false;
+                            }
                             if (neighbors.RowNeighbor != null && neighbors.ColNeighbor != null)
                             {
                                 int rowOffset = neighbors.RowOffset;
                                 int colOffset = neighbors.ColOffset;
-                                if (neighbors.RowOffset == -1 || neighbors.ColOffset == -1)
-                                {
-                                    ErrorLog.Instance.WriteErrorLog("矩形区域标定数据填充失败未找到邻近点");
-                                    return false;
-                                }
                                 int total = rowOffset + colOffset;
-                                double rowWeight = rowOffset / (double)total;
-                                double colWeight = colOffset / (double)total;
+                                // 距离越近权重越大
+                                double rowWeight = colOffset / (double)total;
+                                double colWeight = rowOffset / (double)total;
                                 calcPos_x = neighbors.RowNeighbor.X * rowWeight + neighbors.ColNeighbor.X * colWeight;
                                 calcPos_y = neighbors.RowNeighbor.Y * rowWeight + neighbors.ColNeighbor.Y * colWeight;
 

@@ -34,6 +34,7 @@ namespace MibeTec
             overlap_rows = null;
             overlap_cols = null;
             MvkDotNet.Region.Params.MvpRegions OverlapXInRoi = null;
+            MvkDotNet.Common.Params.MvpImage Image = null;
 
             try
             {
@@ -55,7 +56,7 @@ namespace MibeTec
                 List<Point> Points;
                 if (!get_circle_centPts(image, EdgeCircle_Param, Caliper_param, Factor * 0.5, out Points))
                 {
-                    MvkDotNet.Common.Params.MvpImage Image = image.ToMvpImage1();
+                    Image = image.ToMvpImage1();
                     Image.MvpWriteImage(@"D:/algorithm/" + DateTime.Now.ToString("dd_HH-mm-ss-f") + "_模拟打件飞拍异常图片.bmp");
                     ErrorLog.Instance.WriteErrorLog("模拟打件飞拍识别异常！");
                     Image.Dispose();
@@ -113,6 +114,7 @@ namespace MibeTec
             catch (Exception ex)
             {
                 OverlapXInRoi?.Dispose();
+                Image?.Dispose();
                 throw new ApplicationException(ex.ToString());
             }
         }
@@ -271,7 +273,7 @@ namespace MibeTec
                     cliperCircle = findCircleRslt.circle;
                     findCircleTool.Dispose();
                     mvpImage.Dispose();
-                    return true;
+                    return errorInfoGetCongif == 0 && errorInfo == 0 && errorInfoProcess == 0;
                 }
             }
             catch (Exception ex)
@@ -325,6 +327,8 @@ namespace MibeTec
         {
             DieXPitch = -1; DieYPitch = -1;
             ModelRect = null;
+            MvkDotNet.Region.Params.MvpRegions RoiRgn = null;
+            MvkDotNet.Common.Params.MvpImage MvpImg = null;
             try
             {
                 SensorPix Up_Calib = CalibManager.Get_Calib_Object(serial_number, (int)CaliEnum.Up) as SensorPix;
@@ -337,8 +341,8 @@ namespace MibeTec
                     return false;
                 }
 
-                MvkDotNet.Region.Params.MvpRegions RoiRgn = new MvkDotNet.Region.Params.MvpRegions(roi.Start_X, roi.Start_Y, roi.End_X, roi.End_Y);
-                MvkDotNet.Common.Params.MvpImage MvpImg = image.ToMvpImage1();
+                RoiRgn = new MvkDotNet.Region.Params.MvpRegions(roi.Start_X, roi.Start_Y, roi.End_X, roi.End_Y);
+                MvpImg = image.ToMvpImage1();
                 List<Point> Model_Matched = new List<Point>();
 
                 for (int i = 0; i < cols.Length; i++)
@@ -377,6 +381,8 @@ namespace MibeTec
             }
             catch (Exception ex)
             {
+                MvpImg?.Dispose();
+                RoiRgn?.Dispose();
                 ErrorLog.Instance.WriteErrorLog("diepitch计算失败" + ex.ToString()); throw new Exception("diepitch计算失败");
             }
 
