@@ -27,8 +27,8 @@ namespace MibeTec
         public bool createShapeTemplate(string sensor_id, int calib_id, MarkShapeType type, List<double> shapeParams, bool isBright, double score, bool isCaliper, string filePath)
         {
             MvpImage image1 = new MvpImage();
-            MvpImage template = new MvpImage();
-            MvpImage shapeImage = new MvpImage();
+            MvpImage template = null;
+            MvpImage shapeImage = null;
             MvpRegions shapeRegions = null;
             MvpRegions innerRegions = null;
             MvpRegions contourRegions = null;
@@ -217,6 +217,7 @@ namespace MibeTec
                 template.MvpWriteImage(filePath + @"\template.bmp");
                 image1.Dispose();
                 template.Dispose();
+                shapeImage.Dispose();
                 shapeRegions.Dispose();
                 innerRegions?.Dispose();
                 contourRegions?.Dispose();
@@ -227,6 +228,7 @@ namespace MibeTec
             {
                 image1?.Dispose();
                 template?.Dispose();
+                shapeImage?.Dispose();
                 shapeRegions?.Dispose();
                 innerRegions?.Dispose();
                 contourRegions?.Dispose();

@@ -57,6 +57,8 @@ namespace MibeTec
             overlap_angles = null;
             pix_rows = null; pix_cols = null; pix_angles = null;
 
+            MvpImage amap = null;
+            MvpRegions rect1 = null;
             try
             {
                 double sx, sy;
@@ -70,7 +72,7 @@ namespace MibeTec
                     return false;
                 }
 
-                var amap = image.ToMvpImage1();
+                amap = image.ToMvpImage1();
                 double Grayvalthre = 60;
                 var maxscore = score.Max();
                 var maxscoreidx = Array.IndexOf(score, maxscore);
@@ -144,7 +146,7 @@ namespace MibeTec
                 double rect1Row2 = image.Height * (1 - noverlap);
                 double rect1Column2 = image.Width * (1 - noverx);
 
-                MvpRegions rect1 = new MvpRegions(rect1Row1, rect1Column1, rect1Row2, rect1Column2);
+                rect1 = new MvpRegions(rect1Row1, rect1Column1, rect1Row2, rect1Column2);
                 for (int ii = 0; ii < die_num; ii++)
                 {
                     int retIn = rect1.MvpTestRegionPoint((int)rows[ii], (int)cols[ii]);
@@ -197,6 +199,8 @@ namespace MibeTec
             }
             catch (Exception e)
             {
+                amap?.Dispose();
+                rect1?.Dispose();
                 throw new ApplicationException(e.ToString());
             }
         }
@@ -211,6 +215,8 @@ namespace MibeTec
             overlap_rows = null;
             overlap_cols = null;
             overlap_angles = null;
+            MvpImage amap = null;
+            MvpRegions rect1 = null;
             try
             {
                 double sx, sy;
@@ -224,7 +230,7 @@ namespace MibeTec
                     return false;
                 }
 
-                var amap = image.ToMvpImage1();
+                amap = image.ToMvpImage1();
                 double Grayvalthre = 60;
                 var maxscore = score.Max();
                 var maxscoreidx = Array.IndexOf(score, maxscore);
@@ -294,7 +300,7 @@ namespace MibeTec
                 double rect1Row2 = image.Height * (1 - noverlap);
                 double rect1Column2 = image.Width * (1 - noverx);
 
-                MvpRegions rect1 = new MvpRegions(rect1Row1, rect1Column1, rect1Row2, rect1Column2);
+                rect1 = new MvpRegions(rect1Row1, rect1Column1, rect1Row2, rect1Column2);
                 for (int i = 0; i < die_num; i++)
                 {
                     int retIn = rect1.MvpTestRegionPoint((int)rows[i], (int)cols[i]);
@@ -334,6 +340,8 @@ namespace MibeTec
             }
             catch (Exception e)
             {
+                amap?.Dispose();
+                rect1?.Dispose();
                 throw new ApplicationException(e.ToString());
             }
         }
@@ -350,6 +358,8 @@ namespace MibeTec
             overlap_cols = null;
             overlap_angles = null;
             cur_rect1_contours = new List<Rectangle1>();
+            MvpImage amap = null;
+            MvpRegions rect1 = null;
             try
             {
                 double sx, sy;
@@ -364,7 +374,7 @@ namespace MibeTec
                     return false;
                 }
 
-                var amap = image.ToMvpImage1();
+                amap = image.ToMvpImage1();
                 double Grayvalthre = 60;
                 var maxscore = score.Max();
                 var maxscoreidx = Array.IndexOf(score, maxscore);
@@ -400,6 +410,7 @@ namespace MibeTec
                     rows = new double[0];
                     cols = new double[0];
                     angles = new double[0];
+                    cur_rect1_contours = new List<Rectangle1>();
                     ErrorLog.Instance.WriteErrorLog("模板异常，最高匹配分数小于0.8！");
                 }
                 else
@@ -435,7 +446,7 @@ namespace MibeTec
                 double rect1Row2 = image.Height * (1 - noverlap);
                 double rect1Column2 = image.Width * ( 1 - noverx);
                
-                MvpRegions rect1 = new MvpRegions(rect1Row1, rect1Column1, rect1Row2, rect1Column2);
+                rect1 = new MvpRegions(rect1Row1, rect1Column1, rect1Row2, rect1Column2);
                 for (int ii = 0; ii < die_num; ii++)
                 {
                     int retIn = rect1.MvpTestRegionPoint((int)rows[ii], (int)cols[ii]);
@@ -474,6 +485,8 @@ namespace MibeTec
             }
             catch (Exception e)
             {
+                amap?.Dispose();
+                rect1?.Dispose();
                 throw new ApplicationException(e.ToString());
             }
         }
@@ -490,6 +503,7 @@ namespace MibeTec
             overlap_cols = null;
             overlap_angles = null;
             cur_rect1_contours = new List<Rectangle1>();
+            MvpRegions rect1 = null;
             try
             {
                 double sx, sy;
@@ -529,7 +543,7 @@ namespace MibeTec
                 double rect1Row2 = image.Height * (1 - noverlap);
                 double rect1Column2 = image.Width * (1 - noverx);
 
-                MvpRegions rect1 = new MvpRegions(rect1Row1, rect1Column1, rect1Row2, rect1Column2);
+                rect1 = new MvpRegions(rect1Row1, rect1Column1, rect1Row2, rect1Column2);
                 for (int i = 0; i < die_num; i++)
                 {
                     int retIn = rect1.MvpTestRegionPoint((int)rows[i], (int)cols[i]);
@@ -567,6 +581,7 @@ namespace MibeTec
             }
             catch (Exception e)
             {
+                rect1?.Dispose();
                 throw new ApplicationException(e.ToString());
             }
         }
@@ -765,15 +780,21 @@ namespace MibeTec
             try
             {
                 double[] die_cols_fullimg, die_rows_fullimg, die_angles_fullimg;
-                get_target_pos_nodisp(image, file_dirctory, serial_number, cur_ruler, overlapX, overlapY, 
+                if (!get_target_pos_nodisp(image, file_dirctory, serial_number, cur_ruler, overlapX, overlapY, 
                     die_width, die_height, Scorethre,
                     out unique_die_rows, out unique_die_cols, out unique_die_angles,
                     out overlap_die_rows, out overlap_die_cols, out overlap_die_angles,
                     out die_rows_fullimg, out die_cols_fullimg, out die_angles_fullimg
-                    );
-                dect_pad_pos(image, serial_number, file_dirctory, cur_ruler, overlapX, overlapY, die_rows_fullimg, die_cols_fullimg, die_angles_fullimg,
+                    ))
+                {
+                    return false;
+                }
+                if (!dect_pad_pos(image, serial_number, file_dirctory, cur_ruler, overlapX, overlapY, die_rows_fullimg, die_cols_fullimg, die_angles_fullimg,
                     pad_len1,pad_len2,
-                    out unique_pad_rows, out unique_pad_cols,out overlap_pad_rows, out overlap_pad_cols, 1.5);
+                    out unique_pad_rows, out unique_pad_cols,out overlap_pad_rows, out overlap_pad_cols, 1.5))
+                {
+                    return false;
+                }
                 return true;
 
             }

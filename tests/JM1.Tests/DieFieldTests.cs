@@ -84,7 +84,7 @@ namespace JM1.Tests
                 out double[] uRows, out double[] uCols, out _, out double[] oRows, out _, out _, out List<Rectangle1> boxes));
             Assert.Empty(uRows);
             Assert.Empty(oRows);
-            Assert.Equal(9, boxes.Count);
+            Assert.Empty(boxes);
         }
 
         [Fact]
@@ -98,6 +98,10 @@ namespace JM1.Tests
             AssertSame(Block, dCols, dRows);
             AssertSame(Block.Select(d => (d.r, d.c + 70)), pCols, pRows);
             Assert.Empty(opRows);
+
+            // 视野里没有芯片：模板匹配失败，返回 false，不拿空坐标去找焊盘
+            Assert.False(Jm1.get_diepad_pos(Field(new (double r, double c)[0]).Camera(), Template.Value, "Cam1", Ruler, 0.1, 0.1, 0.4, 0.3, 0.7, 60, 30,
+                out _, out _, out _, out _, out _, out _, out _, out _, out _, out _));
         }
 
         [Fact]

@@ -57,6 +57,7 @@ namespace MibeTec
                 MvpRegions mysrshape = new MvpRegions();
                 mysrshape.MvpGenRectangle2(image.Height / 2, image.Width / 2, 0, image.Width / 2.5, image.Height / 2.5);
                 select_target_points(mysrshape, x, y, angle, out double[] xres, out double[] yres, out double[] deg);
+                mysrshape.Dispose();
 
                 double theta = 0.0;
                 double cx = 0.0;
@@ -83,6 +84,7 @@ namespace MibeTec
                     MvpRegions fill1 = union.MvpFillUp();
                     MvpRegions connection = fill1.MvpConnection();
                     int numbers = connection.MvpCountRegion();
+                    rect.Dispose();
                     rect = connection.MvpSelectShapeStd(ERegionSelectShapeType.SELECT_SHAPE_STD_MAX_AREA, 70.0);
                     minior.Dispose();
                     union.Dispose();
@@ -100,6 +102,7 @@ namespace MibeTec
                     switch (flag_direct)
                     {
                         case 1:
+                            dilation1.Dispose(); dilation2.Dispose();
                             if (dirx)
                             {
                             minior.MvpGenRectangle2(xres, yres, deg, width1, height1);
@@ -118,6 +121,7 @@ namespace MibeTec
                             }                               
                             break;
                         case 2:
+                            dilation1.Dispose(); dilation2.Dispose();
                             if (!dirx)
                             {
                             minior.MvpGenRectangle2(xres, yres, deg, height1, width1);
@@ -145,6 +149,7 @@ namespace MibeTec
                     MvpRegions rectangle1 = new MvpRegions(r1, c1, r2, c2);
                     MvpRegions intersection1 = rectangle1.MvpIntersection(dilation1);
                     MvpRegions connection = intersection1.MvpConnection();
+                    rect.Dispose();
                     rect = connection.MvpSelectShapeStd(ERegionSelectShapeType.SELECT_SHAPE_STD_MAX_AREA, 70.0);
                     minior.Dispose();
                     dilation1.Dispose();
@@ -156,6 +161,7 @@ namespace MibeTec
                 }
                 //平行边方式
                 select_target_points(rect, xres, yres, deg, out double[] pixX, out double[] pixY, out double[] angle1);
+                rect.Dispose();
                 
                 List<double> selectY = new List<double>();
                 List<double> selectX = new List<double>();
@@ -212,6 +218,7 @@ namespace MibeTec
                 MvpContours pixxfitcontours = new MvpContours();
                 pixxfitcontours.MvpGenContourPolygonXld(selectY.ToArray(), selectX.ToArray());
                 pixxfitcontours.MvpFitLineContourXld(EFitLineType.NURBS_INTERPOLATION, -1, 0, 5, 2.0, ref X1, ref Y1, ref X2, ref Y2, ref Nr, ref Nc, ref Dist);
+                pixxfitcontours.Dispose();
                 ComAlgorithm.Instance.CalculateLineOrientation((double)X1, (double)Y1, (double)X2, (double)Y2, out theta);
                 //偏移量计算                
                  cx = (double)(X1 + X2) / 2;
@@ -219,8 +226,6 @@ namespace MibeTec
                 double score1 = MathNet.Numerics.Statistics.Statistics.Mean(score);
                 cur_score = (double)score1;
                 cur_template = new Template(cx, cy, theta);
-                rect.Dispose();
-                pixxfitcontours.Dispose();
                 return true;
             }
             catch (Exception ex)
@@ -293,25 +298,33 @@ namespace MibeTec
             ResPoint = new List<SemiconductorVisionAlgorithm.SemiParams.Point>();
             try
             {        
-                // 指定文件夹路径  
-                string myDocumentsPath = "D:\\algorithm";
-                // 检查文件夹是否存在如果不存在则创建  
-                if (!Directory.Exists(myDocumentsPath))
+                // 点位记录写不成（如无 D 盘）不影响路径规划
+                try
                 {
-                    Directory.CreateDirectory(myDocumentsPath);
-                }
-          
-                // 指定文件名和路径  
-                string filePath = Path.Combine(myDocumentsPath, DateTime.Now.ToString("yyyyMMddHHmmss")+".txt");
-
-                // 创建一个StreamWriter对象并将其与文本文件关联  
-                using (StreamWriter writer = new StreamWriter(filePath))
-                {
-                    // 循环写入所有点
-                    foreach (var p in AllPoints)
+                    // 指定文件夹路径  
+                    string myDocumentsPath = "D:\\algorithm";
+                    // 检查文件夹是否存在如果不存在则创建  
+                    if (!Directory.Exists(myDocumentsPath))
                     {
-                        writer.WriteLine(p.X.ToString()+"\t" + p.Y.ToString());
+                        Directory.CreateDirectory(myDocumentsPath);
                     }
+          
+                    // 指定文件名和路径  
+                    string filePath = Path.Combine(myDocumentsPath, DateTime.Now.ToString("yyyyMMddHHmmssfff")+".txt");
+
+                    // 创建一个StreamWriter对象并将其与文本文件关联  
+                    using (StreamWriter writer = new StreamWriter(filePath))
+                    {
+                        // 循环写入所有点
+                        foreach (var p in AllPoints)
+                        {
+                            writer.WriteLine(p.X.ToString()+"\t" + p.Y.ToString());
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ErrorLog.Instance.WriteErrorLog("路径规划点位记录失败" + ex.ToString());
                 }
                 RoutePlan routePlan = new RoutePlan();
                 
@@ -417,7 +430,7 @@ namespace MibeTec
             // 计算夹角的余弦值  
             double cosTheta = dotProduct / (vector1.L2Norm() * vector2.L2Norm());
             // 从余弦值计算夹角（以弧度为单位）  
-            double theta = Math.Acos(cosTheta);
+            double theta = Math.Acos(Math.Max(-1.0, Math.Min(1.0, cosTheta)));
             // 将弧度转换为角度  
             return theta * (180.0 / Math.PI);
         }
@@ -497,10 +510,10 @@ namespace MibeTec
 
         public bool WriteImage(Camera image, string file_name)
         {
+            MvpImage m_image = null;
             try
             {
                 if (image == null) return false;
-                MvpImage m_image = new MvpImage();
                 m_image = image.ToMvpImage1();
                 m_image.MvpWriteImage(file_name);
                 m_image.Dispose();
@@ -508,6 +521,7 @@ namespace MibeTec
             }
             catch (Exception ex)
             {
+                m_image?.Dispose();
                 throw new ApplicationException(ex.ToString());
             }
         }

@@ -175,7 +175,7 @@ namespace MibeTec
 
                 double area = features[0];
 
-                MvpRegions rgn3 = new MvpRegions();
+                MvpRegions rgn3 = null;
 
                 if (area > 5)
                 {
@@ -197,7 +197,7 @@ namespace MibeTec
 
                 List<double> list = new List<double>();
 
-                MvpRegions rgn5 = new MvpRegions();
+                MvpRegions rgn5 = null;
 
                 if (start == 1)//左上
                 {
@@ -269,7 +269,7 @@ namespace MibeTec
                     rgn2.Dispose();
                     rgn3.Dispose();
                     rgn4.Dispose();
-                    rgn5.Dispose();
+                    rgn5?.Dispose();
 
                     throw new Exception("首点位置参数错误");
                 }
@@ -439,7 +439,9 @@ namespace MibeTec
                 {
                     MvpRegions temp = new MvpRegions();
                     temp.MvpGenRectangle2(row[i], col[i], an[i], pisx_x_distance, pisx_y_distance);
-                    region = region.MvpConcatRegion(temp);
+                    var t = region.MvpConcatRegion(temp);
+                    region.Dispose();
+                    region = t;
                     temp.Dispose();
                 }
 
@@ -451,7 +453,7 @@ namespace MibeTec
 
                 double area = features[0];
 
-                MvpRegions rgn3 = new MvpRegions();
+                MvpRegions rgn3 = null;
 
                 if (area > 5)
                 {
@@ -473,7 +475,7 @@ namespace MibeTec
 
                 List<double> list = new List<double>();
 
-                MvpRegions rgn5 = new MvpRegions();
+                MvpRegions rgn5 = null;
 
                 if (start == 1)//左上
                 {
@@ -545,7 +547,7 @@ namespace MibeTec
                     rgn2.Dispose();
                     rgn3.Dispose();
                     rgn4.Dispose();
-                    rgn5.Dispose();
+                    rgn5?.Dispose();
 
                     throw new Exception("首点位置参数错误");
                 }
