@@ -28,8 +28,8 @@ namespace JM1.Tests
             return (secondSolder ? img.Spot(60, 115 + shift, 9, 230) : img).Camera();
         }
 
-        static void SetSolderParams(double maxArea, string dir) => Assert.True(JM1Manager.Instance.SetAOIParams(
-            new List<double> { 100, maxArea, 5, 20, 0.5, 3, 3, 2, 5 },
+        static void SetSolderParams(double maxArea, string dir, double minCircularity = 0.5) => Assert.True(JM1Manager.Instance.SetAOIParams(
+            new List<double> { 100, maxArea, 5, 20, minCircularity, 3, 3, 2, 5 },
             new List<string> { "model.bmp", Path.Combine(dir, "pro1.bmp"), Path.Combine(dir, "pro2.bmp") },
             new List<Rectangle1> { new Rectangle1(5, 5, 115, 155) }));
 
@@ -55,6 +55,14 @@ namespace JM1.Tests
             Assert.True(File.Exists(path));
             Directory.Delete(Path.GetDirectoryName(path), true);
 
+            // 圆度下限 0.8：圆度按锡膏本身量，圆锡膏（约 0.95）通过，左焊盘上的三角形锡膏（约 0.6）报圆度错误
+            SetSolderParams(1000, Path.GetTempPath(), 0.8);
+            Assert.True(jm1.GetSolderCenter(SolderImage(0, true), "Cam1", Ruler, false, "", out _, out _, out _, out _, out error));
+            Assert.Equal(AOIErrorType.Normal, error);
+            var triangle = new DieImages(160, 120, 200).Rect(45, 30, 75, 60, 40).Rect(45, 100, 75, 130, 40).Polygon(new double[] { 50, 70, 70 }, new double[] { 45, 33, 57 }, 230).Spot(60, 115, 9, 230).Camera();
+            Assert.True(jm1.GetSolderCenter(triangle, "Cam1", Ruler, false, "", out _, out _, out _, out _, out error));
+            Assert.Equal(AOIErrorType.solderCircularityError, error);
+
             // 锡膏相对焊盘平移 (0.3, -0.2)：锡膏 Map 随之平移
             Assert.True(jm1.SetPadMap(PadMap()));
             Assert.True(jm1.CalSolderAffine(MapPoints, MapPoints.Select(p => new Point(p.X + 0.3, p.Y - 0.2)).ToList()));
@@ -69,6 +77,8 @@ namespace JM1.Tests
 
         [Theory]
         [InlineData(0, false, 1000, AOIErrorType.solderNumsError)]
+        // 左焊盘移出视野，只剩一块暗区域
+        [InlineData(-60, true, 1000, AOIErrorType.solderNumsError)]
         [InlineData(12, true, 1000, AOIErrorType.solderDisError)]
         [InlineData(0, true, 150, AOIErrorType.solderAreaError)]
         public void SolderFaultsAreReported(int shift, bool secondSolder, double maxArea, AOIErrorType expected)

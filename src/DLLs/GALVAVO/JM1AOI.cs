@@ -348,6 +348,15 @@ namespace GALVAVO
                 threRegion = image2.MvpBinaryThreshold(ESeparatemethodType.Isodata, ESeparateLighType.Dark, out int nThreshold);
                 //标记连通区域
                 connectRegion = threRegion.MvpConnection();
+                if (connectRegion.nRegions < 2)
+                {
+                    image1?.Dispose();
+                    image2?.Dispose();
+                    searchRoiSolder?.Dispose();
+                    threRegion?.Dispose();
+                    connectRegion?.Dispose();
+                    return AOIErrorType.solderNumsError;
+                }
                 //筛选面积最大连通区域
                 double[] area_tmp = connectRegion.MvpRegionFeatures(ERegionType.Area);
                 double maxValue = area_tmp.OrderByDescending(o => o).First();
@@ -471,11 +480,11 @@ namespace GALVAVO
                     //求取面积及半径
                     double[] row_tmp = null, col_tmp = null;
                     double[] row_tmp1 = null, col_tmp1 = null;
-                    var area1 = shapeRegion001.MvpAreaCenter(ref row_tmp, ref col_tmp);
-                    var area2 = shapeRegion002.MvpAreaCenter(ref row_tmp1, ref col_tmp1);
+                    var area1 = selectRegion001.MvpAreaCenter(ref row_tmp, ref col_tmp);
+                    var area2 = selectRegion002.MvpAreaCenter(ref row_tmp1, ref col_tmp1);
 
-                    shapeRegion001.MvpSmallestCircle(out double[] row1, out double[] column1, out double[] radius1);
-                    shapeRegion002.MvpSmallestCircle(out double[] row2, out double[] column2, out double[] radius2);
+                    selectRegion001.MvpSmallestCircle(out double[] row1, out double[] column1, out double[] radius1);
+                    selectRegion002.MvpSmallestCircle(out double[] row2, out double[] column2, out double[] radius2);
 
                     solderCircle.Add(new Circle(row1[0], column1[0], radius1[0]));
                     solderCircle.Add(new Circle(row2[0], column2[0], radius2[0]));
@@ -486,7 +495,9 @@ namespace GALVAVO
                         var ImageCrop = image2.MvpCropDomain();
                         ImageCrop.MvpWriteImage(_jm1SolderAOIParams.proImage1Path);
 
-                        image2 = image2.MvpPaintRegion(unionRegion02, new int[] { 140 }, ERegionFillType.Fill);
+                        var paintImage2 = image2.MvpPaintRegion(unionRegion02, new int[] { 140 }, ERegionFillType.Fill);
+                        image2.Dispose();
+                        image2 = paintImage2;
                         var Image2 = image2.MvpCropDomain();
                         Image2.MvpWriteImage(_jm1SolderAOIParams.proImage2Path);
                         var mvpImage3 = image1.MvpCopyImage();
@@ -517,8 +528,8 @@ namespace GALVAVO
                     }
 
                     //求取圆度
-                    var circularity1 = shapeRegion001.MvpRegionFeatures(ERegionType.Circularity);
-                    var circularity2 = shapeRegion002.MvpRegionFeatures(ERegionType.Circularity);
+                    var circularity1 = selectRegion001.MvpRegionFeatures(ERegionType.Circularity);
+                    var circularity2 = selectRegion002.MvpRegionFeatures(ERegionType.Circularity);
 
                     image1?.Dispose();
                     image2?.Dispose();
@@ -718,7 +729,9 @@ namespace GALVAVO
         //生成Wafer缺口图像与缺口的灰度特征
         bool GenFeatureImage(double[] rows, double[] cols, int Index, Point startpt, ref MvpImage dieImage, ref MvpImage featureImage)
         {
+            featureImage?.Dispose();
             featureImage = new MvpImage();
+            dieImage?.Dispose();
             dieImage = new MvpImage();
             var trainImage = new MvpImage();
             var smallFeaureImage = new MvpImage();
@@ -788,7 +801,9 @@ namespace GALVAVO
                             waferMap[i][j] = new RecheckDiePoint(findPoint.X, findPoint.Y, findPoint.State, findPoint.Angle);
 
                             var row = new MvpRegions(RowNum - i - 1, j, RowNum - i - 1, j);
-                            trainImage = trainImage.MvpPaintRegion(row, new int[] { 255 }, ERegionFillType.Fill);
+                            var paintImage = trainImage.MvpPaintRegion(row, new int[] { 255 }, ERegionFillType.Fill);
+                            trainImage.Dispose();
+                            trainImage = paintImage;
                             row.Dispose();
                         }
                         else
@@ -797,7 +812,7 @@ namespace GALVAVO
                         }
                         rowRealPoint = new RecheckDiePoint(waferMap[i][j].X + px * _jm1WaferMarkAOIParams.waferXDistance, waferMap[i][j].Y, false, 0);
                     }
-                    nextRowRealPoint = new RecheckDiePoint(waferMap[i][0].X, waferMap[i][3].Y + py * _jm1WaferMarkAOIParams.waferYDistance, false, 0);
+                    nextRowRealPoint = new RecheckDiePoint(waferMap[i][0].X, waferMap[i][0].Y + py * _jm1WaferMarkAOIParams.waferYDistance, false, 0);
                     var containsState = (int)Math.Floor(ColNum / 3.0);
                     for (var k = 0; k < containsState; k++)
                     {
@@ -809,9 +824,11 @@ namespace GALVAVO
                     }
                 }
 
+                dieImage.Dispose();
                 dieImage = trainImage.Clone();
                 smallFeaureImage.Dispose();
                 smallFeaureImage = trainImage.MvpZoomImageSize(400, 400, EMvpInterType.Bilinear);
+                featureImage.Dispose();
                 featureImage = smallFeaureImage.Clone();
                 trainImage.Dispose();
                 smallFeaureImage.Dispose();
@@ -830,12 +847,10 @@ namespace GALVAVO
         {
             grayMat = new int[25];
             int width, height;
+            var dataExaminner = new MvpImage();//sdk data
+            var featureImage = new MvpImage();
             try
             {
-                var dataExaminner = new MvpImage();//sdk data
-
-                var featureImage = new MvpImage();
-
                 ///dieImage 用于绘制
                 GenFeatureImage(rows, cols, Index, startpt, ref dataExaminner, ref featureImage);
 
@@ -898,6 +913,8 @@ namespace GALVAVO
             }
             catch (Exception ex)
             {
+                dataExaminner.Dispose();
+                featureImage.Dispose();
                 ErrorLog.Instance.WriteErrorLog("识别Wafer防呆Mark失败" + ex.ToString());
                 throw new Exception("识别Wafer防呆Mark失败");
             }
