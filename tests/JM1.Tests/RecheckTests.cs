@@ -34,6 +34,11 @@ namespace JM1.Tests
             Assert.Equal(14.1, res[3].CurPoint.X);
             Assert.Equal("计算die补偿值失败", Assert.Throws<Exception>(() =>
                 Jm.CalDieOffset(map, new double[0], new double[0], new double[0], 2, 3, 0.5, 0, 1, out _)).Message);
+
+            // 查找区域的下限低于网格下限：只查网格内的格子
+            var grid = new Grid(0, 0, 10, 10, 5, 5, new List<RecheckDiePoint> { new(1, 1, true, 0), new(9, 9, true, 0) });
+            Assert.Equal(1.0, grid.GetPointsInRegion(-5, -5, 2, 2).Single().X);
+            Assert.Equal(1.0, grid.GetPointsInRegionFirst(-5, 0, 2, 2).Single().X);
         }
 
         [Fact]

@@ -87,6 +87,22 @@ namespace JM1.Tests
             Assert.Equal($"{map[0][0].Y}\t{map[0][0].X}\tTrue\t", lines[1]);
             Assert.Equal($"{map[1][2].Y}\t{map[1][2].X}\tfalse\t", lines[1 + 2 * 4 + 1]); // 按列存储
             Assert.Equal(2, File.ReadAllLines(dir + "/outPATCH#WaferMap.txt").Length);
+
+            // 11 × 7：第 0、1 列只有第 0 行，满列区间为第 2–6 列；第 9 行右移 1/4 间距、第 10 行右移 1/2 间距，
+            // 第 3 列缺第 9 行的芯片。应从区间中点第 4 列排：第 10 行也进 Map
+            Clear();
+            dir = TemplateDir();
+            Assert.True(Jm.set_workarea(dir, 60, 40));
+            var dies = new List<Point>();
+            for (int i = 0; i < 11; i++)
+                for (int j = 0; j < 7; j++)
+                    if ((i == 0 || j >= 2) && !(i == 9 && j == 3)) dies.Add(new Point(10 + P * j + (i == 9 ? P / 4 : i == 10 ? P / 2 : 0), 20 + P * i));
+            Assert.True(Jm.gen_wafer_map_x(dir, new double[0], new double[0], new double[0], dies.Select(p => p.Y).ToArray(),
+                dies.Select(p => p.X).ToArray(), new double[dies.Count], 0, P, P, 11, 7, 20, 10, 0.05, 1, 0));
+            Jm.GetMap(out map, out patch, out _);
+            Assert.Equal(56, map.Values.Sum(r => r.Values.Count(d => d.State)));
+            Near(new Point(10 + P * 3 + P / 2, 70), map[10][3], true);
+            Assert.Empty(patch);
         }
 
         [Theory]
@@ -198,6 +214,21 @@ namespace JM1.Tests
             Assert.Empty(gen.PatchPos);
             Assert.True(gen.SaveMapFile(gen.UpMap, 3, 4, dir + "/byx"));
             Assert.Equal("45\t40\tfalse\t", File.ReadAllLines(dir + "/byx#WaferMap.txt")[2]);
+
+            // 从第 0 列开始排得到同一 Map；列号等于列数则超范围
+            var byIndex = new GenCroodMap();
+            Assert.True(byIndex.GenWaferMapByXInPut(dir, dies, 0, P, P, 3, 4, 50, 40, 0));
+            Assert.Equal(11, byIndex.UpMap.Values.Sum(r => r.Values.Count(d => d.State)));
+            Near(new Point(25, 40), byIndex.UpMap[2][3], true);
+            Assert.Contains("坐标搜索Index超范围", Assert.Throws<ApplicationException>(() => byIndex.GenWaferMapByXInPut(dir, dies, 0, P, P, 3, 4, 50, 40, 4)).Message);
+
+            // 3 列的 Map：首行只找到 3 颗，第 0 行照样写入，第 4 列的芯片留作补片
+            var mid = new GenCroodMap();
+            Assert.True(mid.GenWaferMapByXMid(dir, dies, 0, P, P, 3, 3, 50, 40));
+            Near(new Point(40, 50), mid.UpMap[0][0], true);
+            Near(new Point(40, 45), mid.UpMap[1][0], false);
+            Near(new Point(30, 40), mid.UpMap[2][2], true);
+            Assert.Equal(3, mid.PatchPos.Count);
         }
 
         [Fact]
@@ -215,7 +246,10 @@ namespace JM1.Tests
                 Jm.RemoveDuplicates(empty, zero, zero, zero, one, one, zero, 0, 0.05, 1, 20, 20, out _)).Message);
             var pts = new List<RecheckDiePoint> { new RecheckDiePoint(0, 0, true, 0) };
             Assert.True(Jm.GenWaferMap(pts, P, P, 10, 10, new Point(0, 0)));
-            Assert.Equal("map图生成失败", Assert.Throws<Exception>(() => Jm.GenWaferMap(pts, P, P, 10, 10, new Point(0, 0))).Message);
+            Assert.True(Jm.GenWaferMap(pts, P, P, 10, 10, new Point(0, 0)));   // 再次生成：Map 重新建立
+            Jm.GetMap(out var map, out _, out _);
+            Assert.Equal(1, map.Values.Sum(r => r.Values.Count(d => d.State)));
+            Assert.Equal("map图生成失败", Assert.Throws<Exception>(() => Jm.GenWaferMap(null, P, P, 10, 10, new Point(0, 0))).Message);
         }
     }
 }

@@ -582,8 +582,9 @@ namespace GALVAVO
                             startpt = dievision;
                             Rownnum = Position + 1;
                             Columnnum = UpColNumber - Position - 1;
-                            Rown = -1;
                         }
+                        //无论首行找到几颗，都从第 0 行开始写 Map
+                        Rown = -1;
                         Changedir = true;
                     }
                     else
@@ -618,7 +619,7 @@ namespace GALVAVO
         {
             try
             {
-                if (startIndex<0 || startIndex > UpColNumber)
+                if (startIndex<0 || startIndex >= UpColNumber)
                 {
                     throw new ApplicationException("坐标搜索Index超范围" );
                 }
@@ -699,7 +700,7 @@ namespace GALVAVO
                         if (list3.Count > 3)
                         {
                             Position = startIndex;
-                            RecheckDiePoint dievision = list2[Position - 1];
+                            RecheckDiePoint dievision = Position > 0 ? list2[Position - 1] : list1[0];
                             for (int j = 0; j < Position; j++)
                             {
                                 if (list2[Position - 1 - j].State)
@@ -712,8 +713,9 @@ namespace GALVAVO
                             startpt = dievision;
                             Rownnum = Position + 1;
                             Columnnum = UpColNumber - Position - 1;
-                            Rown = -1;
                         }
+                        //无论首行找到几颗，都从第 0 行开始写 Map
+                        Rown = -1;
                         Changedir = true;
                     }
                     else
@@ -993,7 +995,7 @@ namespace GALVAVO
                 if (TrueRegion.Count== 0)
                     return false;
 
-                double centerIndex = TrueRegion.OrderByDescending(e=>e[1]).First().Average();
+                double centerIndex = TrueRegion.OrderByDescending(e=>e[1]).Select(e => e[0] + e[1] / 2.0).First();
                 index = LogicBools1.Select((value, i) => new { Value = value, Index = i })
                                .Where(x => x.Value == true)
                                .OrderBy(x => Math.Abs(x.Index - centerIndex))
@@ -1113,6 +1115,7 @@ namespace GALVAVO
                 double _searchx = UpColDistance / 2.5;
                 double _searchy = UpRowDistance / 2.5;
 
+                UpMap = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
                 Enumerable.Range(-downSearchNum, upSearchNum * 2).ToList().ForEach(i =>
                 {
                     UpMap.Add(i, new Dictionary<int, RecheckDiePoint>());
@@ -1230,9 +1233,9 @@ namespace GALVAVO
                     File.Delete(configMapPath1);
                 }
                 //文件流，创建文件
-                FileStream fsMap1 = new FileStream(configMapPath1, FileMode.Create);
+                using FileStream fsMap1 = new FileStream(configMapPath1, FileMode.Create);
                 //文件写入
-                StreamWriter swMap1 = new StreamWriter(fsMap1, System.Text.Encoding.UTF8);
+                using StreamWriter swMap1 = new StreamWriter(fsMap1, System.Text.Encoding.UTF8);
                 //添加标题
                 swMap1.WriteLine("行坐标" + "\t" + "列坐标" + "\t" + "前状态");
                 swMap1.Flush();

@@ -133,9 +133,10 @@ namespace GALVAVO.JM1Params
             var maxColIndex = (int)Math.Floor((xMax - minX) / cellWidth);
 
 
-            for (int i = minRowIndex; i <= maxRowIndex && i < numRows; i++)
+            // 区域超出网格下限时只查网格内的格子
+            for (int i = Math.Max(minRowIndex, 0); i <= maxRowIndex && i < numRows; i++)
             {
-                for (int j = minColIndex; j <= maxColIndex && j < numCols; j++)
+                for (int j = Math.Max(minColIndex, 0); j <= maxColIndex && j < numCols; j++)
                 {
                     var cell = cells[i, j];
                     foreach (var point in cell)
@@ -161,9 +162,10 @@ namespace GALVAVO.JM1Params
             int maxColIndex = (int)Math.Floor((xMax - minX) / cellWidth);
 
 
-            for (int i = minRowIndex; i <= maxRowIndex && i < numRows; i++)
+            // 区域超出网格下限时只查网格内的格子
+            for (int i = Math.Max(minRowIndex, 0); i <= maxRowIndex && i < numRows; i++)
             {
-                for (int j = minColIndex; j <= maxColIndex && j < numCols; j++)
+                for (int j = Math.Max(minColIndex, 0); j <= maxColIndex && j < numCols; j++)
                 {
                     var cell = cells[i, j];
                     foreach (var point in cell)
@@ -403,6 +405,14 @@ namespace GALVAVO.JM1Params
                             }
                             cell[z].X = ptPNew.X;
                             cell[z].Y = ptPNew.Y;
+                            cell[z].Angle = ptPNew.Angle;
+                            //合并后的点落到别的格子时移过去，按坐标的查找与删除才能找到它
+                            var merged = cell[z];
+                            if ((int)Math.Floor((merged.Y - minY) / cellHeight) != i || (int)Math.Floor((merged.X - minX) / cellWidth) != j)
+                            {
+                                cell.RemoveAt(z--);
+                                AddPoint(merged);
+                            }
                         }
                     }
                 }

@@ -100,7 +100,7 @@ namespace GALVAVO.Recheck
                 //移除两个集合里面的相同点
                 RemoveSamePtByGrid(edgediepoints, threshold, out var Flag, out List<RecheckDiePoint> pts);
                 indiepoints.AddRange(new List<RecheckDiePoint>(pts));
-                indiepoints.OrderBy(p => p.Y);
+                indiepoints = indiepoints.OrderBy(p => p.Y).ToList();
                 for (int row = 0; row < RowNumber; row++)
                 {
                     var colDict = new Dictionary<int, RecheckDiePoint>();
@@ -144,7 +144,7 @@ namespace GALVAVO.Recheck
                 RemoveSamePtByGrid(edgediepoints, threshold, out var Flag, out List<RecheckDiePoint> pts);
                 indiepoints.AddRange(new List<RecheckDiePoint>(pts));
                 List<RecheckDiePoint> listall = new List<RecheckDiePoint>(indiepoints.Where(p1 => existpt.All(p2 => Distance(p1, p2) >= threshold)).ToList());
-                listall.OrderBy(p => p.Y);
+                listall = listall.OrderBy(p => p.Y).ToList();
 
                 for (int row = 0; row < RowNumber; row++)
                 {
