@@ -204,7 +204,7 @@ namespace GALVAVO.VisionModule
             try
             {
                 mean = Statistics.Mean(Offset);
-                max_offset = Offset.Max();
+                max_offset = Offset.Max(o => Math.Abs(o));// 最大偏差取绝对值最大者
                 deviation = Statistics.PopulationVariance(Offset);
                 return true;
             }

@@ -16,12 +16,13 @@ namespace GALVAVO.SemiCalib
         }
         private double[] _lowsemi_block_affine = new double[] { 1, 0, 0, 0, 1, 0 };
 
-        public double m0 = 0;
-        public double m1 = 0;
-        public double m2 = 0;
-        public double m3 = 0;
-        public double m4 = 0;
-        public double m5 = 0;
+        // m0~m5 即仿射矩阵的六项（供 XML 保存/载入），与 LowSemi2Block 共用同一数组
+        public double m0 { get { return _lowsemi_block_affine[0]; } set { _lowsemi_block_affine[0] = value; } }
+        public double m1 { get { return _lowsemi_block_affine[1]; } set { _lowsemi_block_affine[1] = value; } }
+        public double m2 { get { return _lowsemi_block_affine[2]; } set { _lowsemi_block_affine[2] = value; } }
+        public double m3 { get { return _lowsemi_block_affine[3]; } set { _lowsemi_block_affine[3] = value; } }
+        public double m4 { get { return _lowsemi_block_affine[4]; } set { _lowsemi_block_affine[4] = value; } }
+        public double m5 { get { return _lowsemi_block_affine[5]; } set { _lowsemi_block_affine[5] = value; } }
         public ProductCalib()
         { }
         public ProductCalib(double[] lowsemi_block_affine)

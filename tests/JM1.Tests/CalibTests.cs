@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Xml.Serialization;
+using GALVAVO.SemiCalib;
 using GALVAVO.VisionModule;
 using MibeTec;
 using SemiconductorVisionAlgorithm.SemiParams;
@@ -78,6 +80,13 @@ namespace JM1.Tests
             Assert.Equal(6, real.X, 9);
             Assert.Equal(11, real.Y, 9);
             Assert.True(jm1.cal_needle_affine(src, dst));
+
+            // 下基板仿射存成 XML 再读回，矩阵不丢
+            var serializer = new XmlSerializer(typeof(ProductCalib));
+            var xml = new StringWriter();
+            serializer.Serialize(xml, new ProductCalib(new double[] { 2, -1, 3, 1, 1, -1 }));
+            var back = (ProductCalib)serializer.Deserialize(new StringReader(xml.ToString()));
+            Assert.Equal(new double[] { 2, -1, 3, 1, 1, -1 }, back.LowSemi2Block);
 
             Assert.True(jm1.hom_mat_invert(new double[] { 2, -1, 3, 1, 1, -1 }, out double[] inv));
             Assert.Equal(5, inv[0] * 6 + inv[1] * 11 + inv[2], 9);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GALVAVO.JM1Params;
@@ -60,6 +61,11 @@ namespace JM1.Tests
             string xml = File.ReadAllText(dir + "\\visionCalib.xml");
             Assert.Contains("<b2>0.25</b2>", xml);
 
+            // 只有一行（1×2）的晶圆台标定网格
+            string motion = "1\t2\t\n0\t0\t0\t0\t\n10\t0\t10\t0\t\n";
+            File.WriteAllText(Path.Combine(dir, "WaferStageCalibParams.txt"), "真值到Wafer龙门仿射矩阵:\t1\t0\t0\t0\t1\t0\nWafer龙门到真值仿射矩阵:\t1\t0\t0\t0\t1\t0\n标定RowDistance:\t10\n标定ColDistance:\t10\n");
+            File.WriteAllText(Path.Combine(dir, "WaferStageCalib#Motion .txt"), motion);
+
             CalFusion(5);
             Assert.True(jm1.Load(dir));
             Assert.True(jm1.get_ws_pos("Cam1", "Cam1", new Point(50, 0), new Point(5, 5), out Point ws));
@@ -67,6 +73,15 @@ namespace JM1.Tests
             Assert.Equal(8, ws.Y, 9);
             Assert.True(jm1.Save(dir2));
             Assert.Equal(xml, File.ReadAllText(dir2 + "\\visionCalib.xml"));
+            Assert.Equal(motion, File.ReadAllText(Path.Combine(dir2, "WaferStageCalib#Motion .txt")));
+
+            // 同一个融合对象载入两次：X11 位置不重复，夹具区右端（X=100）取第二张表
+            var fusion = new WaferStageFusion();
+            Assert.True(fusion.Load(dir));
+            Assert.True(fusion.Load(dir));
+            Assert.True(fusion.GetWsPos("Cam1", "Cam1", new Point(100, 0), new Point(5, 5), out ws));
+            Assert.Equal(8, ws.X, 9);
+            Assert.Equal(9, ws.Y, 9);
         }
 
         [Fact]
@@ -110,10 +125,17 @@ namespace JM1.Tests
             fusion.Set(5, centreRuler.Select(move).ToList(), centreRuler);
 
             string dir = DieImages.NewFolder();
-            fusion.Save(dir);
             var loaded = new MotionFusion();
-            loaded.Load(dir);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // 小数点为逗号的机台
+            try
+            {
+                fusion.Save(dir);
+                loaded.Load(dir);
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
             Assert.Equal(fusion.Area3Ruler.Select(p => p.Y), loaded.Area3Ruler.Select(p => p.Y));
+            Assert.Equal(fusion.CenterReal.Select(p => p.X), loaded.CenterReal.Select(p => p.X));
 
             Assert.True(loaded.AutoSelectPt("Cam1", "Cam1", "Cam1", "Cam1", out var resRuler, out var resReal));
             Assert.Equal(16, resReal.Count);

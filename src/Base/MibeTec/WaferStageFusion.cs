@@ -204,7 +204,7 @@ namespace GALVAVO.VisionModule
                     {
                         for (int j = 0; j < cols; j++)
                         {
-                            writer.Write($"{initialwsPos[i, j].X},{initialwsPos[i, j].Y}");
+                            writer.Write(FormattableString.Invariant($"{initialwsPos[i, j].X},{initialwsPos[i, j].Y}"));
                             if (j < cols - 1)
                             {
                                 writer.Write(" ");
@@ -241,7 +241,7 @@ namespace GALVAVO.VisionModule
                         {
                             for (int j = 0; j < cols; j++)
                             {
-                                writer.Write($"{array[i, j].X},{array[i, j].Y}");
+                                writer.Write(FormattableString.Invariant($"{array[i, j].X},{array[i, j].Y}"));
                                 if (i < rows - 1 || j < cols - 1)
                                     writer.Write(";");  // 使用 ';' 作为元素的分隔符
                             }
@@ -343,7 +343,7 @@ namespace GALVAVO.VisionModule
                     for (int j = 0; j < numCols; j++)
                     {
                         string[] values = pts[j].Split(',');
-                        newWsPos[i, j] = new Point { X = double.Parse(values[0]), Y = double.Parse(values[1]) };
+                        newWsPos[i, j] = new Point { X = double.Parse(values[0], CultureInfo.InvariantCulture), Y = double.Parse(values[1], CultureInfo.InvariantCulture) };
                     }
                 }
                 initialwsPos = newWsPos;
@@ -356,6 +356,7 @@ namespace GALVAVO.VisionModule
                     return false;
                 }
                 string[] x11PosLines = File.ReadAllLines(x11PosFile);
+                x11Pos = new List<double>();  // 重新载入：不在旧列表（可能是调用方传入的列表）上追加
                 foreach (string line in x11PosLines)
                 {
                     x11Pos.Add(double.Parse(line, CultureInfo.InvariantCulture));
@@ -385,7 +386,7 @@ namespace GALVAVO.VisionModule
                     for (int i = 0; i < numPoints; i++)
                     {
                         string[] values = arrayValues[i].Split(',');
-                        array[i / size, i % size] = new Point { X = double.Parse(values[0]), Y = double.Parse(values[1]) };
+                        array[i / size, i % size] = new Point { X = double.Parse(values[0], CultureInfo.InvariantCulture), Y = double.Parse(values[1], CultureInfo.InvariantCulture) };
                     }
 
                     table[key] = array;

@@ -113,9 +113,9 @@ namespace GALVAVO.VisionModule
                 {
                     rowIndex = 0;
                 }
-                if (colIndex >= _truthTableItemDir[1].Count)
+                if (colIndex >= _truthTableItemDir[0].Count)
                 {
-                    colIndex = _truthTableItemDir[1].Count - 1;
+                    colIndex = _truthTableItemDir[0].Count - 1;
                 }
                 else if (colIndex < 0)
                 {
@@ -225,7 +225,7 @@ namespace GALVAVO.VisionModule
             try
             {
                 mean = MathNet.Numerics.Statistics.Statistics.Mean(Offset);
-                max_offset = Offset.Max();
+                max_offset = Offset.Max(o => Math.Abs(o));// 最大偏差取绝对值最大者
                 deviation = MathNet.Numerics.Statistics.Statistics.PopulationVariance(Offset);
 
                 return true;
@@ -259,9 +259,9 @@ namespace GALVAVO.VisionModule
                 {
                     rowIndex = 0;
                 }
-                if (colIndex >= _truthTableItemDir[1].Count)
+                if (colIndex >= _truthTableItemDir[0].Count)
                 {
-                    colIndex = _truthTableItemDir[1].Count - 1;
+                    colIndex = _truthTableItemDir[0].Count - 1;
                 }
                 else if (colIndex < 0)
                 {
@@ -310,10 +310,10 @@ namespace GALVAVO.VisionModule
                 File.Create(affineFile).Close();
                 using (outfile = new StreamWriter(affineFile, true))//参数写入文件
                 {
-                    outfile.WriteLine(_truthTableItemDir.Count().ToString() + "\t" + _truthTableItemDir[1].Count().ToString() + "\t");
+                    outfile.WriteLine(_truthTableItemDir.Count().ToString() + "\t" + _truthTableItemDir[0].Count().ToString() + "\t");
                     for (int i = 0; i < _truthTableItemDir.Count(); i++)
                     {
-                        for (int j = 0; j < _truthTableItemDir[1].Count(); j++)
+                        for (int j = 0; j < _truthTableItemDir[0].Count(); j++)
                         {
                             outfile.WriteLine(_truthTableItemDir[i][j].RulerX.ToString() + "\t" + _truthTableItemDir[i][j].RulerY.ToString() 
                                 + "\t" + _truthTableItemDir[i][j].RealX.ToString() + "\t" + _truthTableItemDir[i][j].RealY.ToString() + "\t");

@@ -1,6 +1,7 @@
 using MvkDotNet;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
@@ -131,10 +132,10 @@ namespace GALVAVO.VisionModule
         {
             using var sw = new StreamWriter(path);
             sw.WriteLine("# REAL");
-            foreach (var p in real) sw.WriteLine($"{p.X},{p.Y}");
+            foreach (var p in real) sw.WriteLine(FormattableString.Invariant($"{p.X},{p.Y}"));
             sw.WriteLine("---");
             sw.WriteLine("# RULER");
-            foreach (var p in ruler) sw.WriteLine($"{p.X},{p.Y}");
+            foreach (var p in ruler) sw.WriteLine(FormattableString.Invariant($"{p.X},{p.Y}"));
         }
 
         private void LoadOne(string path,
@@ -154,7 +155,7 @@ namespace GALVAVO.VisionModule
                 if (l.StartsWith("---")) { target = ruler; continue; }
 
                 var p = l.Split(',');
-                target.Add(new SemiconductorVisionAlgorithm.SemiParams.Point(double.Parse(p[0]), double.Parse(p[1])));
+                target.Add(new SemiconductorVisionAlgorithm.SemiParams.Point(double.Parse(p[0], CultureInfo.InvariantCulture), double.Parse(p[1], CultureInfo.InvariantCulture)));
             }
         }
 
