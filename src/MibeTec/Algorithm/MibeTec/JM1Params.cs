@@ -408,7 +408,7 @@ namespace GALVAVO.JM1Params
                             cell[z].Angle = ptPNew.Angle;
                             //合并后的点落到别的格子时移过去，按坐标的查找与删除才能找到它
                             var merged = cell[z];
-                            if ((int)Math.Floor((merged.Y - minY) / cellHeight) != i || (int)Math.Floor((merged.X - minX) / cellWidth) != j)
+                            if (GetRowIndex(merged.Y) != i || GetColumnIndex(merged.X) != j)
                             {
                                 cell.RemoveAt(z--);
                                 AddPoint(merged);
