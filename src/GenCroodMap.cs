@@ -96,7 +96,7 @@ namespace GALVAVO
         }
 
 
-        internal bool RotatePointsTEST1(string file_dirctory, List<RecheckDiePoint> points, double angle, out List<RecheckDiePoint> rotatedPoints, out Point rotateCenter)
+        internal bool RotatePoints(string file_dirctory, List<RecheckDiePoint> points, double angle, out List<RecheckDiePoint> rotatedPoints, out Point rotateCenter)
         {
             rotatedPoints = new List<RecheckDiePoint>();
             rotateCenter = new Point();
@@ -398,7 +398,7 @@ namespace GALVAVO
 
                 }
                 List<RecheckDiePoint> rotatepatch = new List<RecheckDiePoint>(PatchGridRotation.GetAllPoints());
-                RotatePointsTEST1(file_dirctory,rotatepatch ,-angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
+                RotatePoints(file_dirctory,rotatepatch ,-angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
                 PatchPos = new List<RecheckDiePoint>(EXP2);
                 return true;
             }
@@ -479,7 +479,7 @@ namespace GALVAVO
 
                 }
                 List<RecheckDiePoint> rotatepatch = new List<RecheckDiePoint>(PatchGridRotation.GetAllPoints());
-                RotatePointsTEST1(file_dirctory, rotatepatch, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
+                RotatePoints(file_dirctory, rotatepatch, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
                 PatchPos = new List<RecheckDiePoint>(EXP2);
                 return true;
             }
@@ -605,7 +605,7 @@ namespace GALVAVO
                     }
                 }
                 List<RecheckDiePoint> rotatepatch = new List<RecheckDiePoint>(PatchGridRotation.GetAllPoints());
-                RotatePointsTEST1(file_dirctory,rotatepatch, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
+                RotatePoints(file_dirctory,rotatepatch, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
                 PatchPos = new List<RecheckDiePoint>(EXP2); 
                 return true;
             }
@@ -737,7 +737,7 @@ namespace GALVAVO
                 }
                 Debug.WriteLine(DateTime.Now.ToString() + ":按X方向排序搜索成功");
                 List<RecheckDiePoint> rotatepatch = new List<RecheckDiePoint>(PatchGridRotation.GetAllPoints());
-                RotatePointsTEST1(file_dirctory,rotatepatch, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
+                RotatePoints(file_dirctory,rotatepatch, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
                 PatchPos = new List<RecheckDiePoint>(EXP2);
                 Debug.WriteLine(DateTime.Now.ToString() + ":多余补打点保存成功");
                 return true;
@@ -1089,7 +1089,7 @@ namespace GALVAVO
                 else
                     ReMap = ReMap.OrderByDescending(e => e[0].Y).ToList();
 
-                RotatePointsTEST1(file_dirctory, PatchPt, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
+                RotatePoints(file_dirctory, PatchPt, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
                 PatchPt = new List<RecheckDiePoint>(EXP2);
 
                 return true;
