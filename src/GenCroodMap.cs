@@ -398,8 +398,8 @@ namespace GALVAVO
 
                 }
                 List<RecheckDiePoint> rotatepatch = new List<RecheckDiePoint>(PatchGridRotation.GetAllPoints());
-                RotatePoints(file_dirctory,rotatepatch ,-angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
-                PatchPos = new List<RecheckDiePoint>(EXP2);
+                RotatePoints(file_dirctory,rotatepatch ,-angle, out List<RecheckDiePoint> patchPoints, out _);
+                PatchPos = new List<RecheckDiePoint>(patchPoints);
                 return true;
             }
             catch (Exception e)
@@ -479,8 +479,8 @@ namespace GALVAVO
 
                 }
                 List<RecheckDiePoint> rotatepatch = new List<RecheckDiePoint>(PatchGridRotation.GetAllPoints());
-                RotatePoints(file_dirctory, rotatepatch, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
-                PatchPos = new List<RecheckDiePoint>(EXP2);
+                RotatePoints(file_dirctory, rotatepatch, -angle, out List<RecheckDiePoint> patchPoints, out _);
+                PatchPos = new List<RecheckDiePoint>(patchPoints);
                 return true;
             }
             catch (Exception e)
@@ -605,8 +605,8 @@ namespace GALVAVO
                     }
                 }
                 List<RecheckDiePoint> rotatepatch = new List<RecheckDiePoint>(PatchGridRotation.GetAllPoints());
-                RotatePoints(file_dirctory,rotatepatch, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
-                PatchPos = new List<RecheckDiePoint>(EXP2); 
+                RotatePoints(file_dirctory,rotatepatch, -angle, out List<RecheckDiePoint> patchPoints, out _);
+                PatchPos = new List<RecheckDiePoint>(patchPoints); 
                 return true;
             }
             catch (Exception e)
@@ -737,8 +737,8 @@ namespace GALVAVO
                 }
                 Debug.WriteLine(DateTime.Now.ToString() + ":按X方向排序搜索成功");
                 List<RecheckDiePoint> rotatepatch = new List<RecheckDiePoint>(PatchGridRotation.GetAllPoints());
-                RotatePoints(file_dirctory,rotatepatch, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
-                PatchPos = new List<RecheckDiePoint>(EXP2);
+                RotatePoints(file_dirctory,rotatepatch, -angle, out List<RecheckDiePoint> patchPoints, out _);
+                PatchPos = new List<RecheckDiePoint>(patchPoints);
                 Debug.WriteLine(DateTime.Now.ToString() + ":多余补打点保存成功");
                 return true;
             }
@@ -782,15 +782,15 @@ namespace GALVAVO
                         PatchPos.Add(new RecheckDiePoint(EdgeptCol[i], EdgeptRow[i], true,EdgeptAngle[i]));
                     }
                 }
-                RemoveSamePtByGrid(file_dirctory,PatchPos, dis_threshold, firstposrow, firstposcol, out bool Flag, out List<RecheckDiePoint> EXP2);
-                PatchPos = EXP2;
-                RemoveSamePtByGrid(file_dirctory,list1, dis_threshold, firstposrow, firstposcol, out bool Flag1, out List<RecheckDiePoint> EXP3);
+                RemoveSamePtByGrid(file_dirctory,PatchPos, dis_threshold, firstposrow, firstposcol, out bool Flag, out List<RecheckDiePoint> uniquePatch);
+                PatchPos = uniquePatch;
+                RemoveSamePtByGrid(file_dirctory,list1, dis_threshold, firstposrow, firstposcol, out bool Flag1, out List<RecheckDiePoint> uniqueEdge);
                 Debug.WriteLine(DateTime.Now.ToString() + ":区域内坐标点去重成功");
 
                 RemovePatchExcepetPt(UpthreAngle, angle_threshold);
                 Debug.WriteLine(DateTime.Now.ToString() + ":移除补打点中的角度异常点成功");
                  EXP = new List<RecheckDiePoint>(list0);
-                EXP.AddRange(new List<RecheckDiePoint>(EXP3));
+                EXP.AddRange(new List<RecheckDiePoint>(uniqueEdge));
             }
             catch (Exception e)
             {
@@ -834,13 +834,13 @@ namespace GALVAVO
                     }
                 }
                 RemoveSamePtPatch(dis_threshold, out bool Flag);
-                RemoveSamePtByGridCircle(file_dirctory, list1, dis_threshold, wafersizeX, wafersizeY, out bool Flag1, out List<RecheckDiePoint> EXP3);
+                RemoveSamePtByGridCircle(file_dirctory, list1, dis_threshold, wafersizeX, wafersizeY, out bool Flag1, out List<RecheckDiePoint> uniqueEdge);
                 Debug.WriteLine(DateTime.Now.ToString() + ":区域内坐标点去重成功");
                 RemovePatchExcepetPt(UpthreAngle, angle_threshold);
                 Debug.WriteLine(DateTime.Now.ToString() + ":移除补打点中的角度异常点成功");
 
                 EXP = new List<RecheckDiePoint>(list0);
-                EXP.AddRange(new List<RecheckDiePoint>(EXP3));
+                EXP.AddRange(new List<RecheckDiePoint>(uniqueEdge));
             }
             catch (Exception e)
             {
@@ -1089,8 +1089,8 @@ namespace GALVAVO
                 else
                     ReMap = ReMap.OrderByDescending(e => e[0].Y).ToList();
 
-                RotatePoints(file_dirctory, PatchPt, -angle, out List<RecheckDiePoint> EXP2, out Point rotateCenter1);
-                PatchPt = new List<RecheckDiePoint>(EXP2);
+                RotatePoints(file_dirctory, PatchPt, -angle, out List<RecheckDiePoint> patchPoints, out _);
+                PatchPt = new List<RecheckDiePoint>(patchPoints);
 
                 return true;
             }
