@@ -930,24 +930,24 @@ namespace GALVAVO
                     List<RecheckDiePoint> list1 = new List<RecheckDiePoint>();
 
                     RecheckDiePoint currert_step_start_point = new RecheckDiePoint(startpts[Rown].X, startpts[Rown].Y, startpts[Rown].State, startpts[Rown].Angle);
-                    int Goo1 = 0;
-                    int Bad1 = 0;
+                    int trueNum = 0;
+                    int falseCount = 0;
                     for (int Col = 0; Col < UpRowNumber; Col++)
                     {
                         RecheckDiePoint rotate_point = PatchGridRotation.GetPointsInRegionFirstAndDelete(currert_step_start_point.X - x0, currert_step_start_point.Y - y0, currert_step_start_point.X + x0, currert_step_start_point.Y + y0);
                         if (rotate_point.State)
                         {
                             currert_step_start_point = new RecheckDiePoint(rotate_point.X, rotate_point.Y + Ydir * UpRowDistance, rotate_point.State, rotate_point.Angle);
-                            Goo1 += 1;
-                            Bad1 = 0;
+                            trueNum += 1;
+                            falseCount = 0;
                         }
                         else
                         {
-                            if ((++Bad1) > thrFalseMaxNum) break;
+                            if ((++falseCount) > thrFalseMaxNum) break;
                             currert_step_start_point = new RecheckDiePoint(currert_step_start_point.X, currert_step_start_point.Y + Ydir * UpRowDistance, false, startpt.Angle);
                         }
                     }
-                    trueCounts.Add(Goo1);
+                    trueCounts.Add(trueNum);
                 }
 
                 int maxNumInCol = trueCounts.Max();
