@@ -348,7 +348,7 @@ namespace GALVAVO
                     });
                 });
 
-                Point _rotateCenter = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
+                Point rotatedFirstPos = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
                 GetWorkArea(file_dirctory,Xdir, Ydir, FirstPosRow_Rotation, FirstPosCol_Rotation, out Rectangle1 rect);
                 RecheckDiePoint startpt = new RecheckDiePoint();
                 double x0 = UpColDistance / 2.5;
@@ -361,7 +361,7 @@ namespace GALVAVO
 
                 for (int Rown = 0; Rown < UpColNumber; Rown++)
                 {
-                    if (Rown == 0) startpt = new RecheckDiePoint(_rotateCenter.X, _rotateCenter.Y, true,0);
+                    if (Rown == 0) startpt = new RecheckDiePoint(rotatedFirstPos.X, rotatedFirstPos.Y, true,0);
                     RecheckDiePoint currert_step_start_point = new RecheckDiePoint(startpt.X, startpt.Y, true,0);
                     for (int Coln = 0; Coln < UpRowNumber; Coln++)
                     {
@@ -428,7 +428,7 @@ namespace GALVAVO
                     });
                 });
     
-                Point _rotateCenter = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
+                Point rotatedFirstPos = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
                 GetWorkArea(file_dirctory,Xdir, Ydir, FirstPosRow_Rotation, FirstPosCol_Rotation, out Rectangle1 rect);
                 RecheckDiePoint startpt = new RecheckDiePoint();
                 double x0 = UpColDistance / 2.5;
@@ -442,7 +442,7 @@ namespace GALVAVO
                 for (int Rown = 0; Rown < UpRowNumber; Rown++)
                 {
                     if (Rown == 0)
-                       startpt = new RecheckDiePoint(_rotateCenter.X, _rotateCenter.Y, true,0);
+                       startpt = new RecheckDiePoint(rotatedFirstPos.X, rotatedFirstPos.Y, true,0);
                     RecheckDiePoint currert_step_start_point = new RecheckDiePoint(startpt.X, startpt.Y, true,0);
                     for (int Coln = 0; Coln < UpColNumber; Coln++)
                     {
@@ -509,7 +509,7 @@ namespace GALVAVO
                     });
                 });
 
-                Point _rotateCenter = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
+                Point rotatedFirstPos = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
                 GetWorkArea(file_dirctory,Xdir, Ydir, FirstPosRow_Rotation, FirstPosCol_Rotation, out Rectangle1 rect);
                 RecheckDiePoint startpt = new RecheckDiePoint();
                 double x0 = UpColDistance / 2.5;
@@ -523,7 +523,7 @@ namespace GALVAVO
                 int Columnnum = UpColNumber - 1;
                 bool Changedir = false;
                 int Position = 0;
-                startpt = new RecheckDiePoint(_rotateCenter.X, _rotateCenter.Y, true,0);
+                startpt = new RecheckDiePoint(rotatedFirstPos.X, rotatedFirstPos.Y, true,0);
                 for (int Rown = 0; Rown < UpRowNumber; Rown++)
                 {
                     List<RecheckDiePoint> list1 = new List<RecheckDiePoint>();
@@ -639,7 +639,7 @@ namespace GALVAVO
                     });
                 });
 
-                Point _rotateCenter = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
+                Point rotatedFirstPos = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
                 GetWorkArea(file_dirctory,Xdir, Ydir, FirstPosRow_Rotation, FirstPosCol_Rotation, out Rectangle1 rect);
                 RecheckDiePoint startpt = new RecheckDiePoint();
                 double x0 = UpColDistance / 2.5;
@@ -654,7 +654,7 @@ namespace GALVAVO
                 int Columnnum = UpColNumber - 1;
                 bool Changedir = false;
                 int Position = 0;
-                startpt = new RecheckDiePoint(_rotateCenter.X, _rotateCenter.Y, true,0);
+                startpt = new RecheckDiePoint(rotatedFirstPos.X, rotatedFirstPos.Y, true,0);
                 for (int Rown = 0; Rown < UpRowNumber; Rown++)
                 {
                     List<RecheckDiePoint> list1 = new List<RecheckDiePoint>();
@@ -894,7 +894,7 @@ namespace GALVAVO
             {
                 GetDirection(file_dirctory,out int Xdir, out int Ydir);
                 RotatePointsNew(file_dirctory,EXP, FirstposRow, FirstposCol, angle, out double FirstPosRow_Rotation, out double FirstPosCol_Rotation, out List<RecheckDiePoint> rotatedPoints, out Point rotateCenter);
-                Point _rotateCenter = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
+                Point rotatedFirstPos = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
                 GetWorkArea(file_dirctory,Xdir, Ydir, FirstPosRow_Rotation, FirstPosCol_Rotation, out Rectangle1 rect);
                 RecheckDiePoint startpt = new RecheckDiePoint();
                 double x0 = UpColDistance / 2.5;
@@ -904,7 +904,7 @@ namespace GALVAVO
                 double Sin1 = Math.Sin(angleRadians);
                 Grid PatchGridRotation = new Grid(rect.Start_X, rect.Start_Y, rect.End_X, rect.End_Y, 50, 50, rotatedPoints);
 
-                startpt = new RecheckDiePoint(_rotateCenter.X, _rotateCenter.Y, true, 0);
+                startpt = new RecheckDiePoint(rotatedFirstPos.X, rotatedFirstPos.Y, true, 0);
 
                 List<RecheckDiePoint> startpts = new List<RecheckDiePoint>();
 
@@ -1015,7 +1015,6 @@ namespace GALVAVO
             {
                 GetDirection(file_dirctory, out int Xdir, out int Ydir);
                 RotatePointsNew(file_dirctory,oriPatchPt, FirstposRow, FirstposCol, angle, out double FirstPosRow_Rotation, out double FirstPosCol_Rotation, out List<RecheckDiePoint> rotatedPoints, out Point rotateCenter);
-                Point _rotateCenter = new Point(FirstPosCol_Rotation, FirstPosRow_Rotation);
                 GetWorkArea(file_dirctory, Xdir, Ydir, FirstPosRow_Rotation, FirstPosCol_Rotation, out Rectangle1 rect);
                 RecheckDiePoint startpt = new RecheckDiePoint();
                 double x0 = UpColDistance / 2.5;
