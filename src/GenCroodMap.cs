@@ -755,12 +755,12 @@ namespace GALVAVO
             try
             {
                 List<RecheckDiePoint> list0 = new List<RecheckDiePoint>();
-                double process1 = (180.0 / Math.PI);
+                double rad2deg = (180.0 / Math.PI);
 
                 //区域内图像全保留
                 for (int j = 0; j < InptRow.Length; j++)
                 {
-                    if (Math.Abs(Math.Round(InptAngle[j] * process1, 4) - UpthreAngle) < angle_threshold)
+                    if (Math.Abs(Math.Round(InptAngle[j] * rad2deg, 4) - UpthreAngle) < angle_threshold)
                     {
                         list0.Add(new RecheckDiePoint(InptCol[j], InptRow[j], true,InptAngle[j]));
                     }
@@ -773,7 +773,7 @@ namespace GALVAVO
                 List<RecheckDiePoint> list1 = new List<RecheckDiePoint>();
                 for (int i = 0; i < EdgeptRow.Length; i++)
                 {
-                    if (Math.Abs(Math.Round(EdgeptAngle[i]* process1, 4)- UpthreAngle)< angle_threshold)
+                    if (Math.Abs(Math.Round(EdgeptAngle[i]* rad2deg, 4)- UpthreAngle)< angle_threshold)
                     {
                         list1.Add(new RecheckDiePoint(EdgeptCol[i], EdgeptRow[i], true,EdgeptAngle[i]));
                     }
@@ -806,12 +806,12 @@ namespace GALVAVO
             try
             {
                 List<RecheckDiePoint> list0 = new List<RecheckDiePoint>();
-                double process1 = (180.0 / Math.PI);
+                double rad2deg = (180.0 / Math.PI);
 
                 //区域内图像全保留
                 for (int j = 0; j < InptRow.Length; j++)
                 {
-                    if (Math.Abs(Math.Round(InptAngle[j] * process1, 4) - UpthreAngle) < angle_threshold)
+                    if (Math.Abs(Math.Round(InptAngle[j] * rad2deg, 4) - UpthreAngle) < angle_threshold)
                     {
                         list0.Add(new RecheckDiePoint(InptCol[j], InptRow[j], true, InptAngle[j]));
                     }
@@ -824,7 +824,7 @@ namespace GALVAVO
                 List<RecheckDiePoint> list1 = new List<RecheckDiePoint>();
                 for (int i = 0; i < EdgeptRow.Length; i++)
                 {
-                    if (Math.Abs(Math.Round(EdgeptAngle[i] * process1, 4) - UpthreAngle) < angle_threshold)
+                    if (Math.Abs(Math.Round(EdgeptAngle[i] * rad2deg, 4) - UpthreAngle) < angle_threshold)
                     {
                         list1.Add(new RecheckDiePoint(EdgeptCol[i], EdgeptRow[i], true, EdgeptAngle[i]));
                     }
@@ -865,10 +865,10 @@ namespace GALVAVO
         {
             try
             {
-                double process = (180.0 / Math.PI);
+                double rad2deg = (180.0 / Math.PI);
                 PatchPos.ForEach(obj =>
                 {
-                    if (Math.Abs(obj.Angle * process - UpAngle) > anglethre)
+                    if (Math.Abs(obj.Angle * rad2deg - UpAngle) > anglethre)
                     {
                         ExceptPos.Add(new RecheckDiePoint(obj.X, obj.Y, true, obj.Angle));
                         obj.State = false;
