@@ -141,7 +141,7 @@ namespace GALVAVO
             {
                 GetDirection(file_dirctory, out int Xdir, out int Ydir);
                 GetWorkArea(file_dirctory, Xdir, Ydir, firstposrow, firstposcol, out Rectangle1 rect);
-                Grid PatchGrid = new Grid(rect.Start_X, rect.Start_Y, rect.End_X, rect.End_Y, (int)50, (int)50, points);
+                Grid PatchGrid = new Grid(rect.Start_X, rect.Start_Y, rect.End_X, rect.End_Y, 50, 50, points);
                 Debug.WriteLine(DateTime.Now.ToString() + ":读取配方参数以及生产坐标网格成功");
                 expt = new List<RecheckDiePoint>(PatchGrid.RemoveDuplicatePoints(threshold));
                 Debug.WriteLine(DateTime.Now.ToString() + ":网格去重成功");
@@ -161,7 +161,7 @@ namespace GALVAVO
             try
             {
                 GetWorkAreaCircle(file_dirctory, waferSizeX, waferSizeY, out Rectangle1 rect);
-                Grid PatchGrid = new Grid(rect.Start_X, rect.Start_Y, rect.End_X, rect.End_Y, (int)50, (int)50, points);
+                Grid PatchGrid = new Grid(rect.Start_X, rect.Start_Y, rect.End_X, rect.End_Y, 50, 50, points);
                 Debug.WriteLine(DateTime.Now.ToString() + ":读取配方参数以及生产坐标网格成功");
                 expt = new List<RecheckDiePoint>(PatchGrid.RemoveDuplicatePoints(threshold));
                 Debug.WriteLine(DateTime.Now.ToString() + ":网格去重成功");
@@ -1208,9 +1208,7 @@ namespace GALVAVO
                 }
                 );
                 Task.WaitAll(task1, task2);
-                List<RecheckDiePoint> leftpatch = new List<RecheckDiePoint>(UpMapGrid.GetAllPoints());
-
-                PatchPos = new List<RecheckDiePoint>(leftpatch);
+                PatchPos = new List<RecheckDiePoint>(UpMapGrid.GetAllPoints());
             }
             catch (Exception e)
             {
