@@ -359,38 +359,38 @@ namespace GALVAVO
 
                 Grid PatchGridRotation = new Grid(rect.Start_X, rect.Start_Y, rect.End_X, rect.End_Y, 50, 50, rotatedPoints);
 
-                for (int Rown = 0; Rown < UpColNumber; Rown++)
+                for (int Coln = 0; Coln < UpColNumber; Coln++)
                 {
-                    if (Rown == 0) startpt = new RecheckDiePoint(rotatedFirstPos.X, rotatedFirstPos.Y, true,0);
+                    if (Coln == 0) startpt = new RecheckDiePoint(rotatedFirstPos.X, rotatedFirstPos.Y, true,0);
                     RecheckDiePoint currert_step_start_point = new RecheckDiePoint(startpt.X, startpt.Y, true,0);
-                    for (int Coln = 0; Coln < UpRowNumber; Coln++)
+                    for (int Rown = 0; Rown < UpRowNumber; Rown++)
                     {
                         RecheckDiePoint rotate_point = PatchGridRotation.GetPointsInRegionFirstAndDelete(currert_step_start_point.X - x0, currert_step_start_point.Y - y0, currert_step_start_point.X + x0, currert_step_start_point.Y + y0);
                         if (rotate_point.State)
                         {
-                            UpMaprotate[Coln][Rown] = new RecheckDiePoint(rotate_point.X, rotate_point.Y, rotate_point.State, rotate_point.Angle);
+                            UpMaprotate[Rown][Coln] = new RecheckDiePoint(rotate_point.X, rotate_point.Y, rotate_point.State, rotate_point.Angle);
 
                             double rotatedX_0 = ((rotate_point.X - rotateCenter.X)) * Cos1 - ((rotate_point.Y - rotateCenter.Y)) * Sin1 + rotateCenter.X;
                             double rotatedY_0 = ((rotate_point.Y - rotateCenter.Y)) * Cos1 + ((rotate_point.X - rotateCenter.X)) * Sin1 + rotateCenter.Y;
-                            UpMap[Coln][Rown] = new RecheckDiePoint(rotatedX_0, rotatedY_0, true, rotate_point.Angle);
+                            UpMap[Rown][Coln] = new RecheckDiePoint(rotatedX_0, rotatedY_0, true, rotate_point.Angle);
                         }
                         else
                         {
-                            UpMaprotate[Coln][Rown] = new RecheckDiePoint(currert_step_start_point.X, currert_step_start_point.Y, false, currert_step_start_point.Angle);
+                            UpMaprotate[Rown][Coln] = new RecheckDiePoint(currert_step_start_point.X, currert_step_start_point.Y, false, currert_step_start_point.Angle);
                             double rotatedX_0 = ((currert_step_start_point.X - rotateCenter.X)) * Cos1 - ((currert_step_start_point.Y - rotateCenter.Y)) * Sin1 + rotateCenter.X;
                             double rotatedY_0 = ((currert_step_start_point.Y - rotateCenter.Y)) * Cos1 + ((currert_step_start_point.X - rotateCenter.X)) * Sin1 + rotateCenter.Y;
-                            UpMap[Coln][Rown] = new RecheckDiePoint(rotatedX_0, rotatedY_0, false, 0);
+                            UpMap[Rown][Coln] = new RecheckDiePoint(rotatedX_0, rotatedY_0, false, 0);
                         }
-                        currert_step_start_point = new RecheckDiePoint(UpMaprotate[Coln][Rown].X, UpMaprotate[Coln][Rown].Y + Ydir * UpRowDistance, false, 0);
+                        currert_step_start_point = new RecheckDiePoint(UpMaprotate[Rown][Coln].X, UpMaprotate[Rown][Coln].Y + Ydir * UpRowDistance, false, 0);
                     }
-                    startpt = new RecheckDiePoint(UpMaprotate[0][Rown].X + Xdir * UpColDistance, UpMaprotate[0][Rown].Y, false, 0);
+                    startpt = new RecheckDiePoint(UpMaprotate[0][Coln].X + Xdir * UpColDistance, UpMaprotate[0][Coln].Y, false, 0);
                     int UpRownumFind = (int)Math.Floor(UpRowNumber / 3.0);
                     for (int Numi = 0; Numi < UpRownumFind; Numi++)
                     {
 
-                        if (UpMaprotate[Numi][Rown].State)
+                        if (UpMaprotate[Numi][Coln].State)
                         {
-                            startpt = new RecheckDiePoint(UpMaprotate[Numi][Rown].X + Xdir * UpColDistance, UpMaprotate[Numi][Rown].Y - Numi * Ydir * UpRowDistance, false, 0);
+                            startpt = new RecheckDiePoint(UpMaprotate[Numi][Coln].X + Xdir * UpColDistance, UpMaprotate[Numi][Coln].Y - Numi * Ydir * UpRowDistance, false, 0);
                             break;
                         }
 
