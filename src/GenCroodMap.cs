@@ -385,12 +385,12 @@ namespace GALVAVO
                     }
                     startpt = new RecheckDiePoint(UpMaprotate[0][Coln].X + Xdir * UpColDistance, UpMaprotate[0][Coln].Y, false, 0);
                     int UpRownumFind = (int)Math.Floor(UpRowNumber / 3.0);
-                    for (int Numi = 0; Numi < UpRownumFind; Numi++)
+                    for (int findRow = 0; findRow < UpRownumFind; findRow++)
                     {
 
-                        if (UpMaprotate[Numi][Coln].State)
+                        if (UpMaprotate[findRow][Coln].State)
                         {
-                            startpt = new RecheckDiePoint(UpMaprotate[Numi][Coln].X + Xdir * UpColDistance, UpMaprotate[Numi][Coln].Y - Numi * Ydir * UpRowDistance, false, 0);
+                            startpt = new RecheckDiePoint(UpMaprotate[findRow][Coln].X + Xdir * UpColDistance, UpMaprotate[findRow][Coln].Y - findRow * Ydir * UpRowDistance, false, 0);
                             break;
                         }
 
@@ -465,13 +465,13 @@ namespace GALVAVO
                         currert_step_start_point = new RecheckDiePoint(UpMaprotate[Rown][Coln].X + Xdir * UpColDistance, UpMaprotate[Rown][Coln].Y, false, 0);
                     }
                     startpt = new RecheckDiePoint(UpMaprotate[Rown][0].X, UpMaprotate[Rown][0].Y + Ydir * UpRowDistance, false, 0);
-                    int UpRownumFind  = (int)Math.Floor(UpColNumber / 3.0);
-                    for (int Numi = 0; Numi < UpRownumFind; Numi++)
+                    int UpColnumFind  = (int)Math.Floor(UpColNumber / 3.0);
+                    for (int findCol = 0; findCol < UpColnumFind; findCol++)
                     {
 
-                        if (UpMaprotate[Rown][Numi].State)
+                        if (UpMaprotate[Rown][findCol].State)
                         {
-                            startpt = new RecheckDiePoint(UpMaprotate[Rown][Numi].X - Numi * Xdir * UpColDistance, UpMaprotate[Rown][Numi].Y + Ydir * UpRowDistance, false, 0);
+                            startpt = new RecheckDiePoint(UpMaprotate[Rown][findCol].X - findCol * Xdir * UpColDistance, UpMaprotate[Rown][findCol].Y + Ydir * UpRowDistance, false, 0);
                             break;
                         }
 
