@@ -1,5 +1,3 @@
-using MathNet.Numerics.RootFinding;
-using MathNet.Numerics.Statistics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,7 +5,6 @@ using System.Threading.Tasks;
 using GALVAVO.JM1Params;
 using SemiconductorVisionAlgorithm.SemiParams;
 using System.IO;
-using MathNet.Numerics.Optimization;
 using SemiconductorVisionAlgorithm.SemiComAlgorithm;
 using IniFileHelper;
 using System.Diagnostics;
