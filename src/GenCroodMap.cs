@@ -922,14 +922,14 @@ namespace GALVAVO
                 // 计算列表中每个子列表的真值数量
                 List<int> trueCounts = new List<int>();
 
-                for (int Rown = 0; Rown < UpColNumber; Rown++)
+                for (int Coln = 0; Coln < UpColNumber; Coln++)
                 {
                     List<RecheckDiePoint> list1 = new List<RecheckDiePoint>();
 
-                    RecheckDiePoint currert_step_start_point = new RecheckDiePoint(startpts[Rown].X, startpts[Rown].Y, startpts[Rown].State, startpts[Rown].Angle);
+                    RecheckDiePoint currert_step_start_point = new RecheckDiePoint(startpts[Coln].X, startpts[Coln].Y, startpts[Coln].State, startpts[Coln].Angle);
                     int trueNum = 0;
                     int falseCount = 0;
-                    for (int Col = 0; Col < UpRowNumber; Col++)
+                    for (int Rown = 0; Rown < UpRowNumber; Rown++)
                     {
                         RecheckDiePoint rotate_point = PatchGridRotation.GetPointsInRegionFirstAndDelete(currert_step_start_point.X - x0, currert_step_start_point.Y - y0, currert_step_start_point.X + x0, currert_step_start_point.Y + y0);
                         if (rotate_point.State)
