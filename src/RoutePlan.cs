@@ -726,7 +726,7 @@ namespace GALVAVO
                         {
                             nextstartpt = FindNearestPointInRegion(regions[i + 1], sortedPoints.Last());
                         }
-                        sortpoints.AddRange(new List<Point>(sortedPoints));//将已得到路径规划的点加入路径规划结果
+                        sortpoints.AddRange(sortedPoints);//将已得到路径规划的点加入路径规划结果
                     }
                     sortpoints.RemoveAt(0);//路径规划不需要起始点
                 }
