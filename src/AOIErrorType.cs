@@ -1,4 +1,3 @@
-using MibeTec;
 using System.ComponentModel;
 
 namespace GALVAVO
