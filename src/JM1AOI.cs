@@ -847,12 +847,12 @@ namespace GALVAVO
         {
             grayMat = new int[25];
             int width, height;
-            var dataExaminner = new MvpImage();//sdk data
+            var dieImage = new MvpImage();//sdk data
             var featureImage = new MvpImage();
             try
             {
                 ///dieImage 用于绘制
-                GenFeatureImage(rows, cols, Index, startpt, ref dataExaminner, ref featureImage);
+                GenFeatureImage(rows, cols, Index, startpt, ref dieImage, ref featureImage);
 
                 MvpImgDataType data = new MvpImgDataType();
                 IntPtr pointer = featureImage.MvpGetImagePointer1(ref data, out height, out width);
@@ -874,7 +874,7 @@ namespace GALVAVO
                 {
                     featureImage.MvpWriteImage("D:/algorithm/" + DateTime.Now.ToString("dd_HH-mm-ss-f") + "_模板匹配失败error.bmp");
                     ErrorLog.Instance.WriteErrorLog("图片异常，WaferMark识别失败");
-                    dataExaminner.Dispose();
+                    dieImage.Dispose();
                     featureImage.Dispose();
                     return AOIErrorType.WaferMarkMatchError;
                 }
@@ -882,7 +882,7 @@ namespace GALVAVO
                 if (score < _jm1WaferMarkAOIParams.waferMarkMinScore)
                 {
                     featureImage.MvpWriteImage("D:/algorithm/" + DateTime.Now.ToString("dd_HH-mm-ss-f") + "_模板匹配失败error.bmp");
-                    dataExaminner.Dispose();
+                    dieImage.Dispose();
                     featureImage.Dispose();
                     return AOIErrorType.WaferMarkScoreError;
                 }
@@ -903,17 +903,17 @@ namespace GALVAVO
                 grayMat = image_hui.ToArray();
                 if (!CompareArrays(grayMat, _jm1WaferMarkAOIParams.waferMarkGrayMat, _jm1WaferMarkAOIParams.waferMarkGrayNumThre))
                 {
-                    dataExaminner.Dispose();
+                    dieImage.Dispose();
                     featureImage.Dispose();
                     return AOIErrorType.WaferMarkGrayMatError;
                 }
-                dataExaminner.Dispose();
+                dieImage.Dispose();
                 featureImage.Dispose();
                 return AOIErrorType.Normal;
             }
             catch (Exception ex)
             {
-                dataExaminner.Dispose();
+                dieImage.Dispose();
                 featureImage.Dispose();
                 ErrorLog.Instance.WriteErrorLog("识别Wafer防呆Mark失败" + ex.ToString());
                 throw new Exception("识别Wafer防呆Mark失败");
