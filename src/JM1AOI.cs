@@ -924,13 +924,13 @@ namespace GALVAVO
         {
             if (arr1.Length != arr2.Length)
                 return false;
-            int tag = 0;
+            int diffCount = 0;
             for (int i = 0; i < arr1.Length; i++)
             {
                 if (arr1[i] != arr2[i])
                 {
-                    tag++;
-                    if (tag > n)
+                    diffCount++;
+                    if (diffCount > n)
                         return false;
                 }
             }
