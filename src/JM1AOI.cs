@@ -895,9 +895,8 @@ namespace GALVAVO
                 {
                     for (int j = 0; j < 5; j++)
                     {
-                        int[] point = new int[1];
-                        point = featureImage.MvpGetGrayVal((int)(rect.Start_X + len * k), (int)(rect.Start_Y + wid * j));
-                        image_hui.Add(point[0]);
+                        int[] grayVal = featureImage.MvpGetGrayVal((int)(rect.Start_X + len * k), (int)(rect.Start_Y + wid * j));
+                        image_hui.Add(grayVal[0]);
                     }
                 }
                 grayMat = image_hui.ToArray();
