@@ -498,8 +498,8 @@ namespace GALVAVO
                         var paintImage2 = image2.MvpPaintRegion(unionRegion02, new int[] { 140 }, ERegionFillType.Fill);
                         image2.Dispose();
                         image2 = paintImage2;
-                        var Image2 = image2.MvpCropDomain();
-                        Image2.MvpWriteImage(_jm1SolderAOIParams.proImage2Path);
+                        var ImageCrop2 = image2.MvpCropDomain();
+                        ImageCrop2.MvpWriteImage(_jm1SolderAOIParams.proImage2Path);
                         var mvpImage3 = image1.MvpCopyImage();
                         var mvpImage4 = image1.MvpCopyImage();
                         //将图像复制三份并叠加成为一个三通道的图像
@@ -514,7 +514,7 @@ namespace GALVAVO
 
                         ImageCrop.Dispose();
                         image2.Dispose();
-                        Image2.Dispose();
+                        ImageCrop2.Dispose();
                         mvpImage3.Dispose();
                         mvpImage4.Dispose();
                         mvpImage6.Dispose();
