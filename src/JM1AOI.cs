@@ -800,11 +800,11 @@ namespace GALVAVO
                         {
                             waferMap[i][j] = new RecheckDiePoint(findPoint.X, findPoint.Y, findPoint.State, findPoint.Angle);
 
-                            var row = new MvpRegions(RowNum - i - 1, j, RowNum - i - 1, j);
-                            var paintImage = trainImage.MvpPaintRegion(row, new int[] { 255 }, ERegionFillType.Fill);
+                            var cell = new MvpRegions(RowNum - i - 1, j, RowNum - i - 1, j);
+                            var paintImage = trainImage.MvpPaintRegion(cell, new int[] { 255 }, ERegionFillType.Fill);
                             trainImage.Dispose();
                             trainImage = paintImage;
-                            row.Dispose();
+                            cell.Dispose();
                         }
                         else
                         {
