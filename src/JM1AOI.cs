@@ -813,8 +813,8 @@ namespace GALVAVO
                         rowRealPoint = new RecheckDiePoint(waferMap[i][j].X + px * _jm1WaferMarkAOIParams.waferXDistance, waferMap[i][j].Y, false, 0);
                     }
                     nextRowRealPoint = new RecheckDiePoint(waferMap[i][0].X, waferMap[i][0].Y + py * _jm1WaferMarkAOIParams.waferYDistance, false, 0);
-                    var containsState = (int)Math.Floor(ColNum / 3.0);
-                    for (var k = 0; k < containsState; k++)
+                    var searchCols = (int)Math.Floor(ColNum / 3.0);
+                    for (var k = 0; k < searchCols; k++)
                     {
                         if (waferMap[i][k].State)
                         {
