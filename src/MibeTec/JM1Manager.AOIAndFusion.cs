@@ -320,7 +320,7 @@ namespace MibeTec
                     new double[] { 1, 9999999999 });
                 //Find Iter Circle
                 List<MvpPoint2D32f> boxCenter_1 = new List<MvpPoint2D32f>();
-                for (int box1Num = 1; box1Num < (int)selectRegion.nRegions + 1; box1Num++)
+                for (int box1Num = 1; box1Num < selectRegion.nRegions + 1; box1Num++)
                 {
                     MvpRegions itrSelectRegion = selectRegion.MvpSelectRegion(box1Num);
                     itrSelectRegion.MvpSmallestCircle(out var row, out var col, out var radius);
