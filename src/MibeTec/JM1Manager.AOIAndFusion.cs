@@ -376,7 +376,7 @@ namespace MibeTec
                 mvpImage = image.ToMvpImage1();
                 mvpFcTool = new FindCircleToolEx(0, 0);
                 var mvpFcCofigParm = new MvpFcConfigParam();
-                var getTres1 = mvpFcTool.mvpFcGetConfig(ref mvpFcCofigParm);
+                var getRes = mvpFcTool.mvpFcGetConfig(ref mvpFcCofigParm);
                 mvpFcCofigParm.ignoreNum = 5; mvpFcCofigParm.nCaliper = 30; mvpFcCofigParm.searchDir = 0;
                 mvpFcCofigParm.searchLen = 20; mvpFcCofigParm.ProjectedLen = 10;
                 mvpFcCofigParm.expectedArc = new MvpArc
@@ -399,7 +399,7 @@ namespace MibeTec
                 cliperCircle = processResult.circle;
                 mvpFcTool.Dispose();
                 mvpImage.Dispose();
-                return getTres1 == 0 && setRes == 0 && processRes == 0;
+                return getRes == 0 && setRes == 0 && processRes == 0;
             }
             catch (Exception e)
             {
