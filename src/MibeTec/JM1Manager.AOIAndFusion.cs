@@ -340,8 +340,7 @@ namespace MibeTec
                 }
                 ComAlgorithm.Instance.FitLine(pointAxiX.ToArray(), pointAxiY.ToArray(), out var line1);
                 ComAlgorithm.Instance.CalculateLineOrientation(line1.Start_X, line1.Start_Y, line1.End_X, line1.End_Y, out var linedeg1);
-                ComAlgorithm.Instance.CalculateLineDeg(linedeg1, out double panelDeg1);
-                deg = panelDeg1;
+                ComAlgorithm.Instance.CalculateLineDeg(linedeg1, out deg);
                 mvpImage.Dispose();
                 region.Dispose();
                 reducdeImage.Dispose();
