@@ -637,8 +637,7 @@ namespace MibeTec
                 MvpRegions roi = new MvpRegions();
                 roi.MvpGenRectangle2(row, col, angle, dieWidth / 6, dieHeight / 6);
                 MvpImage ReduceImage = Image.MvpReduceDomain(roi);
-                var temp = ReduceImage.MvpIntensity(out var _);
-                mean = temp;
+                mean = ReduceImage.MvpIntensity(out var _);
                 roi.Dispose();
                 ReduceImage.Dispose();
                 return true;
