@@ -498,8 +498,8 @@ namespace GALVAVO
                         var paintImage2 = image2.MvpPaintRegion(unionRegion02, new int[] { 140 }, ERegionFillType.Fill);
                         image2.Dispose();
                         image2 = paintImage2;
-                        var Image2 = image2.MvpCropDomain();
-                        Image2.MvpWriteImage(_jm1SolderAOIParams.proImage2Path);
+                        var ImageCrop2 = image2.MvpCropDomain();
+                        ImageCrop2.MvpWriteImage(_jm1SolderAOIParams.proImage2Path);
                         var mvpImage3 = image1.MvpCopyImage();
                         var mvpImage4 = image1.MvpCopyImage();
                         //将图像复制三份并叠加成为一个三通道的图像
@@ -514,7 +514,7 @@ namespace GALVAVO
 
                         ImageCrop.Dispose();
                         image2.Dispose();
-                        Image2.Dispose();
+                        ImageCrop2.Dispose();
                         mvpImage3.Dispose();
                         mvpImage4.Dispose();
                         mvpImage6.Dispose();
@@ -800,11 +800,11 @@ namespace GALVAVO
                         {
                             waferMap[i][j] = new RecheckDiePoint(findPoint.X, findPoint.Y, findPoint.State, findPoint.Angle);
 
-                            var row = new MvpRegions(RowNum - i - 1, j, RowNum - i - 1, j);
-                            var paintImage = trainImage.MvpPaintRegion(row, new int[] { 255 }, ERegionFillType.Fill);
+                            var cell = new MvpRegions(RowNum - i - 1, j, RowNum - i - 1, j);
+                            var paintImage = trainImage.MvpPaintRegion(cell, new int[] { 255 }, ERegionFillType.Fill);
                             trainImage.Dispose();
                             trainImage = paintImage;
-                            row.Dispose();
+                            cell.Dispose();
                         }
                         else
                         {
@@ -813,8 +813,8 @@ namespace GALVAVO
                         rowRealPoint = new RecheckDiePoint(waferMap[i][j].X + px * _jm1WaferMarkAOIParams.waferXDistance, waferMap[i][j].Y, false, 0);
                     }
                     nextRowRealPoint = new RecheckDiePoint(waferMap[i][0].X, waferMap[i][0].Y + py * _jm1WaferMarkAOIParams.waferYDistance, false, 0);
-                    var containsState = (int)Math.Floor(ColNum / 3.0);
-                    for (var k = 0; k < containsState; k++)
+                    var searchCols = (int)Math.Floor(ColNum / 3.0);
+                    for (var k = 0; k < searchCols; k++)
                     {
                         if (waferMap[i][k].State)
                         {
@@ -847,12 +847,12 @@ namespace GALVAVO
         {
             grayMat = new int[25];
             int width, height;
-            var dataExaminner = new MvpImage();//sdk data
+            var dieImage = new MvpImage();//sdk data
             var featureImage = new MvpImage();
             try
             {
                 ///dieImage 用于绘制
-                GenFeatureImage(rows, cols, Index, startpt, ref dataExaminner, ref featureImage);
+                GenFeatureImage(rows, cols, Index, startpt, ref dieImage, ref featureImage);
 
                 MvpImgDataType data = new MvpImgDataType();
                 IntPtr pointer = featureImage.MvpGetImagePointer1(ref data, out height, out width);
@@ -874,7 +874,7 @@ namespace GALVAVO
                 {
                     featureImage.MvpWriteImage("D:/algorithm/" + DateTime.Now.ToString("dd_HH-mm-ss-f") + "_模板匹配失败error.bmp");
                     ErrorLog.Instance.WriteErrorLog("图片异常，WaferMark识别失败");
-                    dataExaminner.Dispose();
+                    dieImage.Dispose();
                     featureImage.Dispose();
                     return AOIErrorType.WaferMarkMatchError;
                 }
@@ -882,7 +882,7 @@ namespace GALVAVO
                 if (score < _jm1WaferMarkAOIParams.waferMarkMinScore)
                 {
                     featureImage.MvpWriteImage("D:/algorithm/" + DateTime.Now.ToString("dd_HH-mm-ss-f") + "_模板匹配失败error.bmp");
-                    dataExaminner.Dispose();
+                    dieImage.Dispose();
                     featureImage.Dispose();
                     return AOIErrorType.WaferMarkScoreError;
                 }
@@ -895,25 +895,24 @@ namespace GALVAVO
                 {
                     for (int j = 0; j < 5; j++)
                     {
-                        int[] point = new int[1];
-                        point = featureImage.MvpGetGrayVal((int)(rect.Start_X + len * k), (int)(rect.Start_Y + wid * j));
-                        image_hui.Add(point[0]);
+                        int[] grayVal = featureImage.MvpGetGrayVal((int)(rect.Start_X + len * k), (int)(rect.Start_Y + wid * j));
+                        image_hui.Add(grayVal[0]);
                     }
                 }
                 grayMat = image_hui.ToArray();
                 if (!CompareArrays(grayMat, _jm1WaferMarkAOIParams.waferMarkGrayMat, _jm1WaferMarkAOIParams.waferMarkGrayNumThre))
                 {
-                    dataExaminner.Dispose();
+                    dieImage.Dispose();
                     featureImage.Dispose();
                     return AOIErrorType.WaferMarkGrayMatError;
                 }
-                dataExaminner.Dispose();
+                dieImage.Dispose();
                 featureImage.Dispose();
                 return AOIErrorType.Normal;
             }
             catch (Exception ex)
             {
-                dataExaminner.Dispose();
+                dieImage.Dispose();
                 featureImage.Dispose();
                 ErrorLog.Instance.WriteErrorLog("识别Wafer防呆Mark失败" + ex.ToString());
                 throw new Exception("识别Wafer防呆Mark失败");
@@ -924,13 +923,13 @@ namespace GALVAVO
         {
             if (arr1.Length != arr2.Length)
                 return false;
-            int tag = 0;
+            int diffCount = 0;
             for (int i = 0; i < arr1.Length; i++)
             {
                 if (arr1[i] != arr2[i])
                 {
-                    tag++;
-                    if (tag > n)
+                    diffCount++;
+                    if (diffCount > n)
                         return false;
                 }
             }

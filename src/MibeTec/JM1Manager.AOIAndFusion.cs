@@ -320,7 +320,7 @@ namespace MibeTec
                     new double[] { 1, 9999999999 });
                 //Find Iter Circle
                 List<MvpPoint2D32f> boxCenter_1 = new List<MvpPoint2D32f>();
-                for (int box1Num = 1; box1Num < (int)selectRegion.nRegions + 1; box1Num++)
+                for (int box1Num = 1; box1Num < selectRegion.nRegions + 1; box1Num++)
                 {
                     MvpRegions itrSelectRegion = selectRegion.MvpSelectRegion(box1Num);
                     itrSelectRegion.MvpSmallestCircle(out var row, out var col, out var radius);
@@ -340,8 +340,7 @@ namespace MibeTec
                 }
                 ComAlgorithm.Instance.FitLine(pointAxiX.ToArray(), pointAxiY.ToArray(), out var line1);
                 ComAlgorithm.Instance.CalculateLineOrientation(line1.Start_X, line1.Start_Y, line1.End_X, line1.End_Y, out var linedeg1);
-                ComAlgorithm.Instance.CalculateLineDeg(linedeg1, out double panelDeg1);
-                deg = panelDeg1;
+                ComAlgorithm.Instance.CalculateLineDeg(linedeg1, out deg);
                 mvpImage.Dispose();
                 region.Dispose();
                 reducdeImage.Dispose();
@@ -376,7 +375,7 @@ namespace MibeTec
                 mvpImage = image.ToMvpImage1();
                 mvpFcTool = new FindCircleToolEx(0, 0);
                 var mvpFcCofigParm = new MvpFcConfigParam();
-                var getTres1 = mvpFcTool.mvpFcGetConfig(ref mvpFcCofigParm);
+                var getRes = mvpFcTool.mvpFcGetConfig(ref mvpFcCofigParm);
                 mvpFcCofigParm.ignoreNum = 5; mvpFcCofigParm.nCaliper = 30; mvpFcCofigParm.searchDir = 0;
                 mvpFcCofigParm.searchLen = 20; mvpFcCofigParm.ProjectedLen = 10;
                 mvpFcCofigParm.expectedArc = new MvpArc
@@ -399,7 +398,7 @@ namespace MibeTec
                 cliperCircle = processResult.circle;
                 mvpFcTool.Dispose();
                 mvpImage.Dispose();
-                return getTres1 == 0 && setRes == 0 && processRes == 0;
+                return getRes == 0 && setRes == 0 && processRes == 0;
             }
             catch (Exception e)
             {
@@ -638,8 +637,7 @@ namespace MibeTec
                 MvpRegions roi = new MvpRegions();
                 roi.MvpGenRectangle2(row, col, angle, dieWidth / 6, dieHeight / 6);
                 MvpImage ReduceImage = Image.MvpReduceDomain(roi);
-                var temp = ReduceImage.MvpIntensity(out var _);
-                mean = temp;
+                mean = ReduceImage.MvpIntensity(out var _);
                 roi.Dispose();
                 ReduceImage.Dispose();
                 return true;
