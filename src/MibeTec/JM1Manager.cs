@@ -128,8 +128,8 @@ namespace MibeTec
                 List<double> pix_cols_list = new List<double>();
                 List<double> pix_angles_list = new List<double>();
 
-                double height = image.Width;
-                double width = image.Height;
+                double width = image.Width;
+                double height = image.Height;
                 double Doubleorver = 2.0;
                 double noverx = overlapX * Doubleorver;
                 double noverlap = overlapY * Doubleorver;
@@ -166,7 +166,7 @@ namespace MibeTec
                     else
                     {
                         double over_threshold = sx - sy > 0 ? sx : sy;
-                        if (rows[ii] < over_threshold || width - rows[ii] < over_threshold || cols[ii] < over_threshold || height - cols[ii] < over_threshold)
+                        if (rows[ii] < over_threshold || height - rows[ii] < over_threshold || cols[ii] < over_threshold || width - cols[ii] < over_threshold)
                         {
                             continue;
                         }
@@ -282,8 +282,8 @@ namespace MibeTec
                 List<double> overlap_cols_list = new List<double>();
                 List<double> overlap_angles_list = new List<double>();
 
-                double height = image.Width;
-                double width = image.Height;
+                double width = image.Width;
+                double height = image.Height;
                 double Doubleorver = 2.0;
                 double noverx = overlapX * Doubleorver;
                 double noverlap = overlapY * Doubleorver;
@@ -315,7 +315,7 @@ namespace MibeTec
                     else
                     {
                         double over_threshold = sx - sy > 0 ? sx : sy;
-                        if (rows[i] < over_threshold || width - rows[i] < over_threshold || cols[i] < over_threshold || height - cols[i] < over_threshold)
+                        if (rows[i] < over_threshold || height - rows[i] < over_threshold || cols[i] < over_threshold || width - cols[i] < over_threshold)
                         {
                             continue;
                         }
@@ -428,8 +428,8 @@ namespace MibeTec
                 List<double> overlap_cols_list = new List<double>();
                 List<double> overlap_angles_list = new List<double>();
 
-                double height = image.Width;
-                double width = image.Height;
+                double width = image.Width;
+                double height = image.Height;
                 double Doubleorver = 2.0;
                 double noverx = overlapX * Doubleorver;
                 double noverlap = overlapY * Doubleorver;
@@ -461,7 +461,7 @@ namespace MibeTec
                     else
                     {
                         double over_threshold =  sx-sy > 0 ? sx:sy;
-                        if (rows[ii] < over_threshold || width - rows[ii] < over_threshold || cols[ii] < over_threshold || height - cols[ii] < over_threshold)
+                        if (rows[ii] < over_threshold || height - rows[ii] < over_threshold || cols[ii] < over_threshold || width - cols[ii] < over_threshold)
                         {
                             continue;
                         }
@@ -525,8 +525,8 @@ namespace MibeTec
                 List<double> overlap_cols_list = new List<double>();
                 List<double> overlap_angles_list = new List<double>();
 
-                double height = image.Width;
-                double width = image.Height;
+                double width = image.Width;
+                double height = image.Height;
                 double Doubleorver = 2.0;
                 double noverx = overlapX * Doubleorver;
                 double noverlap = overlapY * Doubleorver;
@@ -558,7 +558,7 @@ namespace MibeTec
                     else
                     {                        
                         double over_threshold = sx - sy > 0 ? sx : sy;
-                        if (rows[i] < over_threshold || width - rows[i] < over_threshold || cols[i] < over_threshold || height - cols[i] < over_threshold)
+                        if (rows[i] < over_threshold || height - rows[i] < over_threshold || cols[i] < over_threshold || width - cols[i] < over_threshold)
                         {
                             continue;
                         }
