@@ -79,7 +79,6 @@ namespace MibeTec
 
                 double sgray;
                 cal_die_mean(amap, sx, sy, rows[maxscoreidx], cols[maxscoreidx], angles[maxscoreidx], out sgray);
-                var targetgray = sgray;
                 List<double> rows_list = new List<double>();
                 List<double> cols_list = new List<double>();
                 List<double> angle_list = new List<double>();
@@ -89,7 +88,7 @@ namespace MibeTec
                     double lgray;
                     cal_die_mean(amap, sx, sy, rows[ii], cols[ii], angles[ii], out lgray);
 
-                    if (score[ii] > Scorethre && Math.Abs(lgray - targetgray) < Grayvalthre)
+                    if (score[ii] > Scorethre && Math.Abs(lgray - sgray) < Grayvalthre)
                     {
                         rows_list.Add(rows[ii]);
                         cols_list.Add(cols[ii]);
@@ -237,7 +236,6 @@ namespace MibeTec
 
                 double sgray;
                 cal_die_mean(amap, sx, sy, rows[maxscoreidx], cols[maxscoreidx], angles[maxscoreidx], out sgray);
-                var targetgray = sgray;
                 List<double> rows_list = new List<double>();
                 List<double> cols_list = new List<double>();
                 List<double> angle_list = new List<double>();
@@ -247,7 +245,7 @@ namespace MibeTec
                     double lgray;
                     cal_die_mean(amap, sx, sy, rows[id], cols[id], angles[id], out lgray);
 
-                    if (score[id] > Scorethre && Math.Abs(lgray - targetgray) < Grayvalthre)
+                    if (score[id] > Scorethre && Math.Abs(lgray - sgray) < Grayvalthre)
                     {
                         rows_list.Add(rows[id]);
                         cols_list.Add(cols[id]);
@@ -381,7 +379,6 @@ namespace MibeTec
 
                 double sgray;
                 cal_die_mean(amap, sx, sy, rows[maxscoreidx], cols[maxscoreidx], angles[maxscoreidx], out sgray);
-                var targetgray = sgray;
                 List<double> rows_list = new List<double>();
                 List<double> cols_list = new List<double>();
                 List<double> angle_list = new List<double>();
@@ -391,7 +388,7 @@ namespace MibeTec
                     double lgray;
                     cal_die_mean(amap, sx, sy, rows[ii], cols[ii], angles[ii], out lgray);
 
-                    if (score[ii] > Scorethre && Math.Abs(lgray - targetgray) < Grayvalthre)
+                    if (score[ii] > Scorethre && Math.Abs(lgray - sgray) < Grayvalthre)
                     {
                         rows_list.Add(rows[ii]);
                         cols_list.Add(cols[ii]);
