@@ -612,10 +612,10 @@ namespace MibeTec
                     {
                         if (Map[i][j].State)
                         {
-                            RecheckDiePoint rect1Point = new RecheckDiePoint(Map[i][j].X, Map[i][j].Y, true, 0.0);
-                            rect1Point.rowIndex = i;
-                            rect1Point.colIndex = j;
-                            padPoints.Add(rect1Point);
+                            RecheckDiePoint padPoint = new RecheckDiePoint(Map[i][j].X, Map[i][j].Y, true, 0.0);
+                            padPoint.rowIndex = i;
+                            padPoint.colIndex = j;
+                            padPoints.Add(padPoint);
                         }
                     }
                 }
@@ -625,27 +625,27 @@ namespace MibeTec
                 double MaximumX = cols.Max() + 3.0;
                 double MinimumY = rows.Min() - 3.0;
                 double MinimumX = cols.Min() - 3.0;
-                Grid _grid2 =new Grid(MinimumX, MinimumY, MaximumX, MaximumY, 10, 10, padPoints);
+                Grid padGrid =new Grid(MinimumX, MinimumY, MaximumX, MaximumY, 10, 10, padPoints);
             
                 List<MapMatchResult> outs = new List<MapMatchResult>();
 
                 for (int chipindex = 0; chipindex < chipPoints_padAngle.Count(); chipindex++)  //挨个chip数据创建网格，去找二者的对应关系
                 {
-                    RecheckDiePoint InpointSearch = _grid2.GetPointsInRegionFirstAndDeleteForOffset(
+                    RecheckDiePoint InpointSearch = padGrid.GetPointsInRegionFirstAndDeleteForOffset(
                         chipPoints_padAngle[chipindex].X - offsetThre,
                         chipPoints_padAngle[chipindex].Y - offsetThre,
                         chipPoints_padAngle[chipindex].X + offsetThre,
                         chipPoints_padAngle[chipindex].Y + offsetThre);
                     if (InpointSearch.State)  // 如果找到点
                     {
-                        MapMatchResult rect1 = new MapMatchResult();
-                        rect1.CurPoint = chipPoints_padAngle[chipindex];
-                        rect1.MapPoint = InpointSearch;
-                        rect1.Row = InpointSearch.rowIndex;
-                        rect1.Col = InpointSearch.colIndex;
-                        rect1.XOffset = chipPoints_padAngle[chipindex].X - InpointSearch.X;
-                        rect1.YOffset = chipPoints_padAngle[chipindex].Y - InpointSearch.Y;
-                        outs.Add(rect1);
+                        MapMatchResult match = new MapMatchResult();
+                        match.CurPoint = chipPoints_padAngle[chipindex];
+                        match.MapPoint = InpointSearch;
+                        match.Row = InpointSearch.rowIndex;
+                        match.Col = InpointSearch.colIndex;
+                        match.XOffset = chipPoints_padAngle[chipindex].X - InpointSearch.X;
+                        match.YOffset = chipPoints_padAngle[chipindex].Y - InpointSearch.Y;
+                        outs.Add(match);
                     }
                 }
 
@@ -687,17 +687,17 @@ namespace MibeTec
             {
                 _gen_crood_map.SaveMapFile(Map, RowNumber, ColNumber, file_dirctory);
                 Dictionary<int, Dictionary<int, RecheckDiePoint>> exceptDicPos = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
-                int ColNumber_rect1 = _vision_recheck.ExceptDie.Count;
+                int exceptDieCount = _vision_recheck.ExceptDie.Count;
                 for (int i = 0; i < 1; i++)
                 {
                     Dictionary<int, RecheckDiePoint> dicChild = new Dictionary<int, RecheckDiePoint>();
-                    for (int j = 0; j < ColNumber_rect1; j++)
+                    for (int j = 0; j < exceptDieCount; j++)
                     {
                         dicChild.Add(j, _vision_recheck.ExceptDie[j]);
                     }
                     exceptDicPos.Add(i, dicChild);
                 }
-                _gen_crood_map.SaveMapFile(exceptDicPos, 1, ColNumber_rect1, file_dirctory+"EXPos");
+                _gen_crood_map.SaveMapFile(exceptDicPos, 1, exceptDieCount, file_dirctory+"EXPos");
                 return true;
             }catch(Exception e)
             {
