@@ -156,23 +156,23 @@ namespace MibeTec
                     throw new ApplicationException("【仿射变换失败！】");
                 }
 
-                MvpRegions activeregion = new MvpRegions(), unionRegion = new MvpRegions(), diffRegion = new MvpRegions(),
+                MvpRegions activeregion = new MvpRegions(), searchRegion = new MvpRegions(), diffRegion = new MvpRegions(),
                     grayRegion = new MvpRegions(), fillUpRegion = new MvpRegions(), openRegion = new MvpRegions(), connectionRegion = new MvpRegions(),
-                    padShapeRegion = new MvpRegions(), dilationRegion = new MvpRegions(), union1Region = new MvpRegions();
+                    padShapeRegion = new MvpRegions(), closingRegion = new MvpRegions(), union1Region = new MvpRegions();
                 MvpImage reduceImage = new MvpImage();
 
                 for (int i = 0; i < curRows.Length; ++i)
                 {
                     // 释放上一轮的区域与图像，最后一轮的在循环后释放
-                    activeregion.Dispose(); unionRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
-                    padShapeRegion.Dispose(); dilationRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose();
+                    activeregion.Dispose(); searchRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
+                    padShapeRegion.Dispose(); closingRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose();
                     ParameterTrans.Instance.MwRectangle1ToMvpRegion(regions[i], ref activeregion);
                     double[] s_row = null, s_col = null, s_phi = null, s_len1 = null, s_len2 = null;
                     //中心行  中心列  角度  半长轴  半短轴
                     activeregion.MvpSmallestRectangle2(out s_row, out s_col, out s_phi, out s_len1, out s_len2);
-                    unionRegion = new MvpRegions(s_row[0], s_col[0], s_phi[0], padLen1 * factor, padLen2 * factor);
+                    searchRegion = new MvpRegions(s_row[0], s_col[0], s_phi[0], padLen1 * factor, padLen2 * factor);
 
-                    diffRegion = unionRegion.MvpDifference(activeregion);
+                    diffRegion = searchRegion.MvpDifference(activeregion);
                     reduceImage = medianImage.MvpReduceDomain(diffRegion);
 
                     int usedThreshold;
@@ -183,8 +183,8 @@ namespace MibeTec
                     connectionRegion = openRegion.MvpConnection();
                     padShapeRegion = connectionRegion.MvpSelectShape(ERegionType.AREA, 0, 150, 9999999);
 
-                    dilationRegion = padShapeRegion.MvpClosingCircle(10.5);
-                    union1Region = dilationRegion.MvpUnion1();
+                    closingRegion = padShapeRegion.MvpClosingCircle(10.5);
+                    union1Region = closingRegion.MvpUnion1();
                     double[] km_row = null, km_col = null;
                     if (union1Region.MvpAreaCenter(ref km_row, ref km_col)[0] == 0)
                     {
@@ -197,8 +197,8 @@ namespace MibeTec
                     padCols.Add(km_col[0]);
                 }
 
-                activeregion.Dispose(); unionRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
-                padShapeRegion.Dispose(); dilationRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose(); img.Dispose(); medianImage.Dispose();
+                activeregion.Dispose(); searchRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
+                padShapeRegion.Dispose(); closingRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose(); img.Dispose(); medianImage.Dispose();
 
                 return true;
 
@@ -684,9 +684,9 @@ namespace MibeTec
                 //连通
                 var connection = fillUp.MvpConnection();
                 //开运算
-                var closing = connection.MvpOpeningCircle(1.5);
+                var opening = connection.MvpOpeningCircle(1.5);
                 //形状选择
-                var region2 = closing.MvpSelectShape(ERegionType.CIRCULARITY, 0, edge.Circularity, 1);
+                var region2 = opening.MvpSelectShape(ERegionType.CIRCULARITY, 0, edge.Circularity, 1);
 
                 //获得轮廓信息
                 var contour = region2.MvpGenContourRegionXld(EContoursModelType.BORDER);
@@ -753,7 +753,7 @@ namespace MibeTec
                 regionThreshold.Dispose();
                 fillUp.Dispose();
                 connection.Dispose();
-                closing.Dispose();
+                opening.Dispose();
                 region2.Dispose();
                 contour.Dispose();
                 region3Circle.Dispose();
