@@ -572,7 +572,7 @@ namespace MibeTec
         {
             _gen_crood_map.SaveMapFile(_gen_crood_map.UpMap, RowNumber, ColINumber, file_dirctory);
 
-            Dictionary<int, Dictionary<int, RecheckDiePoint>> upMap = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
+            Dictionary<int, Dictionary<int, RecheckDiePoint>> patchMap = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
             int patchAmount = _gen_crood_map.PatchPos.Count;
             for (int row = 0; row < 1; ++row)
             {
@@ -581,10 +581,10 @@ namespace MibeTec
                 {
                     rowCoordinates.Add(col, _gen_crood_map.PatchPos[col]);
                 }
-                upMap.Add(row, rowCoordinates);
+                patchMap.Add(row, rowCoordinates);
             }
 
-            _gen_crood_map.SaveMapFile(upMap, 1, patchAmount, file_dirctory + "PATCH");
+            _gen_crood_map.SaveMapFile(patchMap, 1, patchAmount, file_dirctory + "PATCH");
         }
         /// <summary>
         /// 保存Mapping皮片下降到SingeJog页面后的ReMap图,用于皮片返片，并保存Mapping时拍照完成的图片信息
@@ -601,7 +601,7 @@ namespace MibeTec
             _gen_crood_map.SaveMapFile(_gen_crood_map.UpMap, _gen_crood_map.UpMap.Count, _gen_crood_map.UpMap[0].Count, base_dirctory + "/Map");
 
             //保存PatchPatch图
-            Dictionary<int, Dictionary<int, RecheckDiePoint>> upMap = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
+            Dictionary<int, Dictionary<int, RecheckDiePoint>> patchMap = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
             int patchAmount = _gen_crood_map.PatchPos.Count;
             for (int row = 0; row < 1; ++row)
             {
@@ -610,9 +610,9 @@ namespace MibeTec
                 {
                     rowCoordinates.Add(col, _gen_crood_map.PatchPos[col]);
                 }
-                upMap.Add(row, rowCoordinates);
+                patchMap.Add(row, rowCoordinates);
             }
-            _gen_crood_map.SaveMapFile(upMap, 1, patchAmount, base_dirctory + "/PATCH");
+            _gen_crood_map.SaveMapFile(patchMap, 1, patchAmount, base_dirctory + "/PATCH");
 
 
             // 第二份map
