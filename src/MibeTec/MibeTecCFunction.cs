@@ -345,10 +345,8 @@ namespace MibeTec
             points = new List<RecheckDiePoint>();
             try
             {
-                List<RecheckDiePoint> EXP;
                 _gen_crood_map.ExtractUniqueCoordinates(file_dirctory, EdgeptRow, EdgeptCol, EdgeptAngle, InptRow, InptCol,
-                          InptAngle, UpthreAngle, disthre + 0.016, anglethre, firstposRow, firstposCol, out EXP);
-                points = EXP;
+                          InptAngle, UpthreAngle, disthre + 0.016, anglethre, firstposRow, firstposCol, out points);
                 return true;
             }
             catch (Exception ex)
