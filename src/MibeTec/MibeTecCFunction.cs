@@ -75,7 +75,7 @@ namespace MibeTec
                 }
 
                 List<double> unique_rowList = new List<double>(), unique_colList = new List<double>(), overlap_rowList = new List<double>(), overlap_colList = new List<double>();
-                int dataNum = Enumerable.Count<double>(padRows);
+                int dataNum = padRows.Count;
                 // 图像的长宽
                 double width = image.Width;
                 double height = image.Height;
