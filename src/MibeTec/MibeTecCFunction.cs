@@ -727,9 +727,9 @@ namespace MibeTec
                 var connection4 = region22.MvpConnection();
                 var seletShape2 = connection4.MvpSelectShapeStd(ERegionSelectShapeType.OUTER_CIRCLE, 70);
                 var opening3 = seletShape2.MvpOpeningCircle(1.5);
-                double[] region3Contours = opening3.MvpRegionFeatures(ERegionType.CIRCULARITY);
+                double[] circularities = opening3.MvpRegionFeatures(ERegionType.CIRCULARITY);
 
-                if (region3Contours.Length == 0 || region3Contours[0] < 0.3) return false;
+                if (circularities.Length == 0 || circularities[0] < 0.3) return false;
                 contour = opening3.MvpGenContourRegionXld(EContoursModelType.BORDER);
                 contour.MvpGetContourXld(out arow, out acol);
                 arrayPointsF = new MvpPoint2D32f[arow.Length];
