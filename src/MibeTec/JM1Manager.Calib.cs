@@ -41,9 +41,9 @@ namespace MibeTec
                 string fullPath = AppDomain.CurrentDomain.BaseDirectory + "CalibData";
                 string[] keys;
                 string[] Values;
-                IniFileHelper.IniHelper.GetAllKeyValues(serial_number.ToString() + "#" + Enum.GetName(typeof(CaliEnum), CaliEnum.Up), out keys, out Values, fullPath + "//CalibEdgeCircleCaliper.ini");
+                IniFileHelper.IniHelper.GetAllKeyValues(serial_number + "#" + Enum.GetName(typeof(CaliEnum), CaliEnum.Up), out keys, out Values, fullPath + "//CalibEdgeCircleCaliper.ini");
                 CaliperParams Caliper_param = new CaliperParams(Int32.Parse(Values[0]), Int32.Parse(Values[1]), Double.Parse(Values[2]), Double.Parse(Values[3]), Double.Parse(Values[4]), Double.Parse(Values[5]), Double.Parse(Values[6]), Values[7], Values[8], Values[9]);
-                IniFileHelper.IniHelper.GetAllKeyValues(serial_number.ToString() + "#" + Enum.GetName(typeof(CaliEnum), CaliEnum.Up), out keys, out Values, fullPath + "//CalibEdgeCircleParams.ini");
+                IniFileHelper.IniHelper.GetAllKeyValues(serial_number + "#" + Enum.GetName(typeof(CaliEnum), CaliEnum.Up), out keys, out Values, fullPath + "//CalibEdgeCircleParams.ini");
                 EdgeCircleParams EdgeCircle_Param = new EdgeCircleParams();
                 EdgeCircle_Param.Alpha = Double.Parse(Values[0]);
                 EdgeCircle_Param.Low = Double.Parse(Values[1]);
