@@ -51,10 +51,10 @@ namespace MibeTec
                 EdgeCircle_Param.LtDk = Values[3];
                 EdgeCircle_Param.Circularity = Double.Parse(Values[4]);
 
-                SensorPix dll = CalibManager.Get_Calib_Object(serial_number, (int)CaliEnum.Up) as SensorPix;
-                double Factor = mark_size / Math.Abs(dll.Xdet);
+                SensorPix pix = CalibManager.Get_Calib_Object(serial_number, (int)CaliEnum.Up) as SensorPix;
+                double markSizePix = mark_size / Math.Abs(pix.Xdet);
                 List<Point> Points;
-                if (!get_circle_centPts(image, EdgeCircle_Param, Caliper_param, Factor * 0.5, out Points))
+                if (!get_circle_centPts(image, EdgeCircle_Param, Caliper_param, markSizePix * 0.5, out Points))
                 {
                     Image = image.ToMvpImage1();
                     Image.MvpWriteImage(@"D:/algorithm/" + DateTime.Now.ToString("dd_HH-mm-ss-f") + "_模拟打件飞拍异常图片.bmp");
@@ -95,7 +95,7 @@ namespace MibeTec
                         }
                         else
                         {
-                            if (Points[n].X >= Factor * 1.5 && (ImageHeight - Points[n].X) >= Factor * 1.5 && Points[n].Y >= Factor * 1.5 && (ImageWidth - Points[n].Y) >= Factor * 1.5)
+                            if (Points[n].X >= markSizePix * 1.5 && (ImageHeight - Points[n].X) >= markSizePix * 1.5 && Points[n].Y >= markSizePix * 1.5 && (ImageWidth - Points[n].Y) >= markSizePix * 1.5)
                             {
                                 PosRow_Overlap.Add(Cur_Target.Y);
                                 PosCol_Overlap.Add(Cur_Target.X);
