@@ -365,10 +365,10 @@ namespace MibeTec
                 Point LT_DIE_POINT = new Point(), RT_DIE_POINT = new Point(), LB_DIE_POINT = new Point(), RB_DIE_POINT = new Point();
                 foreach (Point p in Model_Matched)
                 {
-                    bool top = p.X < avg_x, bottom = p.Y > avg_y;
-                    if (top && bottom) LT_DIE_POINT = p;
-                    else if (!top && bottom) RT_DIE_POINT = p;
-                    else if (top && !bottom) LB_DIE_POINT = p;
+                    bool left = p.X < avg_x, bottom = p.Y > avg_y;
+                    if (left && bottom) LT_DIE_POINT = p;
+                    else if (!left && bottom) RT_DIE_POINT = p;
+                    else if (left && !bottom) LB_DIE_POINT = p;
                     else RB_DIE_POINT = p;
                 }
 
