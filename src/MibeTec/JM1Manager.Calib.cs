@@ -169,12 +169,12 @@ namespace MibeTec
                 SelectedRegions = ConnectedRegions.MvpSelectShapeStd(MvkDotNet.Region.Params.ERegionSelectShapeType.ESST_MAX_CIRCULARITY, 70);
                 TransedRegions = SelectedRegions.MvpShapeTrans(MvkDotNet.Region.Params.ERegionShapeType.RIST_CONVEX);
                 TransedRegions.MvpSmallestCircle(out double[] Row, out double[] Col, out double[] Radius);
-                Circle MvpCircle = new Circle(Row[0], Col[0], Radius[0]);
+                Circle circle = new Circle(Row[0], Col[0], Radius[0]);
                 // 拟合
                 Caliper Caliper = new Caliper();
-                CaliperParams _Caliper_param = new CaliperParams(100, 50, 2, 50, 20, 20, 0.45, "all", "all", "bicubic");
+                CaliperParams caliperParam = new CaliperParams(100, 50, 2, 50, 20, 20, 0.45, "all", "all", "bicubic");
 
-                Caliper.CaliperTool(imageUp, MvpCircle, _Caliper_param, out double[] Selected_Row_list, out double[] result_Col_list, out double[] result_angel_list);
+                Caliper.CaliperTool(imageUp, circle, caliperParam, out double[] Selected_Row_list, out double[] result_Col_list, out double[] result_angel_list);
                 ///模拟打件相对于第一次对位的视野偏移量；
                 _vision_calib.get_real_by_pixel(serial_number, serial_number, cur_ruler, new Point(Selected_Row_list[0], result_Col_list[0]), out in_circle_real);
                 ImageDown = imageDown.ToMvpImage1();
@@ -184,10 +184,10 @@ namespace MibeTec
                 SelectedRegionsDown = ConnectedRegionsDown.MvpSelectShapeStd(MvkDotNet.Region.Params.ERegionSelectShapeType.ESST_MAX_CIRCULARITY, 70);
                 TransedRegionsDown = SelectedRegionsDown.MvpShapeTrans(MvkDotNet.Region.Params.ERegionShapeType.RIST_CONVEX);
                 TransedRegionsDown.MvpSmallestCircle(out Row, out Col, out Radius);
-                MvpCircle = new Circle(Row[0], Col[0], Radius[0]);
+                circle = new Circle(Row[0], Col[0], Radius[0]);
                 Caliper = new Caliper();
-                _Caliper_param = new CaliperParams(100, 50, 2, 50, 20, 20, 0.45, "all", "all", "bicubic");
-                Caliper.CaliperTool(imageDown, MvpCircle, _Caliper_param, out double[] selected_Row_list1, out double[] result_Col_list1, out double[] result_angel_list1);
+                caliperParam = new CaliperParams(100, 50, 2, 50, 20, 20, 0.45, "all", "all", "bicubic");
+                Caliper.CaliperTool(imageDown, circle, caliperParam, out double[] selected_Row_list1, out double[] result_Col_list1, out double[] result_angel_list1);
                 _vision_calib.get_real_by_pixel(serial_number, serial_number, cur_ruler, new Point(selected_Row_list1[0], result_Col_list1[0]), out out_circle_real);
                 ImageUp.Dispose();
                 RoiUp.Dispose();
