@@ -41,9 +41,9 @@ namespace MibeTec
                 string fullPath = AppDomain.CurrentDomain.BaseDirectory + "CalibData";
                 string[] keys;
                 string[] Values;
-                IniFileHelper.IniHelper.GetAllKeyValues(serial_number.ToString() + "#" + Enum.GetName(typeof(CaliEnum), CaliEnum.Up), out keys, out Values, fullPath + "//CalibEdgeCircleCaliper.ini");
+                IniFileHelper.IniHelper.GetAllKeyValues(serial_number + "#" + Enum.GetName(typeof(CaliEnum), CaliEnum.Up), out keys, out Values, fullPath + "//CalibEdgeCircleCaliper.ini");
                 CaliperParams Caliper_param = new CaliperParams(Int32.Parse(Values[0]), Int32.Parse(Values[1]), Double.Parse(Values[2]), Double.Parse(Values[3]), Double.Parse(Values[4]), Double.Parse(Values[5]), Double.Parse(Values[6]), Values[7], Values[8], Values[9]);
-                IniFileHelper.IniHelper.GetAllKeyValues(serial_number.ToString() + "#" + Enum.GetName(typeof(CaliEnum), CaliEnum.Up), out keys, out Values, fullPath + "//CalibEdgeCircleParams.ini");
+                IniFileHelper.IniHelper.GetAllKeyValues(serial_number + "#" + Enum.GetName(typeof(CaliEnum), CaliEnum.Up), out keys, out Values, fullPath + "//CalibEdgeCircleParams.ini");
                 EdgeCircleParams EdgeCircle_Param = new EdgeCircleParams();
                 EdgeCircle_Param.Alpha = Double.Parse(Values[0]);
                 EdgeCircle_Param.Low = Double.Parse(Values[1]);
@@ -51,10 +51,10 @@ namespace MibeTec
                 EdgeCircle_Param.LtDk = Values[3];
                 EdgeCircle_Param.Circularity = Double.Parse(Values[4]);
 
-                SensorPix dll = CalibManager.Get_Calib_Object(serial_number, (int)CaliEnum.Up) as SensorPix;
-                double Factor = mark_size / Math.Abs(dll.Xdet);
+                SensorPix pix = CalibManager.Get_Calib_Object(serial_number, (int)CaliEnum.Up) as SensorPix;
+                double markSizePix = mark_size / Math.Abs(pix.Xdet);
                 List<Point> Points;
-                if (!get_circle_centPts(image, EdgeCircle_Param, Caliper_param, Factor * 0.5, out Points))
+                if (!get_circle_centPts(image, EdgeCircle_Param, Caliper_param, markSizePix * 0.5, out Points))
                 {
                     Image = image.ToMvpImage1();
                     Image.MvpWriteImage(@"D:/algorithm/" + DateTime.Now.ToString("dd_HH-mm-ss-f") + "_模拟打件飞拍异常图片.bmp");
@@ -95,7 +95,7 @@ namespace MibeTec
                         }
                         else
                         {
-                            if (Points[n].X >= Factor * 1.5 && (ImageHeight - Points[n].X) >= Factor * 1.5 && Points[n].Y >= Factor * 1.5 && (ImageWidth - Points[n].Y) >= Factor * 1.5)
+                            if (Points[n].X >= markSizePix * 1.5 && (ImageHeight - Points[n].X) >= markSizePix * 1.5 && Points[n].Y >= markSizePix * 1.5 && (ImageWidth - Points[n].Y) >= markSizePix * 1.5)
                             {
                                 PosRow_Overlap.Add(Cur_Target.Y);
                                 PosCol_Overlap.Add(Cur_Target.X);
@@ -169,12 +169,12 @@ namespace MibeTec
                 SelectedRegions = ConnectedRegions.MvpSelectShapeStd(MvkDotNet.Region.Params.ERegionSelectShapeType.ESST_MAX_CIRCULARITY, 70);
                 TransedRegions = SelectedRegions.MvpShapeTrans(MvkDotNet.Region.Params.ERegionShapeType.RIST_CONVEX);
                 TransedRegions.MvpSmallestCircle(out double[] Row, out double[] Col, out double[] Radius);
-                Circle MvpCircle = new Circle(Row[0], Col[0], Radius[0]);
+                Circle circle = new Circle(Row[0], Col[0], Radius[0]);
                 // 拟合
                 Caliper Caliper = new Caliper();
-                CaliperParams _Caliper_param = new CaliperParams(100, 50, 2, 50, 20, 20, 0.45, "all", "all", "bicubic");
+                CaliperParams caliperParam = new CaliperParams(100, 50, 2, 50, 20, 20, 0.45, "all", "all", "bicubic");
 
-                Caliper.CaliperTool(imageUp, MvpCircle, _Caliper_param, out double[] Selected_Row_list, out double[] result_Col_list, out double[] result_angel_list);
+                Caliper.CaliperTool(imageUp, circle, caliperParam, out double[] Selected_Row_list, out double[] result_Col_list, out double[] result_angel_list);
                 ///模拟打件相对于第一次对位的视野偏移量；
                 _vision_calib.get_real_by_pixel(serial_number, serial_number, cur_ruler, new Point(Selected_Row_list[0], result_Col_list[0]), out in_circle_real);
                 ImageDown = imageDown.ToMvpImage1();
@@ -184,10 +184,10 @@ namespace MibeTec
                 SelectedRegionsDown = ConnectedRegionsDown.MvpSelectShapeStd(MvkDotNet.Region.Params.ERegionSelectShapeType.ESST_MAX_CIRCULARITY, 70);
                 TransedRegionsDown = SelectedRegionsDown.MvpShapeTrans(MvkDotNet.Region.Params.ERegionShapeType.RIST_CONVEX);
                 TransedRegionsDown.MvpSmallestCircle(out Row, out Col, out Radius);
-                MvpCircle = new Circle(Row[0], Col[0], Radius[0]);
+                circle = new Circle(Row[0], Col[0], Radius[0]);
                 Caliper = new Caliper();
-                _Caliper_param = new CaliperParams(100, 50, 2, 50, 20, 20, 0.45, "all", "all", "bicubic");
-                Caliper.CaliperTool(imageDown, MvpCircle, _Caliper_param, out double[] selected_Row_list1, out double[] result_Col_list1, out double[] result_angel_list1);
+                caliperParam = new CaliperParams(100, 50, 2, 50, 20, 20, 0.45, "all", "all", "bicubic");
+                Caliper.CaliperTool(imageDown, circle, caliperParam, out double[] selected_Row_list1, out double[] result_Col_list1, out double[] result_angel_list1);
                 _vision_calib.get_real_by_pixel(serial_number, serial_number, cur_ruler, new Point(selected_Row_list1[0], result_Col_list1[0]), out out_circle_real);
                 ImageUp.Dispose();
                 RoiUp.Dispose();
@@ -365,10 +365,10 @@ namespace MibeTec
                 Point LT_DIE_POINT = new Point(), RT_DIE_POINT = new Point(), LB_DIE_POINT = new Point(), RB_DIE_POINT = new Point();
                 foreach (Point p in Model_Matched)
                 {
-                    bool top = p.X < avg_x, bottom = p.Y > avg_y;
-                    if (top && bottom) LT_DIE_POINT = p;
-                    else if (!top && bottom) RT_DIE_POINT = p;
-                    else if (top && !bottom) LB_DIE_POINT = p;
+                    bool left = p.X < avg_x, bottom = p.Y > avg_y;
+                    if (left && bottom) LT_DIE_POINT = p;
+                    else if (!left && bottom) RT_DIE_POINT = p;
+                    else if (left && !bottom) LB_DIE_POINT = p;
                     else RB_DIE_POINT = p;
                 }
 

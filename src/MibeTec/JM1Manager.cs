@@ -79,7 +79,6 @@ namespace MibeTec
 
                 double sgray;
                 cal_die_mean(amap, sx, sy, rows[maxscoreidx], cols[maxscoreidx], angles[maxscoreidx], out sgray);
-                var targetgray = sgray;
                 List<double> rows_list = new List<double>();
                 List<double> cols_list = new List<double>();
                 List<double> angle_list = new List<double>();
@@ -89,7 +88,7 @@ namespace MibeTec
                     double lgray;
                     cal_die_mean(amap, sx, sy, rows[ii], cols[ii], angles[ii], out lgray);
 
-                    if (score[ii] > Scorethre && Math.Abs(lgray - targetgray) < Grayvalthre)
+                    if (score[ii] > Scorethre && Math.Abs(lgray - sgray) < Grayvalthre)
                     {
                         rows_list.Add(rows[ii]);
                         cols_list.Add(cols[ii]);
@@ -128,8 +127,8 @@ namespace MibeTec
                 List<double> pix_cols_list = new List<double>();
                 List<double> pix_angles_list = new List<double>();
 
-                double height = image.Width;
-                double width = image.Height;
+                double width = image.Width;
+                double height = image.Height;
                 double Doubleorver = 2.0;
                 double noverx = overlapX * Doubleorver;
                 double noverlap = overlapY * Doubleorver;
@@ -166,7 +165,7 @@ namespace MibeTec
                     else
                     {
                         double over_threshold = sx - sy > 0 ? sx : sy;
-                        if (rows[ii] < over_threshold || width - rows[ii] < over_threshold || cols[ii] < over_threshold || height - cols[ii] < over_threshold)
+                        if (rows[ii] < over_threshold || height - rows[ii] < over_threshold || cols[ii] < over_threshold || width - cols[ii] < over_threshold)
                         {
                             continue;
                         }
@@ -237,7 +236,6 @@ namespace MibeTec
 
                 double sgray;
                 cal_die_mean(amap, sx, sy, rows[maxscoreidx], cols[maxscoreidx], angles[maxscoreidx], out sgray);
-                var targetgray = sgray;
                 List<double> rows_list = new List<double>();
                 List<double> cols_list = new List<double>();
                 List<double> angle_list = new List<double>();
@@ -247,7 +245,7 @@ namespace MibeTec
                     double lgray;
                     cal_die_mean(amap, sx, sy, rows[id], cols[id], angles[id], out lgray);
 
-                    if (score[id] > Scorethre && Math.Abs(lgray - targetgray) < Grayvalthre)
+                    if (score[id] > Scorethre && Math.Abs(lgray - sgray) < Grayvalthre)
                     {
                         rows_list.Add(rows[id]);
                         cols_list.Add(cols[id]);
@@ -282,8 +280,8 @@ namespace MibeTec
                 List<double> overlap_cols_list = new List<double>();
                 List<double> overlap_angles_list = new List<double>();
 
-                double height = image.Width;
-                double width = image.Height;
+                double width = image.Width;
+                double height = image.Height;
                 double Doubleorver = 2.0;
                 double noverx = overlapX * Doubleorver;
                 double noverlap = overlapY * Doubleorver;
@@ -315,7 +313,7 @@ namespace MibeTec
                     else
                     {
                         double over_threshold = sx - sy > 0 ? sx : sy;
-                        if (rows[i] < over_threshold || width - rows[i] < over_threshold || cols[i] < over_threshold || height - cols[i] < over_threshold)
+                        if (rows[i] < over_threshold || height - rows[i] < over_threshold || cols[i] < over_threshold || width - cols[i] < over_threshold)
                         {
                             continue;
                         }
@@ -381,7 +379,6 @@ namespace MibeTec
 
                 double sgray;
                 cal_die_mean(amap, sx, sy, rows[maxscoreidx], cols[maxscoreidx], angles[maxscoreidx], out sgray);
-                var targetgray = sgray;
                 List<double> rows_list = new List<double>();
                 List<double> cols_list = new List<double>();
                 List<double> angle_list = new List<double>();
@@ -391,7 +388,7 @@ namespace MibeTec
                     double lgray;
                     cal_die_mean(amap, sx, sy, rows[ii], cols[ii], angles[ii], out lgray);
 
-                    if (score[ii] > Scorethre && Math.Abs(lgray - targetgray) < Grayvalthre)
+                    if (score[ii] > Scorethre && Math.Abs(lgray - sgray) < Grayvalthre)
                     {
                         rows_list.Add(rows[ii]);
                         cols_list.Add(cols[ii]);
@@ -428,8 +425,8 @@ namespace MibeTec
                 List<double> overlap_cols_list = new List<double>();
                 List<double> overlap_angles_list = new List<double>();
 
-                double height = image.Width;
-                double width = image.Height;
+                double width = image.Width;
+                double height = image.Height;
                 double Doubleorver = 2.0;
                 double noverx = overlapX * Doubleorver;
                 double noverlap = overlapY * Doubleorver;
@@ -461,7 +458,7 @@ namespace MibeTec
                     else
                     {
                         double over_threshold =  sx-sy > 0 ? sx:sy;
-                        if (rows[ii] < over_threshold || width - rows[ii] < over_threshold || cols[ii] < over_threshold || height - cols[ii] < over_threshold)
+                        if (rows[ii] < over_threshold || height - rows[ii] < over_threshold || cols[ii] < over_threshold || width - cols[ii] < over_threshold)
                         {
                             continue;
                         }
@@ -525,8 +522,8 @@ namespace MibeTec
                 List<double> overlap_cols_list = new List<double>();
                 List<double> overlap_angles_list = new List<double>();
 
-                double height = image.Width;
-                double width = image.Height;
+                double width = image.Width;
+                double height = image.Height;
                 double Doubleorver = 2.0;
                 double noverx = overlapX * Doubleorver;
                 double noverlap = overlapY * Doubleorver;
@@ -558,7 +555,7 @@ namespace MibeTec
                     else
                     {                        
                         double over_threshold = sx - sy > 0 ? sx : sy;
-                        if (rows[i] < over_threshold || width - rows[i] < over_threshold || cols[i] < over_threshold || height - cols[i] < over_threshold)
+                        if (rows[i] < over_threshold || height - rows[i] < over_threshold || cols[i] < over_threshold || width - cols[i] < over_threshold)
                         {
                             continue;
                         }
@@ -615,10 +612,10 @@ namespace MibeTec
                     {
                         if (Map[i][j].State)
                         {
-                            RecheckDiePoint rect1Point = new RecheckDiePoint(Map[i][j].X, Map[i][j].Y, true, 0.0);
-                            rect1Point.rowIndex = i;
-                            rect1Point.colIndex = j;
-                            padPoints.Add(rect1Point);
+                            RecheckDiePoint padPoint = new RecheckDiePoint(Map[i][j].X, Map[i][j].Y, true, 0.0);
+                            padPoint.rowIndex = i;
+                            padPoint.colIndex = j;
+                            padPoints.Add(padPoint);
                         }
                     }
                 }
@@ -628,27 +625,27 @@ namespace MibeTec
                 double MaximumX = cols.Max() + 3.0;
                 double MinimumY = rows.Min() - 3.0;
                 double MinimumX = cols.Min() - 3.0;
-                Grid _grid2 =new Grid(MinimumX, MinimumY, MaximumX, MaximumY, 10, 10, padPoints);
+                Grid padGrid =new Grid(MinimumX, MinimumY, MaximumX, MaximumY, 10, 10, padPoints);
             
                 List<MapMatchResult> outs = new List<MapMatchResult>();
 
                 for (int chipindex = 0; chipindex < chipPoints_padAngle.Count(); chipindex++)  //挨个chip数据创建网格，去找二者的对应关系
                 {
-                    RecheckDiePoint InpointSearch = _grid2.GetPointsInRegionFirstAndDeleteForOffset(
+                    RecheckDiePoint InpointSearch = padGrid.GetPointsInRegionFirstAndDeleteForOffset(
                         chipPoints_padAngle[chipindex].X - offsetThre,
                         chipPoints_padAngle[chipindex].Y - offsetThre,
                         chipPoints_padAngle[chipindex].X + offsetThre,
                         chipPoints_padAngle[chipindex].Y + offsetThre);
                     if (InpointSearch.State)  // 如果找到点
                     {
-                        MapMatchResult rect1 = new MapMatchResult();
-                        rect1.CurPoint = chipPoints_padAngle[chipindex];
-                        rect1.MapPoint = InpointSearch;
-                        rect1.Row = InpointSearch.rowIndex;
-                        rect1.Col = InpointSearch.colIndex;
-                        rect1.XOffset = chipPoints_padAngle[chipindex].X - InpointSearch.X;
-                        rect1.YOffset = chipPoints_padAngle[chipindex].Y - InpointSearch.Y;
-                        outs.Add(rect1);
+                        MapMatchResult match = new MapMatchResult();
+                        match.CurPoint = chipPoints_padAngle[chipindex];
+                        match.MapPoint = InpointSearch;
+                        match.Row = InpointSearch.rowIndex;
+                        match.Col = InpointSearch.colIndex;
+                        match.XOffset = chipPoints_padAngle[chipindex].X - InpointSearch.X;
+                        match.YOffset = chipPoints_padAngle[chipindex].Y - InpointSearch.Y;
+                        outs.Add(match);
                     }
                 }
 
@@ -690,17 +687,17 @@ namespace MibeTec
             {
                 _gen_crood_map.SaveMapFile(Map, RowNumber, ColNumber, file_dirctory);
                 Dictionary<int, Dictionary<int, RecheckDiePoint>> exceptDicPos = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
-                int ColNumber_rect1 = _vision_recheck.ExceptDie.Count;
+                int exceptDieCount = _vision_recheck.ExceptDie.Count;
                 for (int i = 0; i < 1; i++)
                 {
                     Dictionary<int, RecheckDiePoint> dicChild = new Dictionary<int, RecheckDiePoint>();
-                    for (int j = 0; j < ColNumber_rect1; j++)
+                    for (int j = 0; j < exceptDieCount; j++)
                     {
                         dicChild.Add(j, _vision_recheck.ExceptDie[j]);
                     }
                     exceptDicPos.Add(i, dicChild);
                 }
-                _gen_crood_map.SaveMapFile(exceptDicPos, 1, ColNumber_rect1, file_dirctory+"EXPos");
+                _gen_crood_map.SaveMapFile(exceptDicPos, 1, exceptDieCount, file_dirctory+"EXPos");
                 return true;
             }catch(Exception e)
             {

@@ -75,7 +75,7 @@ namespace MibeTec
                 }
 
                 List<double> unique_rowList = new List<double>(), unique_colList = new List<double>(), overlap_rowList = new List<double>(), overlap_colList = new List<double>();
-                int dataNum = Enumerable.Count<double>(padRows);
+                int dataNum = padRows.Count;
                 // 图像的长宽
                 double width = image.Width;
                 double height = image.Height;
@@ -156,23 +156,23 @@ namespace MibeTec
                     throw new ApplicationException("【仿射变换失败！】");
                 }
 
-                MvpRegions activeregion = new MvpRegions(), unionRegion = new MvpRegions(), diffRegion = new MvpRegions(),
+                MvpRegions activeregion = new MvpRegions(), searchRegion = new MvpRegions(), diffRegion = new MvpRegions(),
                     grayRegion = new MvpRegions(), fillUpRegion = new MvpRegions(), openRegion = new MvpRegions(), connectionRegion = new MvpRegions(),
-                    padShapeRegion = new MvpRegions(), dilationRegion = new MvpRegions(), union1Region = new MvpRegions();
+                    padShapeRegion = new MvpRegions(), closingRegion = new MvpRegions(), union1Region = new MvpRegions();
                 MvpImage reduceImage = new MvpImage();
 
                 for (int i = 0; i < curRows.Length; ++i)
                 {
                     // 释放上一轮的区域与图像，最后一轮的在循环后释放
-                    activeregion.Dispose(); unionRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
-                    padShapeRegion.Dispose(); dilationRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose();
+                    activeregion.Dispose(); searchRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
+                    padShapeRegion.Dispose(); closingRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose();
                     ParameterTrans.Instance.MwRectangle1ToMvpRegion(regions[i], ref activeregion);
                     double[] s_row = null, s_col = null, s_phi = null, s_len1 = null, s_len2 = null;
                     //中心行  中心列  角度  半长轴  半短轴
                     activeregion.MvpSmallestRectangle2(out s_row, out s_col, out s_phi, out s_len1, out s_len2);
-                    unionRegion = new MvpRegions(s_row[0], s_col[0], s_phi[0], padLen1 * factor, padLen2 * factor);
+                    searchRegion = new MvpRegions(s_row[0], s_col[0], s_phi[0], padLen1 * factor, padLen2 * factor);
 
-                    diffRegion = unionRegion.MvpDifference(activeregion);
+                    diffRegion = searchRegion.MvpDifference(activeregion);
                     reduceImage = medianImage.MvpReduceDomain(diffRegion);
 
                     int usedThreshold;
@@ -183,8 +183,8 @@ namespace MibeTec
                     connectionRegion = openRegion.MvpConnection();
                     padShapeRegion = connectionRegion.MvpSelectShape(ERegionType.AREA, 0, 150, 9999999);
 
-                    dilationRegion = padShapeRegion.MvpClosingCircle(10.5);
-                    union1Region = dilationRegion.MvpUnion1();
+                    closingRegion = padShapeRegion.MvpClosingCircle(10.5);
+                    union1Region = closingRegion.MvpUnion1();
                     double[] km_row = null, km_col = null;
                     if (union1Region.MvpAreaCenter(ref km_row, ref km_col)[0] == 0)
                     {
@@ -197,8 +197,8 @@ namespace MibeTec
                     padCols.Add(km_col[0]);
                 }
 
-                activeregion.Dispose(); unionRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
-                padShapeRegion.Dispose(); dilationRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose(); img.Dispose(); medianImage.Dispose();
+                activeregion.Dispose(); searchRegion.Dispose(); diffRegion.Dispose(); grayRegion.Dispose(); fillUpRegion.Dispose(); openRegion.Dispose(); connectionRegion.Dispose();
+                padShapeRegion.Dispose(); closingRegion.Dispose(); union1Region.Dispose(); reduceImage.Dispose(); img.Dispose(); medianImage.Dispose();
 
                 return true;
 
@@ -345,10 +345,8 @@ namespace MibeTec
             points = new List<RecheckDiePoint>();
             try
             {
-                List<RecheckDiePoint> EXP;
                 _gen_crood_map.ExtractUniqueCoordinates(file_dirctory, EdgeptRow, EdgeptCol, EdgeptAngle, InptRow, InptCol,
-                          InptAngle, UpthreAngle, disthre + 0.016, anglethre, firstposRow, firstposCol, out EXP);
-                points = EXP;
+                          InptAngle, UpthreAngle, disthre + 0.016, anglethre, firstposRow, firstposCol, out points);
                 return true;
             }
             catch (Exception ex)
@@ -572,7 +570,7 @@ namespace MibeTec
         {
             _gen_crood_map.SaveMapFile(_gen_crood_map.UpMap, RowNumber, ColINumber, file_dirctory);
 
-            Dictionary<int, Dictionary<int, RecheckDiePoint>> upMap = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
+            Dictionary<int, Dictionary<int, RecheckDiePoint>> patchMap = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
             int patchAmount = _gen_crood_map.PatchPos.Count;
             for (int row = 0; row < 1; ++row)
             {
@@ -581,10 +579,10 @@ namespace MibeTec
                 {
                     rowCoordinates.Add(col, _gen_crood_map.PatchPos[col]);
                 }
-                upMap.Add(row, rowCoordinates);
+                patchMap.Add(row, rowCoordinates);
             }
 
-            _gen_crood_map.SaveMapFile(upMap, 1, patchAmount, file_dirctory + "PATCH");
+            _gen_crood_map.SaveMapFile(patchMap, 1, patchAmount, file_dirctory + "PATCH");
         }
         /// <summary>
         /// 保存Mapping皮片下降到SingeJog页面后的ReMap图,用于皮片返片，并保存Mapping时拍照完成的图片信息
@@ -601,7 +599,7 @@ namespace MibeTec
             _gen_crood_map.SaveMapFile(_gen_crood_map.UpMap, _gen_crood_map.UpMap.Count, _gen_crood_map.UpMap[0].Count, base_dirctory + "/Map");
 
             //保存PatchPatch图
-            Dictionary<int, Dictionary<int, RecheckDiePoint>> upMap = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
+            Dictionary<int, Dictionary<int, RecheckDiePoint>> patchMap = new Dictionary<int, Dictionary<int, RecheckDiePoint>>();
             int patchAmount = _gen_crood_map.PatchPos.Count;
             for (int row = 0; row < 1; ++row)
             {
@@ -610,9 +608,9 @@ namespace MibeTec
                 {
                     rowCoordinates.Add(col, _gen_crood_map.PatchPos[col]);
                 }
-                upMap.Add(row, rowCoordinates);
+                patchMap.Add(row, rowCoordinates);
             }
-            _gen_crood_map.SaveMapFile(upMap, 1, patchAmount, base_dirctory + "/PATCH");
+            _gen_crood_map.SaveMapFile(patchMap, 1, patchAmount, base_dirctory + "/PATCH");
 
 
             // 第二份map
@@ -684,9 +682,9 @@ namespace MibeTec
                 //连通
                 var connection = fillUp.MvpConnection();
                 //开运算
-                var closing = connection.MvpOpeningCircle(1.5);
+                var opening = connection.MvpOpeningCircle(1.5);
                 //形状选择
-                var region2 = closing.MvpSelectShape(ERegionType.CIRCULARITY, 0, edge.Circularity, 1);
+                var region2 = opening.MvpSelectShape(ERegionType.CIRCULARITY, 0, edge.Circularity, 1);
 
                 //获得轮廓信息
                 var contour = region2.MvpGenContourRegionXld(EContoursModelType.BORDER);
@@ -729,9 +727,9 @@ namespace MibeTec
                 var connection4 = region22.MvpConnection();
                 var seletShape2 = connection4.MvpSelectShapeStd(ERegionSelectShapeType.OUTER_CIRCLE, 70);
                 var opening3 = seletShape2.MvpOpeningCircle(1.5);
-                double[] region3Contours = opening3.MvpRegionFeatures(ERegionType.CIRCULARITY);
+                double[] circularities = opening3.MvpRegionFeatures(ERegionType.CIRCULARITY);
 
-                if (region3Contours.Length == 0 || region3Contours[0] < 0.3) return false;
+                if (circularities.Length == 0 || circularities[0] < 0.3) return false;
                 contour = opening3.MvpGenContourRegionXld(EContoursModelType.BORDER);
                 contour.MvpGetContourXld(out arow, out acol);
                 arrayPointsF = new MvpPoint2D32f[arow.Length];
@@ -753,7 +751,7 @@ namespace MibeTec
                 regionThreshold.Dispose();
                 fillUp.Dispose();
                 connection.Dispose();
-                closing.Dispose();
+                opening.Dispose();
                 region2.Dispose();
                 contour.Dispose();
                 region3Circle.Dispose();
