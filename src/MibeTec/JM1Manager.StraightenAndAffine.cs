@@ -1,5 +1,4 @@
 using GALVAVO;
-using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearRegression;
 using MvkDotNet.Common;

@@ -1,6 +1,5 @@
 using GALVAVO;
 using GALVAVO.Converter;
-using GALVAVO.JM1Params;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MvkDotNet.Common.Params;
 using MvkDotNet.Coordinate;

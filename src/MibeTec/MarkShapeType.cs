@@ -1,5 +1,3 @@
-using MathNet.Numerics;
-
 namespace MibeTec
 {
     public enum MarkShapeType
