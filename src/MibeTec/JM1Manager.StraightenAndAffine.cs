@@ -218,12 +218,11 @@ namespace MibeTec
                 pixxfitcontours.MvpGenContourPolygonXld(selectY.ToArray(), selectX.ToArray());
                 pixxfitcontours.MvpFitLineContourXld(EFitLineType.NURBS_INTERPOLATION, -1, 0, 5, 2.0, ref X1, ref Y1, ref X2, ref Y2, ref Nr, ref Nc, ref Dist);
                 pixxfitcontours.Dispose();
-                ComAlgorithm.Instance.CalculateLineOrientation((double)X1, (double)Y1, (double)X2, (double)Y2, out theta);
+                ComAlgorithm.Instance.CalculateLineOrientation(X1, Y1, X2, Y2, out theta);
                 //偏移量计算                
-                 cx = (double)(X1 + X2) / 2;
-                 cy = (double)(Y1 + Y2) / 2;
-                double score1 = MathNet.Numerics.Statistics.Statistics.Mean(score);
-                cur_score = (double)score1;
+                 cx = (X1 + X2) / 2;
+                 cy = (Y1 + Y2) / 2;
+                cur_score = MathNet.Numerics.Statistics.Statistics.Mean(score);
                 cur_template = new Template(cx, cy, theta);
                 return true;
             }
@@ -440,7 +439,7 @@ namespace MibeTec
             try
             {
 
-                SensorPix calib_object = (CalibManager.Get_Calib_Object(camera_id, (int)(int)ECalibType.eSensorPixel) as SensorPix);
+                SensorPix calib_object = (CalibManager.Get_Calib_Object(camera_id, (int)ECalibType.eSensorPixel) as SensorPix);
                 double deg = calib_object.Deg;
 
                 Point fovCentRuler1 = new Point();
