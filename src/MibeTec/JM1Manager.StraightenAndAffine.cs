@@ -300,15 +300,15 @@ namespace MibeTec
                 try
                 {
                     // 指定文件夹路径  
-                    string myDocumentsPath = "D:\\algorithm";
+                    string algorithmFolder = "D:\\algorithm";
                     // 检查文件夹是否存在如果不存在则创建  
-                    if (!Directory.Exists(myDocumentsPath))
+                    if (!Directory.Exists(algorithmFolder))
                     {
-                        Directory.CreateDirectory(myDocumentsPath);
+                        Directory.CreateDirectory(algorithmFolder);
                     }
           
                     // 指定文件名和路径  
-                    string filePath = Path.Combine(myDocumentsPath, DateTime.Now.ToString("yyyyMMddHHmmssfff")+".txt");
+                    string filePath = Path.Combine(algorithmFolder, DateTime.Now.ToString("yyyyMMddHHmmssfff")+".txt");
 
                     // 创建一个StreamWriter对象并将其与文本文件关联  
                     using (StreamWriter writer = new StreamWriter(filePath))
@@ -442,13 +442,13 @@ namespace MibeTec
                 SensorPix calib_object = (CalibManager.Get_Calib_Object(camera_id, (int)ECalibType.eSensorPixel) as SensorPix);
                 double deg = calib_object.Deg;
 
-                Point fovCentRuler1 = new Point();
-                ComAlgorithm.Instance.CalculateCentreRotation(curPointRulerl, fovCentRuler, -deg, ref fovCentRuler1);
-                Point fovCentRuler2 = fovCentRuler1 - fovCentRuler;
+                Point rotatedRuler = new Point();
+                ComAlgorithm.Instance.CalculateCentreRotation(curPointRulerl, fovCentRuler, -deg, ref rotatedRuler);
+                Point offsetRuler = rotatedRuler - fovCentRuler;
                 Point fovCentPix = new Point((double)(calib_object.Height / 2), (double)(calib_object.Width / 2));
                 // X-y光学转换为x-y坐标系
-                double algX = fovCentRuler2.X / calib_object.Xdet;
-                double algY = fovCentRuler2.Y / calib_object.Ydet;
+                double algX = offsetRuler.X / calib_object.Xdet;
+                double algY = offsetRuler.Y / calib_object.Ydet;
                 dstPix =new Point(fovCentPix.X + algY, fovCentPix.Y + algX);
                 if (dstPix.X < 0 || dstPix.Y < 0 || dstPix.X > calib_object.Height || dstPix.Y > calib_object.Width)
                 {
