@@ -36,10 +36,10 @@ namespace MibeTec
             cur_rect1_contours = new List<Rectangle1>();
             try
             {
-                double tmpX, tmpY;
+                double dieWidthPix, dieHeightPix;
                 SensorPix p_sensor = CalibManager.Get_Calib_Object(serial_number) as SensorPix;
-                tmpX = die_width / Math.Abs(p_sensor.Xdet);
-                tmpY = die_height / Math.Abs(p_sensor.Ydet);
+                dieWidthPix = die_width / Math.Abs(p_sensor.Xdet);
+                dieHeightPix = die_height / Math.Abs(p_sensor.Ydet);
 
                 MvpImage img = image.ToMvpImage1();
                 img.MvpGetImageSize(out int width, out int height);
@@ -77,7 +77,7 @@ namespace MibeTec
 
                 //计算最大得分的平均灰度
                 double rowMaxScore;
-                cal_die_mean(img, tmpX, tmpY, rows[maxScoreIndex], cols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
+                cal_die_mean(img, dieWidthPix, dieHeightPix, rows[maxScoreIndex], cols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
 
                 double thrScore = rowMaxScore;
                 List<double> r = new List<double>();
@@ -85,7 +85,7 @@ namespace MibeTec
                 List<double> a = new List<double>();
                 for (int i = 0; i < rows.Length; i++)
                 {
-                    cal_die_mean(img, tmpX, tmpY, rows[i], cols[i], angle[i], out double rowtemp);
+                    cal_die_mean(img, dieWidthPix, dieHeightPix, rows[i], cols[i], angle[i], out double rowtemp);
                     if (Math.Abs(rowtemp - thrScore) < thrRow)
                     {
                         r.Add(rows[i]);
@@ -104,7 +104,7 @@ namespace MibeTec
                     int minScoreIndex = Array.IndexOf(score, minScore);
 
                     double rowMinScore;
-                    cal_die_mean(img, tmpX, tmpY, rows[minScoreIndex], cols[minScoreIndex], angle[minScoreIndex], out rowMinScore);
+                    cal_die_mean(img, dieWidthPix, dieHeightPix, rows[minScoreIndex], cols[minScoreIndex], angle[minScoreIndex], out rowMinScore);
 
                     if (Math.Abs(rowMaxScore - rowMinScore) < thrRow)
                     {
@@ -316,10 +316,10 @@ namespace MibeTec
             cols = new double[0];
             try
             {
-                double tmpX, tmpY;
+                double dieWidthPix, dieHeightPix;
                 SensorPix p_sensor = CalibManager.Get_Calib_Object(serial_number) as SensorPix;
-                tmpX = die_width / Math.Abs(p_sensor.Xdet);
-                tmpY = die_height / Math.Abs(p_sensor.Ydet);
+                dieWidthPix = die_width / Math.Abs(p_sensor.Xdet);
+                dieHeightPix = die_height / Math.Abs(p_sensor.Ydet);
 
                 MvpImage img = image.ToMvpImage1();
                 img.MvpGetImageSize(out int width, out int height);
@@ -357,7 +357,7 @@ namespace MibeTec
 
                 //计算最大得分的平均灰度
                 double rowMaxScore;
-                cal_die_mean(img, tmpX, tmpY, drows[maxScoreIndex], dcols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
+                cal_die_mean(img, dieWidthPix, dieHeightPix, drows[maxScoreIndex], dcols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
 
                 double thrScore = rowMaxScore;
                 List<double> r = new List<double>();
@@ -365,7 +365,7 @@ namespace MibeTec
                 List<double> a = new List<double>();
                 for (int i = 0; i < drows.Length; i++)
                 {
-                    cal_die_mean(img, tmpX, tmpY, drows[i], dcols[i], angle[i], out double rowtemp);
+                    cal_die_mean(img, dieWidthPix, dieHeightPix, drows[i], dcols[i], angle[i], out double rowtemp);
                     if (Math.Abs(rowtemp - thrScore) < thrRow)
                     {
                         r.Add(drows[i]);
@@ -384,7 +384,7 @@ namespace MibeTec
                     int minScoreIndex = Array.IndexOf(score, minScore);
 
                     double rowMinScore;
-                    cal_die_mean(img, tmpX, tmpY, drows[minScoreIndex], dcols[minScoreIndex], angle[minScoreIndex], out rowMinScore);
+                    cal_die_mean(img, dieWidthPix, dieHeightPix, drows[minScoreIndex], dcols[minScoreIndex], angle[minScoreIndex], out rowMinScore);
 
                     if (Math.Abs(rowMaxScore - rowMinScore) < thrRow)
                     {
