@@ -79,14 +79,13 @@ namespace MibeTec
                 double rowMaxScore;
                 cal_die_mean(img, dieWidthPix, dieHeightPix, rows[maxScoreIndex], cols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
 
-                double thrScore = rowMaxScore;
                 List<double> r = new List<double>();
                 List<double> c = new List<double>();
                 List<double> a = new List<double>();
                 for (int i = 0; i < rows.Length; i++)
                 {
                     cal_die_mean(img, dieWidthPix, dieHeightPix, rows[i], cols[i], angle[i], out double rowtemp);
-                    if (Math.Abs(rowtemp - thrScore) < thrRow)
+                    if (Math.Abs(rowtemp - rowMaxScore) < thrRow)
                     {
                         r.Add(rows[i]);
                         c.Add(cols[i]);
@@ -139,7 +138,6 @@ namespace MibeTec
                 var row = rows;
                 var col = cols;
                 var an = angle;
-                var sc = score;
 
                 double mean_row = row.Mean();
                 double mean_col = col.Mean();
@@ -359,14 +357,13 @@ namespace MibeTec
                 double rowMaxScore;
                 cal_die_mean(img, dieWidthPix, dieHeightPix, drows[maxScoreIndex], dcols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
 
-                double thrScore = rowMaxScore;
                 List<double> r = new List<double>();
                 List<double> c = new List<double>();
                 List<double> a = new List<double>();
                 for (int i = 0; i < drows.Length; i++)
                 {
                     cal_die_mean(img, dieWidthPix, dieHeightPix, drows[i], dcols[i], angle[i], out double rowtemp);
-                    if (Math.Abs(rowtemp - thrScore) < thrRow)
+                    if (Math.Abs(rowtemp - rowMaxScore) < thrRow)
                     {
                         r.Add(drows[i]);
                         c.Add(dcols[i]);
@@ -421,7 +418,6 @@ namespace MibeTec
                 var row = rows;
                 var col = cols;
                 var an = angle;
-                var sc = score;
 
                 double mean_row = row.Mean();
                 double mean_col = col.Mean();
