@@ -592,13 +592,10 @@ namespace MibeTec
                 dphX = dphX / Math.Abs(p_sensor.Xdet);
                 dphY = dphY / Math.Abs(p_sensor.Ydet);
 
-                double[] rowValues = rows;
-                double[] colValues = cols;
-
-                double minX = rowValues.Min();
-                double minY = colValues.Min();
-                double maxX = rowValues.Max();
-                double maxY = colValues.Max();
+                double minX = rows.Min();
+                double minY = cols.Min();
+                double maxX = rows.Max();
+                double maxY = cols.Max();
 
                 int minXIndex = 0;
                 int minYIndex = 0;
@@ -608,8 +605,8 @@ namespace MibeTec
                 if (start == 1)
                 {
                     //位置发生偏移
-                    minXIndex = rowValues.ToList().IndexOf(minX);
-                    minYIndex = colValues.ToList().IndexOf(minY);
+                    minXIndex = rows.ToList().IndexOf(minX);
+                    minYIndex = cols.ToList().IndexOf(minY);
                     var PointsTop = FindPointsNearLine(new Point(minY, minX), new Point(maxY, minX), points, dphY);
                     var PointsLeft = FindPointsNearLine(new Point(minY, minX), new Point(minY, maxX), points, dphX);
 
@@ -634,8 +631,8 @@ namespace MibeTec
                 }
                 else if (start == 2)
                 {
-                    minXIndex = rowValues.ToList().IndexOf(maxX);
-                    minYIndex = colValues.ToList().IndexOf(minY);
+                    minXIndex = rows.ToList().IndexOf(maxX);
+                    minYIndex = cols.ToList().IndexOf(minY);
 
                     var PointsBottom = FindPointsNearLine(new Point(minY, maxX), new Point(maxY, maxX), points, dphY);
                     var PointsLeft = FindPointsNearLine(new Point(minY, maxX), new Point(minY, minX), points, dphX);
@@ -660,8 +657,8 @@ namespace MibeTec
                 }
                 else if (start == 3)
                 {
-                    minXIndex = rowValues.ToList().IndexOf(minX);
-                    minYIndex = colValues.ToList().IndexOf(maxY);
+                    minXIndex = rows.ToList().IndexOf(minX);
+                    minYIndex = cols.ToList().IndexOf(maxY);
 
                     var PointsTop = FindPointsNearLine(new Point(minY, minX), new Point(maxY, minX), points, dphY);
                     var PointsRight = FindPointsNearLine(new Point(maxY, minX), new Point(maxY, maxX), points, dphX);
@@ -687,8 +684,8 @@ namespace MibeTec
                 }
                 else if (start == 4)
                 {
-                    minXIndex = rowValues.ToList().IndexOf(maxX);
-                    minYIndex = colValues.ToList().IndexOf(maxY);
+                    minXIndex = rows.ToList().IndexOf(maxX);
+                    minYIndex = cols.ToList().IndexOf(maxY);
 
                     var PointsBottom = FindPointsNearLine(new Point(minY, maxX), new Point(maxY, maxX), points, dphY);
                     var PointsRight = FindPointsNearLine(new Point(maxY, maxX), new Point(maxY, minX), points, dphX);
