@@ -600,7 +600,7 @@ namespace MibeTec
                 int minXIndex = 0;
                 int minYIndex = 0;
 
-                var pointss = new Point();
+                var intersection = new Point();
 
                 if (start == 1)
                 {
@@ -617,15 +617,15 @@ namespace MibeTec
                     }
                     else
                     {
-                        pointss = CalculateIntersection(PointsTop, PointsLeft);
-                        if (Math.Abs(pointss.X - fstpix.Y) < dphX / 2 && Math.Abs(pointss.Y - fstpix.X) < dphY / 2)
+                        intersection = CalculateIntersection(PointsTop, PointsLeft);
+                        if (Math.Abs(intersection.X - fstpix.Y) < dphX / 2 && Math.Abs(intersection.Y - fstpix.X) < dphY / 2)
                         {
                             pix = fstpix;
                             ischange = false;
                         }
                         else
                         {
-                            pix = new Point(pointss.Y, pointss.X);
+                            pix = new Point(intersection.Y, intersection.X);
                         }
                     }
                 }
@@ -643,15 +643,15 @@ namespace MibeTec
                     }
                     else
                     {
-                        pointss = CalculateIntersection(PointsBottom, PointsLeft);
-                        if (Math.Abs(pointss.X - fstpix.Y) < dphX / 2 && Math.Abs(pointss.Y - fstpix.X) < dphY / 2)
+                        intersection = CalculateIntersection(PointsBottom, PointsLeft);
+                        if (Math.Abs(intersection.X - fstpix.Y) < dphX / 2 && Math.Abs(intersection.Y - fstpix.X) < dphY / 2)
                         {
                             pix = fstpix;
                             ischange = false;
                         }
                         else
                         {
-                            pix = new Point(pointss.Y, pointss.X);
+                            pix = new Point(intersection.Y, intersection.X);
                         }
                     }
                 }
@@ -670,15 +670,15 @@ namespace MibeTec
                     }
                     else
                     {
-                        pointss = CalculateIntersection(PointsTop, PointsRight);
-                        if (Math.Abs(pointss.X - fstpix.Y) < dphX / 2 && Math.Abs(pointss.Y - fstpix.X) < dphY / 2)
+                        intersection = CalculateIntersection(PointsTop, PointsRight);
+                        if (Math.Abs(intersection.X - fstpix.Y) < dphX / 2 && Math.Abs(intersection.Y - fstpix.X) < dphY / 2)
                         {
                             pix = fstpix;
                             ischange = false;
                         }
                         else
                         {
-                            pix = new Point(pointss.Y, pointss.X);
+                            pix = new Point(intersection.Y, intersection.X);
                         }
                     }
                 }
@@ -697,15 +697,15 @@ namespace MibeTec
                     }
                     else
                     {
-                        pointss = CalculateIntersection(PointsBottom, PointsRight);
-                        if (Math.Abs(pointss.X - fstpix.Y) < dphX / 2 && Math.Abs(pointss.Y - fstpix.X) < dphY / 2)
+                        intersection = CalculateIntersection(PointsBottom, PointsRight);
+                        if (Math.Abs(intersection.X - fstpix.Y) < dphX / 2 && Math.Abs(intersection.Y - fstpix.X) < dphY / 2)
                         {
                             pix = fstpix;
                             ischange = false;
                         }
                         else
                         {
-                            pix = new Point(pointss.Y, pointss.X);
+                            pix = new Point(intersection.Y, intersection.X);
                         }
                     }
                 }
