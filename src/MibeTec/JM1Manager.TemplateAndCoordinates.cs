@@ -376,10 +376,10 @@ namespace MibeTec
             cur_rect1_contour = null;
             try
             {
-                int i = WaferRecips.Instance.match_image(image, dirctory, out template, out cur_score, out cur_rect1_contour, out List<Circle> circle, out List<LineSeg> line, out List<Rectangle2> match_rect2_contour);//模式匹配
-                if (i != 0)
+                int errorCode = WaferRecips.Instance.match_image(image, dirctory, out template, out cur_score, out cur_rect1_contour, out List<Circle> circle, out List<LineSeg> line, out List<Rectangle2> match_rect2_contour);//模式匹配
+                if (errorCode != 0)
                 {
-                    ErrorLog.Instance.WriteErrorLog("模版匹配失败异常码:" + i.ToString());
+                    ErrorLog.Instance.WriteErrorLog("模版匹配失败异常码:" + errorCode.ToString());
                     return false;
                 }
                 return true;
