@@ -53,10 +53,10 @@ namespace MibeTec
                     dirx=true;
                 else
                     dirx=false;
-                MvpRegions mysrshape = new MvpRegions();
-                mysrshape.MvpGenRectangle2(image.Height / 2, image.Width / 2, 0, image.Width / 2.5, image.Height / 2.5);
-                select_target_points(mysrshape, x, y, angle, out double[] xres, out double[] yres, out double[] deg);
-                mysrshape.Dispose();
+                MvpRegions centreRoi = new MvpRegions();
+                centreRoi.MvpGenRectangle2(image.Height / 2, image.Width / 2, 0, image.Width / 2.5, image.Height / 2.5);
+                select_target_points(centreRoi, x, y, angle, out double[] xres, out double[] yres, out double[] deg);
+                centreRoi.Dispose();
 
                 double theta = 0.0;
                 double cx = 0.0;
