@@ -36,10 +36,10 @@ namespace MibeTec
             cur_rect1_contours = new List<Rectangle1>();
             try
             {
-                double tmpX, tmpY;
+                double dieWidthPix, dieHeightPix;
                 SensorPix p_sensor = CalibManager.Get_Calib_Object(serial_number) as SensorPix;
-                tmpX = die_width / Math.Abs(p_sensor.Xdet);
-                tmpY = die_height / Math.Abs(p_sensor.Ydet);
+                dieWidthPix = die_width / Math.Abs(p_sensor.Xdet);
+                dieHeightPix = die_height / Math.Abs(p_sensor.Ydet);
 
                 MvpImage img = image.ToMvpImage1();
                 img.MvpGetImageSize(out int width, out int height);
@@ -77,16 +77,15 @@ namespace MibeTec
 
                 //计算最大得分的平均灰度
                 double rowMaxScore;
-                cal_die_mean(img, tmpX, tmpY, rows[maxScoreIndex], cols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
+                cal_die_mean(img, dieWidthPix, dieHeightPix, rows[maxScoreIndex], cols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
 
-                double thrScore = rowMaxScore;
                 List<double> r = new List<double>();
                 List<double> c = new List<double>();
                 List<double> a = new List<double>();
                 for (int i = 0; i < rows.Length; i++)
                 {
-                    cal_die_mean(img, tmpX, tmpY, rows[i], cols[i], angle[i], out double rowtemp);
-                    if (Math.Abs(rowtemp - thrScore) < thrRow)
+                    cal_die_mean(img, dieWidthPix, dieHeightPix, rows[i], cols[i], angle[i], out double rowtemp);
+                    if (Math.Abs(rowtemp - rowMaxScore) < thrRow)
                     {
                         r.Add(rows[i]);
                         c.Add(cols[i]);
@@ -104,7 +103,7 @@ namespace MibeTec
                     int minScoreIndex = Array.IndexOf(score, minScore);
 
                     double rowMinScore;
-                    cal_die_mean(img, tmpX, tmpY, rows[minScoreIndex], cols[minScoreIndex], angle[minScoreIndex], out rowMinScore);
+                    cal_die_mean(img, dieWidthPix, dieHeightPix, rows[minScoreIndex], cols[minScoreIndex], angle[minScoreIndex], out rowMinScore);
 
                     if (Math.Abs(rowMaxScore - rowMinScore) < thrRow)
                     {
@@ -139,7 +138,6 @@ namespace MibeTec
                 var row = rows;
                 var col = cols;
                 var an = angle;
-                var sc = score;
 
                 double mean_row = row.Mean();
                 double mean_col = col.Mean();
@@ -316,10 +314,10 @@ namespace MibeTec
             cols = new double[0];
             try
             {
-                double tmpX, tmpY;
+                double dieWidthPix, dieHeightPix;
                 SensorPix p_sensor = CalibManager.Get_Calib_Object(serial_number) as SensorPix;
-                tmpX = die_width / Math.Abs(p_sensor.Xdet);
-                tmpY = die_height / Math.Abs(p_sensor.Ydet);
+                dieWidthPix = die_width / Math.Abs(p_sensor.Xdet);
+                dieHeightPix = die_height / Math.Abs(p_sensor.Ydet);
 
                 MvpImage img = image.ToMvpImage1();
                 img.MvpGetImageSize(out int width, out int height);
@@ -357,16 +355,15 @@ namespace MibeTec
 
                 //计算最大得分的平均灰度
                 double rowMaxScore;
-                cal_die_mean(img, tmpX, tmpY, drows[maxScoreIndex], dcols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
+                cal_die_mean(img, dieWidthPix, dieHeightPix, drows[maxScoreIndex], dcols[maxScoreIndex], angle[maxScoreIndex], out rowMaxScore);
 
-                double thrScore = rowMaxScore;
                 List<double> r = new List<double>();
                 List<double> c = new List<double>();
                 List<double> a = new List<double>();
                 for (int i = 0; i < drows.Length; i++)
                 {
-                    cal_die_mean(img, tmpX, tmpY, drows[i], dcols[i], angle[i], out double rowtemp);
-                    if (Math.Abs(rowtemp - thrScore) < thrRow)
+                    cal_die_mean(img, dieWidthPix, dieHeightPix, drows[i], dcols[i], angle[i], out double rowtemp);
+                    if (Math.Abs(rowtemp - rowMaxScore) < thrRow)
                     {
                         r.Add(drows[i]);
                         c.Add(dcols[i]);
@@ -384,7 +381,7 @@ namespace MibeTec
                     int minScoreIndex = Array.IndexOf(score, minScore);
 
                     double rowMinScore;
-                    cal_die_mean(img, tmpX, tmpY, drows[minScoreIndex], dcols[minScoreIndex], angle[minScoreIndex], out rowMinScore);
+                    cal_die_mean(img, dieWidthPix, dieHeightPix, drows[minScoreIndex], dcols[minScoreIndex], angle[minScoreIndex], out rowMinScore);
 
                     if (Math.Abs(rowMaxScore - rowMinScore) < thrRow)
                     {
@@ -421,7 +418,6 @@ namespace MibeTec
                 var row = rows;
                 var col = cols;
                 var an = angle;
-                var sc = score;
 
                 double mean_row = row.Mean();
                 double mean_col = col.Mean();
@@ -596,24 +592,21 @@ namespace MibeTec
                 dphX = dphX / Math.Abs(p_sensor.Xdet);
                 dphY = dphY / Math.Abs(p_sensor.Ydet);
 
-                double[] rowValues = rows;
-                double[] colValues = cols;
-
-                double minX = rowValues.Min();
-                double minY = colValues.Min();
-                double maxX = rowValues.Max();
-                double maxY = colValues.Max();
+                double minX = rows.Min();
+                double minY = cols.Min();
+                double maxX = rows.Max();
+                double maxY = cols.Max();
 
                 int minXIndex = 0;
                 int minYIndex = 0;
 
-                var pointss = new Point();
+                var intersection = new Point();
 
                 if (start == 1)
                 {
                     //位置发生偏移
-                    minXIndex = rowValues.ToList().IndexOf(minX);
-                    minYIndex = colValues.ToList().IndexOf(minY);
+                    minXIndex = rows.ToList().IndexOf(minX);
+                    minYIndex = cols.ToList().IndexOf(minY);
                     var PointsTop = FindPointsNearLine(new Point(minY, minX), new Point(maxY, minX), points, dphY);
                     var PointsLeft = FindPointsNearLine(new Point(minY, minX), new Point(minY, maxX), points, dphX);
 
@@ -624,22 +617,22 @@ namespace MibeTec
                     }
                     else
                     {
-                        pointss = CalculateIntersection(PointsTop, PointsLeft);
-                        if (Math.Abs(pointss.X - fstpix.Y) < dphX / 2 && Math.Abs(pointss.Y - fstpix.X) < dphY / 2)
+                        intersection = CalculateIntersection(PointsTop, PointsLeft);
+                        if (Math.Abs(intersection.X - fstpix.Y) < dphX / 2 && Math.Abs(intersection.Y - fstpix.X) < dphY / 2)
                         {
                             pix = fstpix;
                             ischange = false;
                         }
                         else
                         {
-                            pix = new Point(pointss.Y, pointss.X);
+                            pix = new Point(intersection.Y, intersection.X);
                         }
                     }
                 }
                 else if (start == 2)
                 {
-                    minXIndex = rowValues.ToList().IndexOf(maxX);
-                    minYIndex = colValues.ToList().IndexOf(minY);
+                    minXIndex = rows.ToList().IndexOf(maxX);
+                    minYIndex = cols.ToList().IndexOf(minY);
 
                     var PointsBottom = FindPointsNearLine(new Point(minY, maxX), new Point(maxY, maxX), points, dphY);
                     var PointsLeft = FindPointsNearLine(new Point(minY, maxX), new Point(minY, minX), points, dphX);
@@ -650,22 +643,22 @@ namespace MibeTec
                     }
                     else
                     {
-                        pointss = CalculateIntersection(PointsBottom, PointsLeft);
-                        if (Math.Abs(pointss.X - fstpix.Y) < dphX / 2 && Math.Abs(pointss.Y - fstpix.X) < dphY / 2)
+                        intersection = CalculateIntersection(PointsBottom, PointsLeft);
+                        if (Math.Abs(intersection.X - fstpix.Y) < dphX / 2 && Math.Abs(intersection.Y - fstpix.X) < dphY / 2)
                         {
                             pix = fstpix;
                             ischange = false;
                         }
                         else
                         {
-                            pix = new Point(pointss.Y, pointss.X);
+                            pix = new Point(intersection.Y, intersection.X);
                         }
                     }
                 }
                 else if (start == 3)
                 {
-                    minXIndex = rowValues.ToList().IndexOf(minX);
-                    minYIndex = colValues.ToList().IndexOf(maxY);
+                    minXIndex = rows.ToList().IndexOf(minX);
+                    minYIndex = cols.ToList().IndexOf(maxY);
 
                     var PointsTop = FindPointsNearLine(new Point(minY, minX), new Point(maxY, minX), points, dphY);
                     var PointsRight = FindPointsNearLine(new Point(maxY, minX), new Point(maxY, maxX), points, dphX);
@@ -677,22 +670,22 @@ namespace MibeTec
                     }
                     else
                     {
-                        pointss = CalculateIntersection(PointsTop, PointsRight);
-                        if (Math.Abs(pointss.X - fstpix.Y) < dphX / 2 && Math.Abs(pointss.Y - fstpix.X) < dphY / 2)
+                        intersection = CalculateIntersection(PointsTop, PointsRight);
+                        if (Math.Abs(intersection.X - fstpix.Y) < dphX / 2 && Math.Abs(intersection.Y - fstpix.X) < dphY / 2)
                         {
                             pix = fstpix;
                             ischange = false;
                         }
                         else
                         {
-                            pix = new Point(pointss.Y, pointss.X);
+                            pix = new Point(intersection.Y, intersection.X);
                         }
                     }
                 }
                 else if (start == 4)
                 {
-                    minXIndex = rowValues.ToList().IndexOf(maxX);
-                    minYIndex = colValues.ToList().IndexOf(maxY);
+                    minXIndex = rows.ToList().IndexOf(maxX);
+                    minYIndex = cols.ToList().IndexOf(maxY);
 
                     var PointsBottom = FindPointsNearLine(new Point(minY, maxX), new Point(maxY, maxX), points, dphY);
                     var PointsRight = FindPointsNearLine(new Point(maxY, maxX), new Point(maxY, minX), points, dphX);
@@ -704,15 +697,15 @@ namespace MibeTec
                     }
                     else
                     {
-                        pointss = CalculateIntersection(PointsBottom, PointsRight);
-                        if (Math.Abs(pointss.X - fstpix.Y) < dphX / 2 && Math.Abs(pointss.Y - fstpix.X) < dphY / 2)
+                        intersection = CalculateIntersection(PointsBottom, PointsRight);
+                        if (Math.Abs(intersection.X - fstpix.Y) < dphX / 2 && Math.Abs(intersection.Y - fstpix.X) < dphY / 2)
                         {
                             pix = fstpix;
                             ischange = false;
                         }
                         else
                         {
-                            pix = new Point(pointss.Y, pointss.X);
+                            pix = new Point(intersection.Y, intersection.X);
                         }
                     }
                 }

@@ -1,5 +1,4 @@
 using GALVAVO;
-using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearRegression;
 using MvkDotNet.Common;
@@ -54,10 +53,10 @@ namespace MibeTec
                     dirx=true;
                 else
                     dirx=false;
-                MvpRegions mysrshape = new MvpRegions();
-                mysrshape.MvpGenRectangle2(image.Height / 2, image.Width / 2, 0, image.Width / 2.5, image.Height / 2.5);
-                select_target_points(mysrshape, x, y, angle, out double[] xres, out double[] yres, out double[] deg);
-                mysrshape.Dispose();
+                MvpRegions centreRoi = new MvpRegions();
+                centreRoi.MvpGenRectangle2(image.Height / 2, image.Width / 2, 0, image.Width / 2.5, image.Height / 2.5);
+                select_target_points(centreRoi, x, y, angle, out double[] xres, out double[] yres, out double[] deg);
+                centreRoi.Dispose();
 
                 double theta = 0.0;
                 double cx = 0.0;
@@ -219,12 +218,11 @@ namespace MibeTec
                 pixxfitcontours.MvpGenContourPolygonXld(selectY.ToArray(), selectX.ToArray());
                 pixxfitcontours.MvpFitLineContourXld(EFitLineType.NURBS_INTERPOLATION, -1, 0, 5, 2.0, ref X1, ref Y1, ref X2, ref Y2, ref Nr, ref Nc, ref Dist);
                 pixxfitcontours.Dispose();
-                ComAlgorithm.Instance.CalculateLineOrientation((double)X1, (double)Y1, (double)X2, (double)Y2, out theta);
+                ComAlgorithm.Instance.CalculateLineOrientation(X1, Y1, X2, Y2, out theta);
                 //偏移量计算                
-                 cx = (double)(X1 + X2) / 2;
-                 cy = (double)(Y1 + Y2) / 2;
-                double score1 = MathNet.Numerics.Statistics.Statistics.Mean(score);
-                cur_score = (double)score1;
+                 cx = (X1 + X2) / 2;
+                 cy = (Y1 + Y2) / 2;
+                cur_score = MathNet.Numerics.Statistics.Statistics.Mean(score);
                 cur_template = new Template(cx, cy, theta);
                 return true;
             }
@@ -302,15 +300,15 @@ namespace MibeTec
                 try
                 {
                     // 指定文件夹路径  
-                    string myDocumentsPath = "D:\\algorithm";
+                    string algorithmFolder = "D:\\algorithm";
                     // 检查文件夹是否存在如果不存在则创建  
-                    if (!Directory.Exists(myDocumentsPath))
+                    if (!Directory.Exists(algorithmFolder))
                     {
-                        Directory.CreateDirectory(myDocumentsPath);
+                        Directory.CreateDirectory(algorithmFolder);
                     }
           
                     // 指定文件名和路径  
-                    string filePath = Path.Combine(myDocumentsPath, DateTime.Now.ToString("yyyyMMddHHmmssfff")+".txt");
+                    string filePath = Path.Combine(algorithmFolder, DateTime.Now.ToString("yyyyMMddHHmmssfff")+".txt");
 
                     // 创建一个StreamWriter对象并将其与文本文件关联  
                     using (StreamWriter writer = new StreamWriter(filePath))
@@ -441,16 +439,16 @@ namespace MibeTec
             try
             {
 
-                SensorPix calib_object = (CalibManager.Get_Calib_Object(camera_id, (int)(int)ECalibType.eSensorPixel) as SensorPix);
+                SensorPix calib_object = (CalibManager.Get_Calib_Object(camera_id, (int)ECalibType.eSensorPixel) as SensorPix);
                 double deg = calib_object.Deg;
 
-                Point fovCentRuler1 = new Point();
-                ComAlgorithm.Instance.CalculateCentreRotation(curPointRulerl, fovCentRuler, -deg, ref fovCentRuler1);
-                Point fovCentRuler2 = fovCentRuler1 - fovCentRuler;
+                Point rotatedRuler = new Point();
+                ComAlgorithm.Instance.CalculateCentreRotation(curPointRulerl, fovCentRuler, -deg, ref rotatedRuler);
+                Point offsetRuler = rotatedRuler - fovCentRuler;
                 Point fovCentPix = new Point((double)(calib_object.Height / 2), (double)(calib_object.Width / 2));
                 // X-y光学转换为x-y坐标系
-                double algX = fovCentRuler2.X / calib_object.Xdet;
-                double algY = fovCentRuler2.Y / calib_object.Ydet;
+                double algX = offsetRuler.X / calib_object.Xdet;
+                double algY = offsetRuler.Y / calib_object.Ydet;
                 dstPix =new Point(fovCentPix.X + algY, fovCentPix.Y + algX);
                 if (dstPix.X < 0 || dstPix.Y < 0 || dstPix.X > calib_object.Height || dstPix.Y > calib_object.Width)
                 {

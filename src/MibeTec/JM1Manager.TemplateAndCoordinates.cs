@@ -1,6 +1,5 @@
 using GALVAVO;
 using GALVAVO.Converter;
-using GALVAVO.JM1Params;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MvkDotNet.Common.Params;
 using MvkDotNet.Coordinate;
@@ -377,10 +376,10 @@ namespace MibeTec
             cur_rect1_contour = null;
             try
             {
-                int i = WaferRecips.Instance.match_image(image, dirctory, out template, out cur_score, out cur_rect1_contour, out List<Circle> circle, out List<LineSeg> line, out List<Rectangle2> match_rect2_contour);//模式匹配
-                if (i != 0)
+                int errorCode = WaferRecips.Instance.match_image(image, dirctory, out template, out cur_score, out cur_rect1_contour, out List<Circle> circle, out List<LineSeg> line, out List<Rectangle2> match_rect2_contour);//模式匹配
+                if (errorCode != 0)
                 {
-                    ErrorLog.Instance.WriteErrorLog("模版匹配失败异常码:" + i.ToString());
+                    ErrorLog.Instance.WriteErrorLog("模版匹配失败异常码:" + errorCode.ToString());
                     return false;
                 }
                 return true;
