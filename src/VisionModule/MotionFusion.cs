@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
 using SemiconductorVisionAlgorithm.SemiCalib;
 using SemiconductorVisionAlgorithm.SemiComAlgorithm;
 using static SemiconductorVisionAlgorithm.SemiDebug.ErrorLog;
@@ -217,7 +216,7 @@ namespace GALVAVO.VisionModule
                 var curCenLibRealPt = new List<SemiconductorVisionAlgorithm.SemiParams.Point>();
                 var curArea1LibRealPt = new List<SemiconductorVisionAlgorithm.SemiParams.Point>();
                 var curArea2LibRealPt = new List<SemiconductorVisionAlgorithm.SemiParams.Point>();
-                var curAreaALibRealPt = new List<SemiconductorVisionAlgorithm.SemiParams.Point>();
+                var curArea3LibRealPt = new List<SemiconductorVisionAlgorithm.SemiParams.Point>();
 
                 /*************  刻度边界  *************/
                 var b1 = GetBoundingRect(Area1Ruler);
@@ -254,7 +253,7 @@ namespace GALVAVO.VisionModule
                         cArea3LibRealPt.Add(center_cur);
                     }
                     else  if (IsPointInRect(rl, b4)){
-                        curAreaALibRealPt.Add(CenterReal[k]);
+                        curArea3LibRealPt.Add(CenterReal[k]);
 
                         SemiconductorVisionAlgorithm.SemiParams.Point center_cur = default;
                         CalibManager.Instance.get_real_by_ruler(Area4ID , Area4ID, rl, ref center_cur);
@@ -266,16 +265,16 @@ namespace GALVAVO.VisionModule
                 CalMotionRigidAffine(cArea1LibRealPt, curCenLibRealPt, out var rigidA1);
                 CalMotionRigidAffine(cArea2LibRealPt, curArea1LibRealPt, out var rigidA2);
                 CalMotionRigidAffine(cArea3LibRealPt, curArea2LibRealPt, out var rigidA3);
-                CalMotionRigidAffine(cArea4LibRealPt, curAreaALibRealPt, out var rigidA4);
+                CalMotionRigidAffine(cArea4LibRealPt, curArea3LibRealPt, out var rigidA4);
 
                
                 // 运动系渲染点位
                 ReFreshMotionRealPt(Area1Real, rigidA1 ,out var curArea1Real );
                 ReFreshMotionRealPt(Area2Real, rigidA2, out var curArea2Real);
                 ReFreshMotionRealPt(Area3Real, rigidA3, out var curArea3Real);
-                ReFreshMotionRealPt(Area4Real, rigidA4, out var curAreaARRealPt);
+                ReFreshMotionRealPt(Area4Real, rigidA4, out var curArea4Real);
 
-                resReal =MergeLists(curArea1Real, curArea2Real, curArea3Real, curAreaARRealPt, CenterReal);
+                resReal =MergeLists(curArea1Real, curArea2Real, curArea3Real, curArea4Real, CenterReal);
 
                 resRuler = MergeLists(Area1Ruler, Area2Ruler, Area3Ruler, Area4Ruler, CenterRuler);
 
