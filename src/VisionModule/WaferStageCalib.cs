@@ -158,10 +158,8 @@ namespace GALVAVO.VisionModule
                     {
                         Point wafer;
                         GetWaferByReal(realpt[i], out wafer);
-                        double tempx = wafer.X;
-                        double tempy = wafer.Y;
-                        double offsetx = ruler[i].X - tempx;
-                        double offsety = ruler[i].Y - tempy;
+                        double offsetx = ruler[i].X - wafer.X;
+                        double offsety = ruler[i].Y - wafer.Y;
                         offsetlist.Add(new Point(offsetx, offsety));
                         x_offsetlist.Add(offsetx);
                         y_offsetlist.Add(offsety);
