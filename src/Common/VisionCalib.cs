@@ -232,11 +232,11 @@ namespace GALVAVO.VisionModule
                     {
                         MvpPoint2D64f[] realudpt = new MvpPoint2D64f[1];
                         tools.mvpAffineTransPoint2d(hommat, realpt[i].ToMvpPoint2D64fArray1(), ref realudpt);
-                        double realx = ruler[i].X - realudpt[0].x;
-                        double realy = ruler[i].Y - realudpt[0].y;
-                        offset.Add(new Point(realx, realy));
-                        x_offset.Add(realx);
-                        y_offset.Add(realy);
+                        double offsetx = ruler[i].X - realudpt[0].x;
+                        double offsety = ruler[i].Y - realudpt[0].y;
+                        offset.Add(new Point(offsetx, offsety));
+                        x_offset.Add(offsetx);
+                        y_offset.Add(offsety);
                     }
                     string filename = Path.Combine(file_dirctory, "AffineError.txt");
                     if (File.Exists(filename))
