@@ -253,15 +253,8 @@ namespace GALVAVO.VisionModule
                     }
                     writer.Flush();
                     writer.Close();
-                    double x_maxoffset, x_mean, x_deviations, y_maxoffset, y_mean, y_deviations;
-                    CalibAnalyse(x_offset, out x_maxoffset, out x_mean, out x_deviations);
-                    CalibAnalyse(y_offset, out y_maxoffset, out y_mean, out y_deviations);
-                    x_mean_offset = x_mean;
-                    x_deviation = x_deviations;
-                    x_max_offset = x_maxoffset;
-                    y_mean_offset = y_mean;
-                    y_deviation = y_deviations;
-                    y_max_offset = y_maxoffset;
+                    CalibAnalyse(x_offset, out x_max_offset, out x_mean_offset, out x_deviation);
+                    CalibAnalyse(y_offset, out y_max_offset, out y_mean_offset, out y_deviation);
                     return true;
                 }
                 else
