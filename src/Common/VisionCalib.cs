@@ -64,14 +64,14 @@ namespace GALVAVO.VisionModule
         {
             try
             {
-                CalibManager.Instance.calculate_sensor_affine(scr_Pts, dst_Pts, out double[] _mat);
-                _needle_ccd_affine = _mat;
-                b0 = _mat[0];
-                b1 = _mat[1];
-                b2 = _mat[2];
-                b3 = _mat[3];
-                b4 = _mat[4];
-                b5 = _mat[5];
+                CalibManager.Instance.calculate_sensor_affine(scr_Pts, dst_Pts, out double[] affine);
+                _needle_ccd_affine = affine;
+                b0 = affine[0];
+                b1 = affine[1];
+                b2 = affine[2];
+                b3 = affine[3];
+                b4 = affine[4];
+                b5 = affine[5];
                 return true;
             }
             catch (SystemException ex)
