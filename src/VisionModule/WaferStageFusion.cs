@@ -45,44 +45,44 @@ namespace GALVAVO.VisionModule
             ws_ruler_pos = null;
             try
             {
-                Point temp;
-                CalibManager.Instance.get_ruler_by_real(ccd_id, ccd_id, pad_real, out temp);
-                Point temp_pixel_ws;
-                CalibManager.Instance.get_ruler_by_real(ccd_ws, ccd_ws, wafer_real, out temp_pixel_ws);
+                Point padRuler;
+                CalibManager.Instance.get_ruler_by_real(ccd_id, ccd_id, pad_real, out padRuler);
+                Point waferRuler;
+                CalibManager.Instance.get_ruler_by_real(ccd_ws, ccd_ws, wafer_real, out waferRuler);
                 // 夹具区域边界检查与补偿
                 double minFixtureX = x11Pos[0];  // 夹具区域左边界
                 double maxFixtureX = x11Pos[x11Pos.Count() - 1];  // 夹具区域右边界
 
                 // 计算wsX对应的网格索引（用于边界情况的偏移表取值）
-                int gridRow = (int)Math.Floor(Math.Abs((temp_pixel_ws.X - initialwsPos[0, 0].X) / wsCalibDis));
-                int gridCol = (int)Math.Floor(Math.Abs((temp_pixel_ws.Y - initialwsPos[0, 0].Y) / wsCalibDis));
+                int gridRow = (int)Math.Floor(Math.Abs((waferRuler.X - initialwsPos[0, 0].X) / wsCalibDis));
+                int gridCol = (int)Math.Floor(Math.Abs((waferRuler.Y - initialwsPos[0, 0].Y) / wsCalibDis));
 
                 // 确保网格索引在initialwsPos的有效范围内
                 int maxGridIndex = initialwsPos.GetLength(0) - 1;
                 gridRow = Clamp(gridRow, 0, maxGridIndex);
                 gridCol = Clamp(gridCol, 0, maxGridIndex);
                 // 情况1：wsX在夹具区域外 → 全局偏置补偿（+offsetTable[0]或+offsetTable[最后一项]）
-                if (temp.X < minFixtureX || temp.X > maxFixtureX)
+                if (padRuler.X < minFixtureX || padRuler.X > maxFixtureX)
                 {
                     double x11DeltaX = 0;
-                    if (temp.X < minFixtureX)
+                    if (padRuler.X < minFixtureX)
                     {
                         // 左侧：wsX比夹具最小值小，偏置 = +offsetTable[0]对应的偏置值
-                        x11DeltaX = temp.X - minFixtureX;  // 实际偏离的X位移
-                        ws_ruler_pos = new Point(temp_pixel_ws.X + waferOffsetTable[0][gridRow, gridCol].X + x11DeltaX, temp_pixel_ws.Y + waferOffsetTable[0][gridRow, gridCol].Y);
+                        x11DeltaX = padRuler.X - minFixtureX;  // 实际偏离的X位移
+                        ws_ruler_pos = new Point(waferRuler.X + waferOffsetTable[0][gridRow, gridCol].X + x11DeltaX, waferRuler.Y + waferOffsetTable[0][gridRow, gridCol].Y);
                     }
                     else
                     {
                         // 右侧：wsX比夹具最大值大，偏置 = +offsetTable[最后一项]对应的偏置值
-                        x11DeltaX = temp.X - maxFixtureX;
-                        ws_ruler_pos = new Point(temp_pixel_ws.X + waferOffsetTable[x11Pos.Count - 1][gridRow, gridCol].X + x11DeltaX, temp_pixel_ws.Y + waferOffsetTable[x11Pos.Count - 1][gridRow, gridCol].Y);
+                        x11DeltaX = padRuler.X - maxFixtureX;
+                        ws_ruler_pos = new Point(waferRuler.X + waferOffsetTable[x11Pos.Count - 1][gridRow, gridCol].X + x11DeltaX, waferRuler.Y + waferOffsetTable[x11Pos.Count - 1][gridRow, gridCol].Y);
                     }
                     return true;
                 }
                 else
                 {
                     // 情况2：wsX在夹具区域内
-                    int lowerIndex = (int)Math.Floor((temp.X - minFixtureX) / x11CalibDis);
+                    int lowerIndex = (int)Math.Floor((padRuler.X - minFixtureX) / x11CalibDis);
                     if (lowerIndex >= x11Pos.Count - 1)
                         lowerIndex = Math.Max(0, x11Pos.Count - 2);
                     Point[,] lowerwsPos = waferOffsetTable[lowerIndex];
@@ -91,8 +91,8 @@ namespace GALVAVO.VisionModule
                     Point interpWsPos2 = new Point();
 
                     // 子逻辑分支：wsX超出initialwsPos的[0,0]~[Nums-1,Nums-1]结构坐标范围 → 直接使用网格偏移表
-                    if (temp_pixel_ws.X < initialwsPos[0, 0].X || temp_pixel_ws.Y < initialwsPos[0, 0].Y ||
-                        temp_pixel_ws.X > initialwsPos[Nums - 1, Nums - 1].X || temp_pixel_ws.Y > initialwsPos[Nums - 1, Nums - 1].Y)
+                    if (waferRuler.X < initialwsPos[0, 0].X || waferRuler.Y < initialwsPos[0, 0].Y ||
+                        waferRuler.X > initialwsPos[Nums - 1, Nums - 1].X || waferRuler.Y > initialwsPos[Nums - 1, Nums - 1].Y)
                     {
                         interpWsPos1 = new Point(lowerwsPos[gridRow, gridCol].X, lowerwsPos[gridRow, gridCol].Y);
                         interpWsPos2 = new Point(upperwsPos[gridRow, gridCol].X, upperwsPos[gridRow, gridCol].Y);
@@ -105,8 +105,8 @@ namespace GALVAVO.VisionModule
                         if (gridCol >= initialwsPos.GetLength(1) - 1)
                             gridCol = initialwsPos.GetLength(1) - 2;
                         var interpWsPosX1 = BilinearInterpolation(
-                            temp_pixel_ws.X,
-                            temp_pixel_ws.Y,
+                            waferRuler.X,
+                            waferRuler.Y,
                             initialwsPos[gridRow, gridCol],
                             initialwsPos[gridRow + 1, gridCol],
                             initialwsPos[gridRow, gridCol + 1],
@@ -117,8 +117,8 @@ namespace GALVAVO.VisionModule
                             lowerwsPos[gridRow + 1, gridCol + 1].X
                         );
                         var interpWsPosY1 = BilinearInterpolation(
-                            temp_pixel_ws.X,
-                            temp_pixel_ws.Y,
+                            waferRuler.X,
+                            waferRuler.Y,
                             initialwsPos[gridRow, gridCol],
                             initialwsPos[gridRow + 1, gridCol],
                             initialwsPos[gridRow, gridCol + 1],
@@ -130,8 +130,8 @@ namespace GALVAVO.VisionModule
                         );
                         interpWsPos1 = new Point(interpWsPosX1, interpWsPosY1);
                         var interpWsPosX2 = BilinearInterpolation(
-                            temp_pixel_ws.X,
-                            temp_pixel_ws.Y,
+                            waferRuler.X,
+                            waferRuler.Y,
                             initialwsPos[gridRow, gridCol],
                             initialwsPos[gridRow + 1, gridCol],
                             initialwsPos[gridRow, gridCol + 1],
@@ -142,8 +142,8 @@ namespace GALVAVO.VisionModule
                             upperwsPos[gridRow + 1, gridCol + 1].X
                         );
                         var interpWsPosY2 = BilinearInterpolation(
-                            temp_pixel_ws.X,
-                            temp_pixel_ws.Y,
+                            waferRuler.X,
+                            waferRuler.Y,
                             initialwsPos[gridRow, gridCol],
                             initialwsPos[gridRow + 1, gridCol],
                             initialwsPos[gridRow, gridCol + 1],
@@ -158,10 +158,10 @@ namespace GALVAVO.VisionModule
 
                     // 根据ccd_id和ccd_ws的X值，线性插值计算中间偏置值
                     var finalWsPos = new Point(
-                        LinearInterpolation(temp.X,x11Pos[lowerIndex], interpWsPos1.X, x11Pos[lowerIndex + 1], interpWsPos2.X),
-                        LinearInterpolation(temp.X, x11Pos[lowerIndex], interpWsPos1.Y, x11Pos[lowerIndex + 1], interpWsPos2.Y)
+                        LinearInterpolation(padRuler.X,x11Pos[lowerIndex], interpWsPos1.X, x11Pos[lowerIndex + 1], interpWsPos2.X),
+                        LinearInterpolation(padRuler.X, x11Pos[lowerIndex], interpWsPos1.Y, x11Pos[lowerIndex + 1], interpWsPos2.Y)
                     );
-                    ws_ruler_pos = new Point(temp_pixel_ws.X + finalWsPos.X, temp_pixel_ws.Y + finalWsPos.Y);
+                    ws_ruler_pos = new Point(waferRuler.X + finalWsPos.X, waferRuler.Y + finalWsPos.Y);
                     return true;
                 }
             }
