@@ -89,8 +89,7 @@ namespace GALVAVO.JM1Params
 
         public List<RecheckDiePoint> GetPointsOutsideGrid()
         {
-            var points = new List<RecheckDiePoint>(outsidePoints);
-            return points;
+            return new List<RecheckDiePoint>(outsidePoints);
         }
 
         public void AddPoint(RecheckDiePoint point)
