@@ -87,10 +87,8 @@ namespace GALVAVO
             int width = 0, height = 0;
             try
             {
-                ptrImg = IntPtr.Zero;
                 ptrImg = mvpImage.MvpGetImagePointer1(ref datatype, out height, out width);
-                Camera semiImage = new Camera(width, height, "byte", ptrImg);
-                return semiImage;
+                return new Camera(width, height, "byte", ptrImg);
             }
             catch (Exception e)
             {
