@@ -16,8 +16,7 @@ namespace GALVAVO
                 XmlSerializer mySerializer = new XmlSerializer(typeof(T));
                 using (FileStream myFileStream = new FileStream(path, FileMode.Open))
                 {
-                    T result = default(T);
-                    result = (T)mySerializer.Deserialize(myFileStream);
+                    T result = (T)mySerializer.Deserialize(myFileStream);
                     myFileStream.Close();
                     return result;
                 }
