@@ -261,7 +261,7 @@ namespace GALVAVO.Recheck
                     ////计算移除同点的范围
                     double mincha = p.X - 1;
                     double maxcha = p.X + 1;
-                    RecheckDiePoint ptNewAdd = null;
+                    RecheckDiePoint matchedPt = null;
                     foreach (RecheckDiePoint ptPair in pointlist)
                     {
                         if (ptPair.X >= mincha && ptPair.X <= maxcha)
@@ -269,7 +269,7 @@ namespace GALVAVO.Recheck
                             if (p.DistanceTo(ptPair) < threshold)
                             {
                                 flag = false;
-                                ptNewAdd = ptPair;
+                                matchedPt = ptPair;
                                 break;
                             }
                         }
@@ -283,12 +283,12 @@ namespace GALVAVO.Recheck
                     else
                     {
                         //添加记录方式，将原来的两个点丢弃，添加一个原来两个点的平均位置的点
-                        if(ptNewAdd !=null)
+                        if(matchedPt !=null)
                         {
-                            pointlist.Remove(ptNewAdd);
-                            double newX = (p.X+ptNewAdd.X)/2;
-                            double newY = (p.Y + ptNewAdd.Y) / 2;
-                            double newAngle = (p.Angle+ptNewAdd.Angle)/2;
+                            pointlist.Remove(matchedPt);
+                            double newX = (p.X+matchedPt.X)/2;
+                            double newY = (p.Y + matchedPt.Y) / 2;
+                            double newAngle = (p.Angle+matchedPt.Angle)/2;
                             pointlist.Add(new RecheckDiePoint(newX,newY,true, newAngle));
                         }
                     }
