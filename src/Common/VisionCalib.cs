@@ -64,14 +64,14 @@ namespace GALVAVO.VisionModule
         {
             try
             {
-                CalibManager.Instance.calculate_sensor_affine(scr_Pts, dst_Pts, out double[] _mat);
-                _needle_ccd_affine = _mat;
-                b0 = _mat[0];
-                b1 = _mat[1];
-                b2 = _mat[2];
-                b3 = _mat[3];
-                b4 = _mat[4];
-                b5 = _mat[5];
+                CalibManager.Instance.calculate_sensor_affine(scr_Pts, dst_Pts, out double[] affine);
+                _needle_ccd_affine = affine;
+                b0 = affine[0];
+                b1 = affine[1];
+                b2 = affine[2];
+                b3 = affine[3];
+                b4 = affine[4];
+                b5 = affine[5];
                 return true;
             }
             catch (SystemException ex)
@@ -232,11 +232,11 @@ namespace GALVAVO.VisionModule
                     {
                         MvpPoint2D64f[] realudpt = new MvpPoint2D64f[1];
                         tools.mvpAffineTransPoint2d(hommat, realpt[i].ToMvpPoint2D64fArray1(), ref realudpt);
-                        double realx = ruler[i].X - realudpt[0].x;
-                        double realy = ruler[i].Y - realudpt[0].y;
-                        offset.Add(new Point(realx, realy));
-                        x_offset.Add(realx);
-                        y_offset.Add(realy);
+                        double offsetx = ruler[i].X - realudpt[0].x;
+                        double offsety = ruler[i].Y - realudpt[0].y;
+                        offset.Add(new Point(offsetx, offsety));
+                        x_offset.Add(offsetx);
+                        y_offset.Add(offsety);
                     }
                     string filename = Path.Combine(file_dirctory, "AffineError.txt");
                     if (File.Exists(filename))
@@ -253,15 +253,8 @@ namespace GALVAVO.VisionModule
                     }
                     writer.Flush();
                     writer.Close();
-                    double x_maxoffset, x_mean, x_deviations, y_maxoffset, y_mean, y_deviations;
-                    CalibAnalyse(x_offset, out x_maxoffset, out x_mean, out x_deviations);
-                    CalibAnalyse(y_offset, out y_maxoffset, out y_mean, out y_deviations);
-                    x_mean_offset = x_mean;
-                    x_deviation = x_deviations;
-                    x_max_offset = x_maxoffset;
-                    y_mean_offset = y_mean;
-                    y_deviation = y_deviations;
-                    y_max_offset = y_maxoffset;
+                    CalibAnalyse(x_offset, out x_max_offset, out x_mean_offset, out x_deviation);
+                    CalibAnalyse(y_offset, out y_max_offset, out y_mean_offset, out y_deviation);
                     return true;
                 }
                 else
