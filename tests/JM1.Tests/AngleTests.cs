@@ -8,7 +8,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>作业 9：由按已知角度（图中逆时针为正）画出的芯片或 Mark 求拉直角度。</summary>
+    /// <summary>由按已知角度（图中逆时针为正）画出的芯片或 Mark 求拉直角度。</summary>
     public class AngleTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>锡膏 AOI（作业 15）与焊盘 AOI（作业 16）：同一个 JM1Manager 实例，故放在一个类里顺序执行</summary>
+    /// <summary>锡膏 AOI 与焊盘 AOI：同一个 JM1Manager 实例，故放在一个类里顺序执行</summary>
     public class AoiTests
     {
         static readonly Point Ruler = new Point(100, 200);

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>作业 19：上相机标定 Mark，用随库的 CalibData 与 Cam1 的标定读取。</summary>
+    /// <summary>上相机标定 Mark，用随库的 CalibData 与 Cam1 的标定读取。</summary>
     public class CalibMarkTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;

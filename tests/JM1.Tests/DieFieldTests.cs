@@ -8,7 +8,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>作业 6、7、8、11：在相机 Cam1 的 1280 × 1024 视野中找芯片（0.4 × 0.3 毫米 = 80 × 60 像素，转 1.5°）。</summary>
+    /// <summary>在相机 Cam1 的 1280 × 1024 视野中找芯片（0.4 × 0.3 毫米 = 80 × 60 像素，转 1.5°）。</summary>
     public class DieFieldTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;

@@ -49,7 +49,7 @@ namespace JM1.Tests
             Assert.Equal(7, ws.Y, 9);
         }
 
-        /// <summary>作业 3：保存、载入到新状态、再保存，标定与融合表都不丢</summary>
+        /// <summary>保存、载入到新状态、再保存，标定与融合表都不丢</summary>
         [Fact]
         public void CalibrationSurvivesSaveLoadSave()
         {

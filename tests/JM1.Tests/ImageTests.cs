@@ -6,7 +6,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>卡尺找圆（作业 18）与保存图像（作业 22）</summary>
+    /// <summary>卡尺找圆与保存图像</summary>
     public class ImageTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>作业 4、5：由形状生成 Mark 模板，并匹配单个模板。</summary>
+    /// <summary>由形状生成 Mark 模板，并匹配单个模板。</summary>
     public class TemplateTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;

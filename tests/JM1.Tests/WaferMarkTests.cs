@@ -8,7 +8,7 @@ using Xunit;
 
 namespace JM1.Tests
 {
-    /// <summary>作业 17：晶圆 Mark（20 × 20 芯片 Map 中一块缺失的芯片）与暗方块模板比对。</summary>
+    /// <summary>晶圆 Mark（20 × 20 芯片 Map 中一块缺失的芯片）与暗方块模板比对。</summary>
     public class WaferMarkTests
     {
         private static readonly JM1Manager Jm1 = JM1Manager.Instance;
