@@ -90,8 +90,6 @@ namespace MvkDotNet.Region.Params
         /// <summary>全部区域的并</summary>
         internal List<Run> Union() => Norm(Items.SelectMany(i => i));
 
-        private static IEnumerable<(int Row, int Col)> Pixels(List<Run> runs) => runs.SelectMany(r => Enumerable.Range(r.ColBegin, r.ColEnd - r.ColBegin + 1).Select(c => (r.Row, c)));
-
         /// <summary>游程表光栅化到外接框（四周各扩 pad 像素）的掩膜</summary>
         private static (bool[] Mask, int R0, int C0, int H, int W) ToMask(List<Run> runs, int pad)
         {
