@@ -1,5 +1,4 @@
 // 本文件是本项目对 IniFileHelper 库的替代实现（原库无法获得）：只含 src/ 调用的成员。
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,7 +1,6 @@
 // 本文件是本项目对 MvkDotNet 库的替代实现（原库无法获得）：只含 src/ 调用的类型与成员。
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using MvkDotNet.Common.Params;
 using MvkDotNet.MvpContour.Params;
