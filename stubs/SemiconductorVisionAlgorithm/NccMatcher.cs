@@ -180,7 +180,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
             public int MinR, MaxR, MinC, MaxC;
         }
 
-        private readonly NccModel _m;
+        private readonly NccModel _model;
         private readonly List<GrayF> _img = new List<GrayF>();
         private readonly List<GrayF> _tpl = new List<GrayF>();
         private readonly List<float[]> _valid = new List<float[]>();
@@ -192,7 +192,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
 
         public NccMatcher(NccModel model, Camera image)
         {
-            _m = model;
+            _model = model;
             var g = new GrayF(image.Width, image.Height);
             var px = image.Data;
             for (int i = 0; i < g.P.Length; i++) g.P[i] = px[i];
@@ -225,7 +225,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
         }
 
         private int Count(int level) => (_n0 - 1) / (1 << level) + 1;
-        private double Angle(int level, int k) => _m.AngleStart + k * _step0 * (1 << level);
+        private double Angle(int level, int k) => _model.AngleStart + k * _step0 * (1 << level);
 
         private static double ToLevel(double x0, int l) => (x0 - ((1 << l) - 1) / 2.0) / (1 << l);
 
@@ -235,7 +235,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
         {
             var t = _tpl[level];
             var valid = _valid[level];
-            double rr = ToLevel(_m.RefRow - _m.Row0, level), rc = ToLevel(_m.RefCol - _m.Col0, level);
+            double rr = ToLevel(_model.RefRow - _model.Row0, level), rc = ToLevel(_model.RefCol - _model.Col0, level);
             double a = Angle(level, k), cos = Math.Cos(a), sin = Math.Sin(a);
             int ext = (int)Math.Ceiling(Math.Sqrt(t.W * t.W + t.H * t.H) / 2 + Math.Max(Math.Abs(rr - (t.H - 1) / 2.0), Math.Abs(rc - (t.W - 1) / 2.0))) + 1;
             var dr = new List<int>(); var dc = new List<int>(); var tv = new List<float>();
@@ -286,7 +286,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
             double var = sii - si * si / n;
             if (var < 1e-3 * n) return 0;
             double ncc = sit / (Math.Sqrt(var) * rot.Norm);
-            return _m.IgnorePolarity ? Math.Abs(ncc) : ncc;
+            return _model.IgnorePolarity ? Math.Abs(ncc) : ncc;
         }
 
         /// <summary>找出所有分数不低于最小分数、且与更好结果不重叠的实例，按分数从高到低</summary>
@@ -314,7 +314,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
                 }
             });
             // 顶层候选：局部极大值，阈值比最小分数放宽（粗层分数偏低）
-            double thr = Math.Max(0.3, _m.MinScore - 0.2);
+            double thr = Math.Max(0.3, _model.MinScore - 0.2);
             var cands = new List<(int r, int c, int k, float s)>();
             for (int r = r1; r <= r2; r++)
                 for (int c = c1; c <= c2; c++)
@@ -340,7 +340,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
             cands = maxCount > 0 ? picked.Take(Math.Max(50, maxCount * 4)).ToList() : picked;
             var hits = new MatchHit[cands.Count];
             Parallel.For(0, cands.Count, i => hits[i] = Refine(cands[i].r, cands[i].c, cands[i].k, top));
-            var ordered = hits.Where(h => h.Score >= _m.MinScore && h.Row >= _r1 && h.Row <= _r2 && h.Col >= _c1 && h.Col <= _c2)
+            var ordered = hits.Where(h => h.Score >= _model.MinScore && h.Row >= _r1 && h.Row <= _r2 && h.Col >= _c1 && h.Col <= _c2)
                               .OrderByDescending(h => h.Score).ToList();
             var kept = new List<MatchHit>();
             foreach (var h in ordered)
@@ -376,7 +376,7 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
                     if (same) break;
                 }
                 // 分数明显低于最小分数的候选不再细化
-                if (s < _m.MinScore - 0.1 * l) return new MatchHit { Score = -1 };
+                if (s < _model.MinScore - 0.1 * l) return new MatchHit { Score = -1 };
             }
             double Peak(double m, double z, double p) { double d = m - 2 * z + p; return d < 0 ? Math.Clamp(0.5 * (m - p) / d, -0.5, 0.5) : 0; }
             double dr = Peak(Score(0, k, r - 1, c), s, Score(0, k, r + 1, c));
@@ -388,8 +388,8 @@ namespace SemiconductorVisionAlgorithm.SemiWaferRecip
         /// <summary>匹配实例在图像中的外接矩形（模板区域外接矩形按位姿旋转平移后的外接矩形）</summary>
         public Rectangle1 Box(MatchHit h)
         {
-            double r1 = _m.Row0, c1 = _m.Col0, r2 = _m.Row0 + _m.Image.H - 1, c2 = _m.Col0 + _m.Image.W - 1;
-            return Place(r1, c1, r2, c2, _m.RefRow, _m.RefCol, h.Row, h.Col, h.Angle);
+            double r1 = _model.Row0, c1 = _model.Col0, r2 = _model.Row0 + _model.Image.H - 1, c2 = _model.Col0 + _model.Image.W - 1;
+            return Place(r1, c1, r2, c2, _model.RefRow, _model.RefCol, h.Row, h.Col, h.Angle);
         }
 
         /// <summary>把矩形 (r1,c1)-(r2,c2) 以参考点为原点逆时针旋转 a、移到 (row, col)，返回外接矩形</summary>
