@@ -1,7 +1,6 @@
 // 本文件是本项目对 MvkDotNet 库的替代实现（原库无法获得）：只含 src/ 调用的类型与成员。
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using MvkDotNet.Common.Params;
 using MvkDotNet.MvpContour.Params;
@@ -89,8 +88,6 @@ namespace MvkDotNet.Region.Params
 
         /// <summary>全部区域的并</summary>
         internal List<Run> Union() => Norm(Items.SelectMany(i => i));
-
-        private static IEnumerable<(int Row, int Col)> Pixels(List<Run> runs) => runs.SelectMany(r => Enumerable.Range(r.ColBegin, r.ColEnd - r.ColBegin + 1).Select(c => (r.Row, c)));
 
         /// <summary>游程表光栅化到外接框（四周各扩 pad 像素）的掩膜</summary>
         private static (bool[] Mask, int R0, int C0, int H, int W) ToMask(List<Run> runs, int pad)
